@@ -27,7 +27,7 @@ using PelbeTro.Utilities.Helpers;
 using PelbeTro.IO;
 
 using Microsoft.WindowsAPICodePack.Dialogs;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Diagnostics;
 
 namespace PelbeTro.Comic {

@@ -42,7 +42,7 @@ namespace PelbeTro
         public List<string> TempFiles = new List<string>();
 
         private Window1ViewModel _vm;
-        [Microsoft.Practices.Unity.Dependency]
+        [Unity.Dependency]
         public Window1ViewModel VM
         {
             set { _vm = value; DataContext = _vm; }
