@@ -1,0 +1,26 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+
+namespace PelbeTro.Controls
+{
+    /// <summary>
+    /// A button for a command: without Content of its own it shows the command's text.
+    /// </summary>
+    public class ImageButton : Button
+    {
+        static ImageButton()
+        {
+            CommandProperty.OverrideMetadata(typeof(ImageButton), new FrameworkPropertyMetadata(OnCommandChanged));
+        }
+
+        private static void OnCommandChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ImageButton button = (ImageButton)d;
+            RoutedUICommand command = e.NewValue as RoutedUICommand;
+            if (command != null && (button.Content == null || button.Content is string))
+                button.SetCurrentValue(ContentProperty, command.Text);
+        }
+    }
+}
