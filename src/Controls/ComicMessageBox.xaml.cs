@@ -18,8 +18,8 @@ namespace PelbeTro.Comic.Controls
         public ComicMessageBox()
         {
             InitializeComponent();
-            this.Icon = PelbeTro.IO.Infos.IconWindow;
-            Title = PelbeTro.IO.Infos.GetApplicationName();
+            this.Icon = PelbeTro.Comic.Infos.IconWindow;
+            Title = PelbeTro.Comic.Infos.GetApplicationName();
         }
 
         public MessageBoxResult Result

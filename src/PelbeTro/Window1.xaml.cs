@@ -1804,7 +1804,7 @@ namespace PelbeTro
                     PelbeTro.IO.FileManager.Current.GetImageSize(fileName, ref w, ref h);
                     if (w == 0 && h == 0)
                     {
-                        var vfs = PelbeTro.IO.FileManager.Current.Read(fileName, false, ref infos);
+                        var vfs = PelbeTro.IO.FileManager.Current.Read(fileName, false, out infos);
                         try
                         {
 
