@@ -21,7 +21,7 @@ namespace PelbeTro.Controls
 
         public static readonly DependencyProperty ColorProperty =
             DependencyProperty.Register("Color", typeof(Color), typeof(ComicColorPicker),
-            new FrameworkPropertyMetadata(Colors.Black, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault | FrameworkPropertyMetadataOptions.AffectsRender));
+            new FrameworkPropertyMetadata(System.Windows.Media.Colors.Black, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault | FrameworkPropertyMetadataOptions.AffectsRender));
 
         /// <summary>
         /// The color picked.
@@ -46,10 +46,10 @@ namespace PelbeTro.Controls
             drawingContext.DrawRectangle(new LinearGradientBrush(hues, 0), null, spectrum);
 
             GradientStopCollection shades = new GradientStopCollection();
-            shades.Add(new GradientStop(Colors.White, 0));
+            shades.Add(new GradientStop(System.Windows.Media.Colors.White, 0));
             shades.Add(new GradientStop(Color.FromArgb(0, 255, 255, 255), 0.5));
             shades.Add(new GradientStop(Color.FromArgb(0, 0, 0, 0), 0.5));
-            shades.Add(new GradientStop(Colors.Black, 1));
+            shades.Add(new GradientStop(System.Windows.Media.Colors.Black, 1));
             drawingContext.DrawRectangle(new LinearGradientBrush(shades, 90), null, spectrum);
 
             drawingContext.DrawRectangle(new SolidColorBrush(Color), new Pen(Brushes.Gray, 1),

@@ -14,6 +14,7 @@ namespace PelbeTro.Controls
     public class EditBoxBase : Control
     {
         private TextBox _textBox;
+        private bool _isMixed;
 
         static EditBoxBase()
         {
@@ -73,6 +74,27 @@ namespace PelbeTro.Controls
             remove { RemoveHandler(DragCompletedEvent, value); }
         }
         #endregion
+
+        /// <summary>
+        /// True when the box stands for several differing values: the field is then empty until
+        /// the user sets a value.
+        /// </summary>
+        public bool IsMixed
+        {
+            get { return _isMixed; }
+            set
+            {
+                _isMixed = value;
+                UpdateText();
+            }
+        }
+
+        /// <summary>
+        /// Shows the value of the box as Text; the plain box has none.
+        /// </summary>
+        protected virtual void UpdateText()
+        {
+        }
 
         /// <summary>
         /// The text field of the template; null until the template is applied.

@@ -16,7 +16,6 @@ namespace PelbeTro.Controls
     public class NumericBox : EditBoxBase
     {
         private double _valueChange = 1.0;
-        private bool _isMixed;
 
         public NumericBox()
         {
@@ -103,20 +102,6 @@ namespace PelbeTro.Controls
         }
 
         /// <summary>
-        /// True when the box stands for several differing values: the field is then empty until
-        /// the user sets a value.
-        /// </summary>
-        public bool IsMixed
-        {
-            get { return _isMixed; }
-            set
-            {
-                _isMixed = value;
-                UpdateText();
-            }
-        }
-
-        /// <summary>
         /// Binds Value to the property at path of every source, in mode. While the sources hold
         /// differing values the box is mixed and Value is the first source's; a value set in the
         /// box goes to every source (in a two-way mode).
@@ -185,18 +170,18 @@ namespace PelbeTro.Controls
         /// </summary>
         private void SetValueFromUser(double value)
         {
-            bool wasMixed = _isMixed;
+            bool wasMixed = IsMixed;
             double old = Value;
-            _isMixed = false;
+            IsMixed = false;
             SetCurrentValue(ValueProperty, value);
             if (wasMixed && Value == old)
                 RaiseEvent(new RoutedPropertyChangedEventArgs<double>(old, old, ValueChangedEvent));
             UpdateText();
         }
 
-        private void UpdateText()
+        protected override void UpdateText()
         {
-            Text = _isMixed ? "" : FormatValue(Value);
+            Text = IsMixed ? "" : FormatValue(Value);
         }
 
         /// <summary>
@@ -217,8 +202,7 @@ namespace PelbeTro.Controls
                 bool mixed = false;
                 for (int i = 1; i < values.Length; i++)
                     mixed |= !object.Equals(values[i], values[0]);
-                _box._isMixed = mixed;
-                _box.UpdateText();
+                _box.IsMixed = mixed;
                 return values[0] is double ? values[0] : DependencyProperty.UnsetValue;
             }
 

@@ -13,7 +13,6 @@ namespace PelbeTro.Controls
     [TemplatePart(Name = "PART_Down", Type = typeof(ButtonBase))]
     public class NumericUpDown : EditBoxBase
     {
-        private bool _isMixed;
 
         static NumericUpDown()
         {
@@ -94,20 +93,6 @@ namespace PelbeTro.Controls
         }
         #endregion
 
-        /// <summary>
-        /// True when the box stands for several differing values: the field is then empty until
-        /// the user sets a value.
-        /// </summary>
-        public bool IsMixed
-        {
-            get { return _isMixed; }
-            set
-            {
-                _isMixed = value;
-                UpdateText();
-            }
-        }
-
         public override void OnApplyTemplate()
         {
             base.OnApplyTemplate();
@@ -144,18 +129,18 @@ namespace PelbeTro.Controls
         /// </summary>
         private void SetValueFromUser(int value)
         {
-            bool wasMixed = _isMixed;
+            bool wasMixed = IsMixed;
             int old = Value;
-            _isMixed = false;
+            IsMixed = false;
             SetCurrentValue(ValueProperty, value);
             if (wasMixed && Value == old)
                 RaiseEvent(new RoutedPropertyChangedEventArgs<int>(old, old, ValueChangedEvent));
             UpdateText();
         }
 
-        private void UpdateText()
+        protected override void UpdateText()
         {
-            Text = _isMixed ? "" : ValueRules.Format(Value, "0", "");
+            Text = IsMixed ? "" : ValueRules.Format(Value, "0", "");
         }
     }
 }

@@ -90,7 +90,7 @@ namespace PelbeTro.Controls
             _updating = true;
             _thickness.Value = pen.Thickness;
             SolidColorBrush brush = pen.Brush as SolidColorBrush;
-            _color.Color = brush != null ? brush.Color : Colors.Black;
+            _color.Color = brush != null ? brush.Color : System.Windows.Media.Colors.Black;
             _updating = false;
         }
 

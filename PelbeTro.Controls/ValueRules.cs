@@ -1,14 +1,25 @@
 using System;
 using System.Globalization;
+using PelbeTro.Utilities;
 
 namespace PelbeTro.Controls
 {
     /// <summary>
     /// The value rules of the value boxes (NumericBox and its kinds, NumericUpDown), kept free of
-    /// WPF types: clamping into a range, reading typed text and writing a value as text.
+    /// WPF types: clamping into a range, reading typed text and writing a value as text, and the
+    /// unit conversion of DistanceBox.
     /// </summary>
     public static class ValueRules
     {
+        /// <summary>
+        /// The unit lengths are shown in, as the document's rulers use it: centimetres where the
+        /// region is metric, else inches.
+        /// </summary>
+        public static string DisplayUnit
+        {
+            get { return RegionInfo.CurrentRegion.IsMetric ? "cm" : "in"; }
+        }
+
         /// <summary>
         /// Brings value into minimum..maximum. When the range is empty (minimum above maximum) the
         /// minimum wins; NaN becomes the minimum.
@@ -47,6 +58,42 @@ namespace PelbeTro.Controls
         public static string Format(double value, string format, string suffix)
         {
             return value.ToString(format, CultureInfo.CurrentCulture) + suffix;
+        }
+
+        /// <summary>
+        /// Writes a length given in device independent units (idu) in unit, e.g. "2.5 cm".
+        /// </summary>
+        public static string FormatDistance(double idu, string unit)
+        {
+            return Format(Unit.Convert(idu, "idu", unit), "0.##", " " + unit);
+        }
+
+        /// <summary>
+        /// Reads a length typed by the user into device independent units: a number is in unit, a
+        /// number followed by another unit ("1in", "12 mm") in that one. False when the text is not
+        /// a number or names no known unit.
+        /// </summary>
+        public static bool TryParseDistance(string text, string unit, out double idu)
+        {
+            idu = 0;
+            if (text == null)
+                return false;
+            text = text.Trim();
+            int end = text.Length;
+            while (end > 0 && char.IsLetter(text[end - 1]))
+                end--;
+            double number;
+            if (!TryParse(text.Substring(0, end), "", out number))
+                return false;
+            try
+            {
+                idu = Unit.Convert(number, end < text.Length ? text.Substring(end) : unit, "idu");
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+            return true;
         }
     }
 }

@@ -19,7 +19,7 @@ namespace PelbeTro.Controls.Converters
             GradientBrush gradient = value as GradientBrush;
             if (gradient != null && gradient.GradientStops.Count > 0)
                 return gradient.GradientStops[0].Color;
-            return Colors.Transparent;
+            return System.Windows.Media.Colors.Transparent;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
