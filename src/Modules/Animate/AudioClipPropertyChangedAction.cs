@@ -13,7 +13,7 @@ namespace PelbeTro.Comic.Modules.Animate
         public AudioClipProperties(AudioClip audioClip)
         {
             this.StartTime = audioClip.StartTime;
-            this.Length = audioClip.Duration;
+            this.Length = audioClip.Length;
             this.FadeIn = audioClip.FadeIn;
             this.FadeOut = audioClip.FadeOut;
             this.MediaStart = audioClip.MediaStart;
@@ -66,7 +66,7 @@ namespace PelbeTro.Comic.Modules.Animate
                 AudioClipProperties acp = new AudioClipProperties(ac);
 
                 ac.StartTime = _acProps[i].StartTime;
-                ac.Duration = _acProps[i].Length;
+                ac.Length = _acProps[i].Length;
                 ac.FadeIn = _acProps[i].FadeIn;
                 ac.FadeOut = _acProps[i].FadeOut;
                 ac.MediaStart = _acProps[i].MediaStart;
