@@ -473,11 +473,11 @@ namespace PelbeTro.Comic {
 				if (i == 0 && dropFirstFrame) {
 					// Continue from the value the destination envelope ends with
 					key.Value = dest.Evaluate(dest.EndTime);
-					key.IncomingCurve = IncomingCurves.Stepped;
+					key.IncomingCurve = IncomingCurves.Hold;
 				}
 				else {
 					key.Value = sourceKey.Value;
-					key.IncomingCurve = i == 0 ? IncomingCurves.Stepped : sourceKey.IncomingCurve;
+					key.IncomingCurve = i == 0 ? IncomingCurves.Hold : sourceKey.IncomingCurve;
 					// Only the first five curve parameters are copied; the dropped-first-key
 					// branch leaves them at their defaults.
 					for (int p = 0; p < 5; p++) key.Parameters[p] = sourceKey.Parameters[p];

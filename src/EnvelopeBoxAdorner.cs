@@ -566,7 +566,7 @@ namespace PelbeTro.Comic
 				}
 				switch(s2.IncomingCurve)
 				{
-					case IncomingCurves.Spline:
+					case IncomingCurves.Smooth:
 					case IncomingCurves.Linear:
 					case IncomingCurves.Hermite:
 						if(sel2)
