@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using PelbeTro.Comic;
 using PelbeTro.Plugin;
 using Xunit;
 
@@ -66,6 +67,29 @@ namespace Comic.Tests
             Assert.All(attributes, delegate(object a) { Assert.IsType<EditPluginAttribute>(a); });
             Assert.Empty(PluginStore.FindPlugins(typeof(IDataEditPlugin), typeof(CreatePluginAttribute), AppContext.BaseDirectory, "Comic.Tests.dll"));
             Assert.Empty(PluginStore.FindPlugins(typeof(IDataEditPlugin), typeof(EditPluginAttribute), _folder, "*.dll"));
+        }
+
+        [Fact]
+        public void RunPlugin_RunsTheScannerOfThePluginsFolder()
+        {
+            // The program's Plugins folder beside the entry assembly holds the scanner stand-in.
+            string scanned = PluginLoader.RunPlugin(null, typeof(ITwainPlugin)) as string;
+            try
+            {
+                byte[] image = File.ReadAllBytes(scanned);
+                Assert.Equal((byte)'B', image[0]);
+                Assert.Equal((byte)'M', image[1]);
+                Assert.Equal(image.Length, BitConverter.ToInt32(image, 2));
+                Assert.Equal(0xFF, image[image.Length - 1]);
+            }
+            finally
+            {
+                File.Delete(scanned);
+            }
+
+            // No plug-in of that kind, or a call that throws: false.
+            Assert.Equal(false, PluginLoader.RunPlugin(null, typeof(IExportPlugin)));
+            Assert.Equal(false, PluginLoader.RunPlugin(new object[] { 1 }, typeof(ITwainPlugin)));
         }
     }
 }

@@ -1,0 +1,253 @@
+using System;
+using System.IO;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using PelbeTro.IO;
+
+namespace PelbeTro.Photos
+{
+    /// <summary>
+    /// A picture of the document: an image file, referenced by its <see cref="FileManager"/> path,
+    /// decoded on demand (full size or as a thumbnail) and shown through its effects.
+    /// </summary>
+    public class Photo
+    {
+        private string _path;
+        private bool _loadAsThumbnail;
+        private bool _isReleased;
+        private bool _effectsPending;
+        private BitmapSource _source;
+        private ImageSource _image;
+        private int _width;
+        private int _height;
+        private EffectCollection _effects = new EffectCollection();
+
+        /// <summary>
+        /// Raised when <see cref="Image"/> changes.
+        /// </summary>
+        public event EventHandler ImageChanged;
+
+        /// <summary>
+        /// Creates the photo of the image file at <paramref name="path"/> (a
+        /// <see cref="FileManager"/> path); nothing is read until the image is needed.
+        /// </summary>
+        public Photo(string path)
+        {
+            _path = path;
+        }
+
+        /// <summary>
+        /// The <see cref="FileManager"/> path of the image file.
+        /// </summary>
+        public string Path
+        {
+            get { return _path; }
+        }
+
+        /// <summary>
+        /// Gets or sets whether the photo shows its thumbnail instead of the full image (pages
+        /// that are not being edited). A loaded image is reloaded at the new quality.
+        /// </summary>
+        public bool LoadAsThumbnail
+        {
+            get { return _loadAsThumbnail; }
+            set
+            {
+                if (_loadAsThumbnail != value)
+                {
+                    _loadAsThumbnail = value;
+                    if (_source != null)
+                        DoLoadImage();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The pixel width of the loaded image (0 before it is loaded).
+        /// </summary>
+        public int Width
+        {
+            get { return _width; }
+        }
+
+        /// <summary>
+        /// The pixel height of the loaded image (0 before it is loaded).
+        /// </summary>
+        public int Height
+        {
+            get { return _height; }
+        }
+
+        /// <summary>
+        /// The effects applied to the image, in order.
+        /// </summary>
+        public EffectCollection Effects
+        {
+            get { return _effects; }
+        }
+
+        /// <summary>
+        /// The image to show: the decoded image through the effects. It is loaded on first use,
+        /// unless <see cref="CleanUp(bool)"/> released it; null when the file cannot be read.
+        /// </summary>
+        public ImageSource Image
+        {
+            get
+            {
+                if (_source == null && !_isReleased)
+                    DoLoadImage();
+                return _image;
+            }
+        }
+
+        /// <summary>
+        /// Decodes the image file, full size or as its thumbnail (the stored one, else the image
+        /// decoded at <see cref="LPhoto.ThumbnailSize"/> pixels wide). The result is frozen;
+        /// decoded images are shared through the photo cache of <see cref="LPhoto"/>.
+        /// </summary>
+        public ImageSource LoadImageSource(bool thumbnail)
+        {
+            string key = (thumbnail ? "thumb:" : "photo:") + _path;
+            BitmapSource image = LPhoto.GetImage(key) as BitmapSource;
+            if (image != null)
+                return image;
+
+            FileSystemInfos infos;
+            Stream stream = null;
+            bool decodeSmall = false;
+            if (thumbnail)
+                stream = FileManager.Current.ReadThumb(_path, true, out infos);
+            if (stream == null)
+            {
+                stream = FileManager.Current.Read(_path, true, out infos);
+                decodeSmall = thumbnail;
+            }
+            using (stream)
+            {
+                BitmapImage bitmap = new BitmapImage();
+                bitmap.BeginInit();
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.StreamSource = stream;
+                if (decodeSmall)
+                    bitmap.DecodePixelWidth = LPhoto.ThumbnailSize;
+                bitmap.EndInit();
+                bitmap.Freeze();
+                image = bitmap;
+            }
+            LPhoto.CacheImage(key, image, (long)image.PixelHeight * ((image.PixelWidth * image.Format.BitsPerPixel + 7) / 8));
+            return image;
+        }
+
+        /// <summary>
+        /// Loads the image at the current quality (<see cref="LoadAsThumbnail"/>), sets
+        /// <see cref="Width"/> and <see cref="Height"/> and applies the effects. A file that cannot
+        /// be read leaves the photo empty.
+        /// </summary>
+        public void DoLoadImage()
+        {
+            _isReleased = false;
+            try
+            {
+                _source = (BitmapSource)LoadImageSource(_loadAsThumbnail);
+            }
+            catch (Exception ex)
+            {
+                // Not tried again until the next explicit load.
+                System.Diagnostics.Trace.WriteLine(ex.Message);
+                _source = null;
+                _isReleased = true;
+            }
+            if (_source != null)
+            {
+                _width = _source.PixelWidth;
+                _height = _source.PixelHeight;
+                ApplyEffects();
+            }
+            else
+                SetImage(null);
+        }
+
+        /// <summary>
+        /// Loads the full image again, after <see cref="CleanUp(bool)"/> (the page is shown).
+        /// </summary>
+        public void Reload()
+        {
+            _loadAsThumbnail = false;
+            DoLoadImage();
+        }
+
+        /// <summary>
+        /// Releases the full image and keeps the thumbnail shown.
+        /// </summary>
+        public void CleanUp()
+        {
+            CleanUp(true);
+        }
+
+        /// <summary>
+        /// Releases the full image (the page is no longer edited): with
+        /// <paramref name="keepThumbnail"/> the photo shows its thumbnail, else it holds no image
+        /// until <see cref="Reload"/>, <see cref="DoLoadImage"/> or <see cref="DoEffects"/>.
+        /// </summary>
+        public void CleanUp(bool keepThumbnail)
+        {
+            if (keepThumbnail)
+            {
+                _loadAsThumbnail = true;
+                DoLoadImage();
+            }
+            else
+            {
+                _source = null;
+                _isReleased = true;
+                SetImage(null);
+            }
+        }
+
+        /// <summary>
+        /// Applies the effects to the image, which is loaded first when it is not.
+        /// </summary>
+        public void DoEffects()
+        {
+            if (_source == null)
+                DoLoadImage();
+            else
+                ApplyEffects();
+        }
+
+        /// <summary>
+        /// Applies the effects again once the current work is done (several changes in a row are
+        /// applied once).
+        /// </summary>
+        public void InvalidateEffects()
+        {
+            if (_effectsPending || _source == null)
+                return;
+            _effectsPending = true;
+            Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(delegate
+            {
+                if (_effectsPending)
+                    DoEffects();
+            }));
+        }
+
+        private void ApplyEffects()
+        {
+            _effectsPending = false;
+            BitmapSource image = _source;
+            foreach (Effect effect in _effects)
+                image = effect.Apply(image);
+            if (!image.IsFrozen && image.CanFreeze)
+                image.Freeze();
+            SetImage(image);
+        }
+
+        private void SetImage(ImageSource image)
+        {
+            _image = image;
+            if (ImageChanged != null)
+                ImageChanged(this, EventArgs.Empty);
+        }
+    }
+}
