@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 
 namespace PelbeTro.Controls
@@ -19,7 +18,7 @@ namespace PelbeTro.Controls
         {
             ImageButton button = (ImageButton)d;
             RoutedUICommand command = e.NewValue as RoutedUICommand;
-            if (command != null && (button.Content == null || button.Content is string))
+            if (command != null && button.Content == null)
                 button.SetCurrentValue(ContentProperty, command.Text);
         }
     }

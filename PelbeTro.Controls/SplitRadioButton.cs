@@ -57,7 +57,8 @@ namespace PelbeTro.Controls
         /// </summary>
         internal void Choose(SplitRadioButtonItem item)
         {
-            SelectedItem = ItemContainerGenerator.ItemFromContainer(item);
+            object data = ItemContainerGenerator.ItemFromContainer(item);
+            SelectedItem = data != DependencyProperty.UnsetValue ? data : item;
             IsChecked = true;
             if (_dropDown != null)
                 _dropDown.IsChecked = false;
