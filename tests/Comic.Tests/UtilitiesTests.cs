@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Threading;
+using PelbeTro.Comic.Modules.Animate;
 using PelbeTro.Net;
+using PelbeTro.Project.Design.Animation;
 using PelbeTro.Utilities;
 using PelbeTro.Utilities.Helpers;
 using Xunit;
@@ -13,103 +15,68 @@ namespace Comic.Tests
     public class UtilitiesTests
     {
         /// <summary>
-        /// A value holder and an action that swaps its saved value with the current one, as the
-        /// program's actions do.
+        /// Moves a clip as the audio timeline does: the program's action holds the values before
+        /// the change and is registered after it.
         /// </summary>
-        private class Box
+        private static void Move(UndoManager manager, AudioClip clip, double startTime, string name)
         {
-            public int Value;
-        }
-
-        private class SetValueAction : UndoAction
-        {
-            private int _saved;
-
-            public SetValueAction(Box box, string name)
-                : base(box)
-            {
-                _saved = box.Value;
-                Name = name;
-            }
-
-            public SetValueAction(Box[] boxes)
-                : base(boxes)
-            {
-            }
-
-            public override void Commit()
-            {
-                Box box = (Box)_items[0];
-                int current = box.Value;
-                box.Value = _saved;
-                _saved = current;
-            }
-        }
-
-        private static void Set(UndoManager manager, Box box, int value, string name)
-        {
-            UndoAction action = new SetValueAction(box, name);
-            box.Value = value;
+            UndoAction action = new AudioClipPropertyChangedAction(clip, clip.StartTime, clip.Length, clip.FadeIn, clip.FadeOut, clip.MediaStart, clip.Volume, name);
+            clip.StartTime = startTime;
             manager.Register(action);
         }
 
         [Fact]
-        public void UndoRedo_RestoresStatesInOrder()
+        public void UndoManager_UndoesAndRedoesInOrder()
         {
             UndoManager manager = new UndoManager();
             int changes = 0;
             manager.UndoManagerChanged += delegate { changes++; };
-            Box a = new Box();
-            Box b = new Box();
-            Set(manager, a, 1, "a");
-            Set(manager, b, 2, "b");
+            AudioClip a = new AudioClip("audio://a.wav");
+            AudioClip b = new AudioClip("audio://b.wav");
+            Move(manager, a, 1, "a");
+            Move(manager, b, 2, "b");
             Assert.Equal(new[] { "b", "a" }, new[] { manager.UndoList[0].ToString(), manager.UndoList[1].ToString() });
 
+            // The targets come back in an array of the item's own type.
             object[] targets = manager.Undo();
-            Assert.Same(b, targets[0]);
-            Assert.IsType<Box[]>(targets);
-            Assert.Equal(0, b.Value);
-            Assert.Equal(1, a.Value);
+            Assert.Same(b, Assert.IsType<AudioClip[]>(targets)[0]);
+            Assert.Equal(new double[] { 1, 0 }, new double[] { a.StartTime, b.StartTime });
             manager.Undo();
-            Assert.Equal(0, a.Value);
+            Assert.Equal(0, a.StartTime);
             Assert.False(manager.CanUndo);
             Assert.Equal("a", manager.RedoList[0].Name);
 
             manager.Redo();
-            Assert.Equal(1, a.Value);
-            Assert.Equal(0, b.Value);
+            Assert.Equal(new double[] { 1, 0 }, new double[] { a.StartTime, b.StartTime });
             Assert.True(manager.CanRedo);
             Assert.Equal(5, changes);
 
             // A new action after an undo drops what could be redone.
-            Set(manager, b, 3, "b2");
+            Move(manager, b, 3, "b2");
             Assert.False(manager.CanRedo);
             manager.Undo();
-            Assert.Equal(0, b.Value);
-            Assert.Equal(1, a.Value);
+            Assert.Equal(new double[] { 1, 0 }, new double[] { a.StartTime, b.StartTime });
         }
 
         [Fact]
-        public void Register_MergesSameItemsAndSkipsWhileDisabled()
+        public void Register_MergesOnlyTheSameItemsAndSkipsWhileDisabled()
         {
             UndoManager manager = new UndoManager();
-            Box a = new Box();
-            Box b = new Box();
-            Set(manager, a, 1, "drag");
-            Set(manager, a, 2, "drag");
-            Set(manager, b, 3, "other box");
+            AudioClip a = new AudioClip("audio://a.wav");
+            AudioClip b = new AudioClip("audio://b.wav");
+            Move(manager, a, 1, "drag");
+            Move(manager, a, 2, "drag");
+            Move(manager, b, 3, "drag");
             Assert.Equal(2, manager.UndoList.Count);
-            Assert.False(manager.UndoList[0].CanMerge(new SetValueAction(new Box[] { b, a })));
 
             manager.IsEnabled = false;
-            Set(manager, b, 4, "ignored");
+            Move(manager, b, 4, "ignored");
             manager.IsEnabled = true;
             Assert.Equal(2, manager.UndoList.Count);
 
             manager.Undo();
             manager.Undo();
-            Assert.Equal(0, a.Value);
-            Assert.Equal(0, b.Value);
+            Assert.Equal(new double[] { 0, 0 }, new double[] { a.StartTime, b.StartTime });
         }
 
         [Fact]
