@@ -398,7 +398,7 @@ namespace PelbeTro.Design
                     _offset = offset;
                     break;
                 case Task.Resize:
-                    _selection.Resize(_handle, point, _selection.KeepAspect != (Keyboard.Modifiers == ModifierKeys.Shift));
+                    _selection.Resize(_handle, point - _start, _selection.KeepAspect != (Keyboard.Modifiers == ModifierKeys.Shift));
                     break;
                 case Task.Rotate:
                     _selection.Rotate(_start, point, Keyboard.Modifiers == ModifierKeys.Shift);

@@ -416,10 +416,10 @@ namespace PelbeTro.Design
 
         /// <summary>
         /// Resizes the selection from its placement at <see cref="BeginTransform"/>, dragging
-        /// <paramref name="handle"/> to <paramref name="point"/>; the opposite side or corner
+        /// <paramref name="handle"/> by <paramref name="drag"/>; the opposite side or corner
         /// stays.
         /// </summary>
-        internal void Resize(int handle, Point point, bool keepAspect)
+        internal void Resize(int handle, Vector drag, bool keepAspect)
         {
             if (_states == null || _startWidth <= 0.0 || _startHeight <= 0.0)
                 return;
@@ -427,9 +427,9 @@ namespace PelbeTro.Design
             int hy = 1 - (handle - 1) / 3;
             Matrix toFrame = Matrix.Identity;
             toFrame.Rotate(-_startRotation);
-            Vector local = toFrame.Transform(point - _startPosition);
-            double sx = hx != 0 ? (hx * local.X + _startWidth * 0.5) / _startWidth : 1.0;
-            double sy = hy != 0 ? (hy * local.Y + _startHeight * 0.5) / _startHeight : 1.0;
+            Vector local = toFrame.Transform(drag);
+            double sx = 1.0 + hx * local.X / _startWidth;
+            double sy = 1.0 + hy * local.Y / _startHeight;
             if (keepAspect)
             {
                 double s = hx == 0 ? sy : (hy == 0 ? sx : System.Math.Max(sx, sy));
