@@ -1,7 +1,10 @@
 using System.Collections.Generic;
+using System.IO.Packaging;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Xml;
+using PelbeTro.Project.Design.Animation;
 using PelbeTro.Utilities;
 
 namespace PelbeTro.Design
@@ -17,6 +20,7 @@ namespace PelbeTro.Design
         private ContainerEntity _activeContainer;
         private List<Entity> _selectedItems = new List<Entity>();
         private UndoManager _undoManager = new UndoManager();
+        private AnimationCollection _animations = new AnimationCollection();
 
         /// <summary>
         /// Raised when <see cref="ActiveContainer"/> changes.
@@ -78,6 +82,14 @@ namespace PelbeTro.Design
         public UndoManager UndoManager
         {
             get { return _undoManager; }
+        }
+
+        /// <summary>
+        /// Gets the shots of the page, in the order they play.
+        /// </summary>
+        public AnimationCollection Animations
+        {
+            get { return _animations; }
         }
 
         /// <summary>
@@ -164,6 +176,34 @@ namespace PelbeTro.Design
         {
             if ((removed.Count > 0 || added.Count > 0) && SelectionChanged != null)
                 SelectionChanged(this, new SelectionChangedEventArgs(Selector.SelectionChangedEvent, removed, added));
+        }
+
+        /// <summary>
+        /// Sets the keys at time 0 of the shots' actors that were not set to their entities'
+        /// values.
+        /// </summary>
+        public void RestoreKeyZero()
+        {
+            foreach (Animation animation in _animations)
+                animation.RestoreKeyZero();
+        }
+
+        /// <summary>
+        /// Writes the page with its shots.
+        /// </summary>
+        public override void Save(Package package, XmlElement element)
+        {
+            base.Save(package, element);
+            _animations.Save(element);
+        }
+
+        /// <summary>
+        /// Reads the page, then its shots.
+        /// </summary>
+        public override void Load(Package package, XmlElement element)
+        {
+            base.Load(package, element);
+            _animations.Load(this, element);
         }
     }
 }

@@ -68,6 +68,16 @@ namespace Comic.Tests
         }
 
         [Fact]
+        public void AudioClip_GetVolumeAt_AppliesTheFadesInsideTheClip()
+        {
+            AudioClip clip = NewClip();
+            clip.Volume = 0.8;
+            clip.FadeIn = 2;
+            clip.FadeOut = 4;
+            Assert.Equal(new double[] { 0, 0.4, 0.8, 0.2, 0 }, new double[] { clip.GetVolumeAt(-0.5), clip.GetVolumeAt(1), clip.GetVolumeAt(3), clip.GetVolumeAt(7), clip.GetVolumeAt(8) });
+        }
+
+        [Fact]
         public void BoxedProfile_ReadsTheAudioSettingsOfItsFile()
         {
             string file = Path.Combine(Path.GetTempPath(), "BoxedProfile" + Guid.NewGuid().ToString("N") + ".prx");

@@ -1,0 +1,43 @@
+using System.Collections.ObjectModel;
+using System.Xml;
+using PelbeTro.Design;
+
+namespace PelbeTro.Project.Design.Animation
+{
+    /// <summary>
+    /// The shots of a page, in the order they play.
+    /// </summary>
+    public class AnimationCollection : ObservableCollection<Animation>
+    {
+        /// <summary>
+        /// Writes the shots into an "Animations" child of the page's <paramref name="element"/>,
+        /// one "Animation" element each.
+        /// </summary>
+        public void Save(XmlElement element)
+        {
+            XmlElement animations = element.OwnerDocument.CreateElement("Animations");
+            foreach (Animation animation in this)
+            {
+                XmlElement xa = element.OwnerDocument.CreateElement("Animation");
+                animation.Save(xa);
+                animations.AppendChild(xa);
+            }
+            element.AppendChild(animations);
+        }
+
+        /// <summary>
+        /// Replaces the shots with those <see cref="Save"/> wrote into <paramref name="element"/>,
+        /// shots of the entities of <paramref name="container"/>, which must hold them already.
+        /// </summary>
+        public void Load(ContainerEntity container, XmlElement element)
+        {
+            Clear();
+            foreach (XmlElement xa in element.SelectNodes("Animations/Animation"))
+            {
+                Animation animation = new Animation(container);
+                animation.Load(xa);
+                Add(animation);
+            }
+        }
+    }
+}
