@@ -19,19 +19,16 @@ using System.Globalization;
 using PelbeTro.Comic;
 using PelbeTro.Comic.Controls;
 using PelbeTro.Controls;
-using PelbeTro.Comic.Controls.Timeline;
 using PelbeTro.Design;
 using PelbeTro.Math;
 using PelbeTro.Media;
 using PelbeTro.Project;
-using PelbeTro.Project.Controls;
 using PelbeTro.Project.Design;
 using PelbeTro.Project.Design.Animation;
 using PelbeTro.Project.Design.Animation.Adorners;
 using PelbeTro.Project.Design.Animation.Controls;
 using PelbeTro.Project.Design.Animation.UndoActions;
 using PelbeTro.Project.Design.Commands;
-using PelbeTro.Project.Design.Controls; 
 using PelbeTro.Utilities;
 using System.Windows.Interop;
 using System.Windows.Threading;
@@ -156,7 +153,7 @@ namespace PelbeTro.Comic
     internal string _lastDir = "";
     internal byte[] _bufferToPaste = null;
     private PelbeTro.Project.Design.Animation.csSound _sound;
-    private UndoAction _tempAction=null;
+    private PelbeTro.Utilities.UndoAction _tempAction=null;
     private Animation _currentClip;
     private Point centerFrom;
     private Point centerTo;
@@ -637,6 +634,24 @@ namespace PelbeTro.Comic
 			e.Handled = true;
 		}
 		#endregion
+		#region sceneGraph_CollectionChanged
+		/// <summary>
+		/// Moves the dropped actor before, after or into the actor it was dropped on, or into the
+		/// root actor for the empty area.
+		/// </summary>
+		private void sceneGraph_CollectionChanged(object sender, DragListBoxCollectionChangedEventArgs e)
+		{
+			Actor dragActor = e.DragItem.DataContext as Actor;
+			Actor dropActor = (e.DropItem == null) ? _currentClip.RootActor : e.DropItem.DataContext as Actor;
+			Actor parent = (e.Into || dropActor.Parent == null) ? dropActor : dropActor.Parent;
+			if (dragActor.Parent == null || dragActor == parent)
+				return;
+			UndoManager.Current.Register(new PelbeTro.Comic.Modules.Animate.AnimationClipItemParentChanged(dragActor, dragActor.Parent, "Actor parent changed"));
+			dragActor.Parent.Children.Remove(dragActor);
+			dragActor.Parent = parent;
+			parent.Children.Insert((parent == dropActor) ? parent.Children.Count : parent.Children.IndexOf(dropActor) + (e.After ? 1 : 0), dragActor);
+		}
+		#endregion
 		#region clips_SelectionChanged
 		private void clips_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
@@ -699,13 +714,13 @@ namespace PelbeTro.Comic
 			int drop = Scene.Current.Animations.IndexOf(dropItem);
 			if (e.After)
 			{
-				// When dropping after an item, the dragged clip lands one place past it; otherwise
-				// it lands one place before it.
-				Scene.Current.Animations.Move(drag, drop + 1);
+				// When dropping after an item, the dragged clip lands just after it; otherwise just
+				// before it. Move counts the places with the clip taken out.
+				Scene.Current.Animations.Move(drag, drag > drop ? drop + 1 : drop);
 			}
 			else
 			{
-				Scene.Current.Animations.Move(drag, drop - 1);
+				Scene.Current.Animations.Move(drag, drag < drop ? drop - 1 : drop);
 			}
 		}
 		#endregion
@@ -713,7 +728,7 @@ namespace PelbeTro.Comic
 		private void clips_MouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
 			DependencyObject depende = (DependencyObject)e.OriginalSource;
-			while (depende != null && !(depende is TreeViewItem))
+			while (depende != null && !(depende is ListBoxItem))
 				depende = System.Windows.Media.VisualTreeHelper.GetParent(depende);
 
 			if (depende == null)
@@ -830,7 +845,7 @@ namespace PelbeTro.Comic
 						else if (env.Title == "Rotation")
 							actor.envRotB = env;
 						else if (env.Title == "Scale.X")
-							actor.envScaY = env;
+							actor.envScaX = env;
 						else if (env.Title == "Scale.Y")
 							actor.envScaY = env;
 						else if (env.Title == "Opacity")
@@ -887,7 +902,7 @@ namespace PelbeTro.Comic
 					else if (env.Title == "Rotation")
 						actor.envRotB = env;
 					else if (env.Title == "Scale.X")
-						actor.envScaY = env;
+						actor.envScaX = env;
 					else if (env.Title == "Scale.Y")
 						actor.envScaY = env;
 					else if (env.Title == "Opacity")

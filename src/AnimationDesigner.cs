@@ -422,12 +422,12 @@ namespace PelbeTro.Comic
     {
       // Goes through CanExecute so the adorner's key request follows the same rules as the
       // timeline command.
-      if (Animate.Current.timeline.DeleteKey.CanExecute(Animate.Current.timeline, null)) Animate.Current.timeline.DeleteKey.Execute(Animate.Current.timeline, null);
+      if (Animate.Current.timeline.DeleteKey.CanExecute(null, Animate.Current.timeline)) Animate.Current.timeline.DeleteKey.Execute(null, Animate.Current.timeline);
     }
 
     internal void _animationAdorner_CreateKey(object sender, RoutedEventArgs e)
     {
-      if (Animate.Current.timeline.CreateKey.CanExecute(Animate.Current.timeline, null)) Animate.Current.timeline.CreateKey.Execute(Animate.Current.timeline, null);
+      if (Animate.Current.timeline.CreateKey.CanExecute(null, Animate.Current.timeline)) Animate.Current.timeline.CreateKey.Execute(null, Animate.Current.timeline);
     }
 
     private void _animationAdorner_SelectionChanged(object sender, RoutedEventArgs e)

@@ -253,7 +253,7 @@ namespace PelbeTro.Comic
          // Cloning and repositioning preview copies must not land in the scene's undo history. The
          // manager is switched back on after the loop, so an exception in between would leave it
          // off.
-         PelbeTro.Design.Scene.Current.UndoManager.IsEnable = false;
+         PelbeTro.Design.Scene.Current.UndoManager.IsEnabled = false;
 
          foreach (PelbeTro.Design.Entity entity in Designer.Current.SelectionAdorner.SelectedItems)
          {
@@ -283,7 +283,7 @@ namespace PelbeTro.Comic
             ((PelbeTro.Design.Entity)adornedcontainer).Children.Add(clone);
          }
 
-         PelbeTro.Design.Scene.Current.UndoManager.IsEnable = true;
+         PelbeTro.Design.Scene.Current.UndoManager.IsEnabled = true;
 
          Viewbox viewbox = new Viewbox();
          viewbox.Width = viewbox.Height = 50d;

@@ -476,7 +476,7 @@ namespace PelbeTro.Comic
             {
                 var status = new EncodeStatus();
                 status.FileName = dlg.fileName.Text;
-                status.Format = dlg._format.SelectedIndex == 0 ? VideoFormat.Wmv : VideoFormat.Mp4;
+                status.Format = dlg._format.SelectedIndex == 0 ? VideoFormat.WMV : VideoFormat.MP4;
                 BoxedProfile profile = (BoxedProfile)dlg._profileList.SelectedValue;
                 status.Profile = profile.Profile;
                 status.VideoFps = dlg._fps.Value;

@@ -106,8 +106,8 @@ namespace PelbeTro.Comic
             var viewbox = CfXaml.Load(stream, true);
             var c = viewbox.Child as Canvas;
             // Canvas size is rounded to whole units for the asset record.
-            int width = (int)Math.Round(c.Width);
-            int height = (int)Math.Round(c.Height);
+            int width = (int)System.Math.Round(c.Width);
+            int height = (int)System.Math.Round(c.Height);
 
             viewbox.Width = 170;
             viewbox.Height = 170;
@@ -138,7 +138,7 @@ namespace PelbeTro.Comic
                     var scene = Design.Scene.Current;
 
                     // Ni commande d'import ni DragDrop
-                    scene.UndoManager.IsEnable = false;
+                    scene.UndoManager.IsEnabled = false;
 
                     var mfe = new PelbeTro.Project.Design.Entities.MetafileEntity();
                     mfe.UriSource = path;
@@ -153,7 +153,7 @@ namespace PelbeTro.Comic
                     {
                         double ratioX = parent.Width / docWidth;
                         double ratioY = parent.Height / docHeight;
-                        double ratio = Math.Max(ratioX, ratioY);
+                        double ratio = System.Math.Max(ratioX, ratioY);
                         mfe.Width = docWidth * ratio;
                         mfe.Height = docHeight * ratio;
                         mfe.Position = new Point(parent.Width * 0.5, parent.Height * 0.5);
@@ -164,7 +164,7 @@ namespace PelbeTro.Comic
                         // scales by 1.7 to 170 by 85.
                         double ratioX = width / docWidth;
                         double ratioY = width / docHeight;
-                        double ratio = Math.Min(ratioX, ratioY);
+                        double ratio = System.Math.Min(ratioX, ratioY);
                         mfe.Width = docWidth * ratio;
                         mfe.Height = docHeight * ratio;
                         mfe.Position = new Point(parent.Width * 0.5, parent.Height * 0.5);
@@ -172,7 +172,7 @@ namespace PelbeTro.Comic
 
                     // Undo is re-enabled before adding so the single AddAction registered below
                     // covers the paste.
-                    scene.UndoManager.IsEnable = true;
+                    scene.UndoManager.IsEnabled = true;
 
                     base.Container.Children.Add(mfe);
                     Select(mfe);

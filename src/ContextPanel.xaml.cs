@@ -159,7 +159,7 @@ namespace PelbeTro.Comic
                 // margin would overrun the designer. For example a click at X 900 with menu width
                 // 200 in a 1000 wide designer gives 900 - 130 = 770.
                 Point np = Point.Add(p, new Vector(menu.DesiredSize.Width+30, menu.DesiredSize.Height+30));
-                this.RenderTransform = new TranslateTransform(p.X - Math.Max(0, np.X - Designer.Current.ActualWidth), p.Y - Math.Max(0, np.Y - Designer.Current.ActualHeight));
+                this.RenderTransform = new TranslateTransform(p.X - System.Math.Max(0, np.X - Designer.Current.ActualWidth), p.Y - System.Math.Max(0, np.Y - Designer.Current.ActualHeight));
                 
                 Show();
             }
@@ -316,16 +316,15 @@ namespace PelbeTro.Comic
                         if (argument.Category == null || argument.Category == "category_Shadow")
                             continue;
 
-                        // The background editor is left out when the first selected item has a
-                        // photo or is a metafile or group entity. The check reads e, the first
-                        // item, on every pass, so one match is enough.
+                        // The background editor is left out when a selected item has a photo or
+                        // is a metafile or group entity; one match is enough.
                         if (argument.Name == "name_background")
                         {
                             bool b2 = false;
                             foreach (Entity e2 in Scene.Current.SelectedItems)
                             {
                                 c = e2;
-                                if (e.Photo != null || e is MetafileEntity || e is GroupEntity)
+                                if (e2.Photo != null || e2 is MetafileEntity || e2 is GroupEntity)
                                 {
                                     b2 = true;
                                     break;
@@ -335,14 +334,14 @@ namespace PelbeTro.Comic
                                 continue;
                         }
 
-                        // The stroke editor is left out when the first selected item is a balloon.
+                        // The stroke editor is left out when a selected item is a balloon.
                         if (argument.Name == "name_Stroke")
                         {
                             bool b2 = false;
                             foreach (Entity e2 in Scene.Current.SelectedItems)
                             {
                                 c = e2;
-                                if (e is BalloonEntity)
+                                if (e2 is BalloonEntity)
                                 {
                                     b2 = true;
                                     break;

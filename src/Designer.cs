@@ -181,14 +181,14 @@ namespace PelbeTro.Comic
                 HorizontalRuler.Unit = RegionInfo.CurrentRegion.IsMetric ? "cm" : "in";
                 HorizontalRuler.DragStart += new RoutedPropertyChangedEventHandler<double>(Ruler_DragStart);
                 HorizontalRuler.DragDelta += new RoutedPropertyChangedEventHandler<double>(HorizontalRuler_DragDelta);
-                HorizontalRuler.Visibility = IsRulerVisible ? Visibility = Visibility.Visible : Visibility.Collapsed;
+                HorizontalRuler.Visibility = IsRulerVisible ? Visibility.Visible : Visibility.Collapsed;
             }
             if (VerticalRuler != null)
             {
                 VerticalRuler.Unit = RegionInfo.CurrentRegion.IsMetric ? "cm" : "in";
                 VerticalRuler.DragStart += new RoutedPropertyChangedEventHandler<double>(Ruler_DragStart);
                 VerticalRuler.DragDelta += new RoutedPropertyChangedEventHandler<double>(VerticalRuler_DragDelta);
-                VerticalRuler.Visibility = IsRulerVisible ? Visibility = Visibility.Visible : Visibility.Collapsed;
+                VerticalRuler.Visibility = IsRulerVisible ? Visibility.Visible : Visibility.Collapsed;
             }
             if (GridAdorner != null)
             {
@@ -238,8 +238,8 @@ namespace PelbeTro.Comic
                 Entity entity = owner.CurrentTick.AttachedElements[i] as Entity;
                 Rect bounds = entity.VisualGeometry.Bounds;
                 if (!Scene.Current.Children.Contains(entity) ||
-                    (owner.Orientation == System.Windows.Controls.Orientation.Horizontal && (Math.Abs(bounds.Left - value) > 0.1) && (Math.Abs(bounds.Right - value) > 0.1)) ||
-                    (owner.Orientation == System.Windows.Controls.Orientation.Vertical && (Math.Abs(bounds.Top - value) > 0.1) && (Math.Abs(bounds.Bottom - value) > 0.1)))
+                    (owner.Orientation == System.Windows.Controls.Orientation.Horizontal && (System.Math.Abs(bounds.Left - value) > 0.1) && (System.Math.Abs(bounds.Right - value) > 0.1)) ||
+                    (owner.Orientation == System.Windows.Controls.Orientation.Vertical && (System.Math.Abs(bounds.Top - value) > 0.1) && (System.Math.Abs(bounds.Bottom - value) > 0.1)))
                 {
                     owner.CurrentTick.AttachedElements.Remove(entity);
                     i--;
@@ -305,7 +305,7 @@ namespace PelbeTro.Comic
                             }
                         }
                     }
-                    int cols = (int)Math.Ceiling(Math.Sqrt((double)items));
+                    int cols = (int)System.Math.Ceiling(System.Math.Sqrt((double)items));
                     double squareSize = 170;
                     int i = 0, j = 0;
                     ContainerEntity dropContainer = null;
@@ -355,7 +355,7 @@ namespace PelbeTro.Comic
                                         p.PathGeometry = pathGeometry;
                                         double w = squareSize / pathGeometry.Bounds.Width;
                                         double h = squareSize / pathGeometry.Bounds.Height;
-                                        double c = Math.Min(w, h);
+                                        double c = System.Math.Min(w, h);
                                         p.Width = pathGeometry.Bounds.Width * c;
                                         p.Height = pathGeometry.Bounds.Height * c;
                                         p.Position = pos + new Vector(i * squareSize, j * squareSize);
@@ -403,7 +403,7 @@ namespace PelbeTro.Comic
 
                                         double pw = dropContainer.Width / w;
                                         double ph = dropContainer.Height / h;
-                                        double factor = Math.Max(pw, ph);
+                                        double factor = System.Math.Max(pw, ph);
                                         rectangle.Width = w * factor;
                                         rectangle.Height = h * factor;
                                         rectangle.Position = new Point(dropContainer.Width * 0.5, dropContainer.Height * 0.5);
@@ -412,7 +412,7 @@ namespace PelbeTro.Comic
                                     {
                                         double pw = squareSize / w;
                                         double ph = squareSize / h;
-                                        double factor = Math.Min(pw, ph);
+                                        double factor = System.Math.Min(pw, ph);
                                         rectangle.Width = w * factor;
                                         rectangle.Height = h * factor;
                                         rectangle.Position = pos + new Vector(i * squareSize, j * squareSize);
@@ -435,7 +435,7 @@ namespace PelbeTro.Comic
 
                                     double pw = dropContainer.Width / w;
                                     double ph = dropContainer.Height / h;
-                                    double factor = Math.Max(pw, ph);
+                                    double factor = System.Math.Max(pw, ph);
                                     metafile.Width = w * factor;
                                     metafile.Height = h * factor;
                                     metafile.Position = new Point(dropContainer.Width * 0.5, dropContainer.Height * 0.5);
@@ -444,7 +444,7 @@ namespace PelbeTro.Comic
                                 {
                                     double pw = squareSize / w;
                                     double ph = squareSize / h;
-                                    double factor = Math.Min(pw, ph);
+                                    double factor = System.Math.Min(pw, ph);
                                     metafile.Width = w * factor;
                                     metafile.Height = h * factor;
                                     metafile.Position = pos + new Vector(i * squareSize, j * squareSize);
@@ -462,7 +462,7 @@ namespace PelbeTro.Comic
                                     {
                                         LetteringEntity seletedLettering = selectedEntity as LetteringEntity;
                                         Scene.Current.UndoManager.Register(new LetteringChangedAction(selectedEntity as LetteringEntity));
-                                        Scene.Current.UndoManager.IsEnable = false;
+                                        Scene.Current.UndoManager.IsEnabled = false;
                                         seletedLettering.Background = XamlReader.Parse(XamlWriter.Save(lettering.Background)) as Brush;
                                         seletedLettering.CharacterRotation = lettering.CharacterRotation;
                                         seletedLettering.Font = lettering.Font;
@@ -477,14 +477,14 @@ namespace PelbeTro.Comic
                                         seletedLettering.Waving = lettering.Waving;
                                         seletedLettering._lastWidth = lettering._lastWidth;
                                         seletedLettering._lastHeight = lettering._lastHeight;
-                                        Scene.Current.UndoManager.IsEnable = true;
+                                        Scene.Current.UndoManager.IsEnabled = true;
                                         seletedLettering.InvalidateVisual();
                                     }
                                     else
                                     {
                                         double pw = squareSize / lettering.Width;
                                         double ph = squareSize / lettering.Height;
-                                        double factor = Math.Min(pw, ph);
+                                        double factor = System.Math.Min(pw, ph);
                                         lettering.Width = lettering.Width * factor;
                                         lettering.Height = lettering.Height * factor;
                                         lettering.Position = pos + new Vector(i * squareSize, j * squareSize);
@@ -505,7 +505,7 @@ namespace PelbeTro.Comic
                                     mfo.PathGeometry = pathGeometry;
                                     double w = squareSize / pathGeometry.Bounds.Width;
                                     double h = squareSize / pathGeometry.Bounds.Height;
-                                    double c = Math.Min(w, h);
+                                    double c = System.Math.Min(w, h);
                                     mfo.Width = pathGeometry.Bounds.Width * c;
                                     mfo.Height = pathGeometry.Bounds.Height * c;
                                     mfo.Position = pos + new Vector(i * squareSize, j * squareSize);
@@ -540,7 +540,7 @@ namespace PelbeTro.Comic
                                         BalloonEntity balloon = new BalloonEntity();
                                         double w = squareSize / outerGeometry.Bounds.Width;
                                         double h = squareSize / outerGeometry.Bounds.Height;
-                                        double c = Math.Min(w, h);
+                                        double c = System.Math.Min(w, h);
                                         balloon.Width = outerGeometry.Bounds.Width * c;
                                         balloon.Height = outerGeometry.Bounds.Height * c;
                                         BalloonShape leftBalloonShape = new BalloonShape();
@@ -750,7 +750,7 @@ namespace PelbeTro.Comic
                                 BitmapSource thumbnail = (item as ExplorerFile).Thumbnail as BitmapSource;
                                 Image image = new Image();
                                 image.Source = thumbnail;
-                                double factor = Math.Min(squareSize / thumbnail.PixelWidth, squareSize / thumbnail.PixelHeight);
+                                double factor = System.Math.Min(squareSize / thumbnail.PixelWidth, squareSize / thumbnail.PixelHeight);
                                 image.Width = thumbnail.PixelWidth * factor;
                                 image.Height = thumbnail.PixelHeight * factor;
                                 nativeCanvas.Children.Insert(0, image);

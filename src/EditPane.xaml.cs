@@ -17,7 +17,6 @@ using System.Windows.Controls.Primitives;
 using System.Reflection;
 using System.Windows.Media.Imaging;
 using PelbeTro.Design;
-using PelbeTro.Design.Entities;
 using PelbeTro.Plugin;
 using PelbeTro.Controls;
 using PelbeTro.Utilities.Helpers;
@@ -886,6 +885,23 @@ namespace PelbeTro.Comic
                 this.options.Children.Add(options);
                 pluginGroup.Visibility = Visibility.Visible;
             }
+        }
+
+        /// <summary>
+        /// Moves the dropped entity before, after or into the item it was dropped on, or into the
+        /// scene for the empty area, as the CanDrop handlers below allowed.
+        /// </summary>
+        private void sceneGraph_CollectionChanged(object sender, DragListBoxCollectionChangedEventArgs e)
+        {
+            Entity source = e.DragItem.DataContext as Entity;
+            Entity target = (e.DropItem == null) ? Scene.Current : e.DropItem.DataContext as Entity;
+            Entity parent = (e.Into || target.ParentEntity == null) ? target : target.ParentEntity;
+            if (source.ParentEntity == null || source == parent)
+                return;
+            Scene.Current.UndoManager.Register(new PelbeTro.Comic.Modules.Edition.EntityParentChangedAction(source,
+                StringTableHelper.GetString(typeof(PelbeTro.Project.Design.UndoActions.MoveAction), "move")));
+            source.ParentEntity.Children.Remove(source);
+            parent.Children.Insert((parent == target) ? parent.Children.Count : parent.Children.IndexOf(target) + (e.After ? 1 : 0), source);
         }
 
         /// <summary>

@@ -317,7 +317,7 @@ namespace PelbeTro.Comic
                     frame.Text = count + "/" + totalFrames;
 
                     // Percent of frames done. For example, count 50 of totalFrames 200 gives 25.
-                    int pos = (int)Math.Round(count * 100.0 / totalFrames);
+                    int pos = (int)System.Math.Round(count * 100.0 / totalFrames);
                     _complete.Text = pos.ToString() + "%";
 
                     // The taskbar and bar are touched only when the rounded percent changes, not
@@ -442,7 +442,7 @@ namespace PelbeTro.Comic
                 double scaleY = VideoHeight / bounds.Height;
                 // The smaller ratio fits the whole rectangle inside the frame. For example, a
                 // 1920x1080 video and 800x600 bounds give 2.4 and 1.8, so 1.8 is used.
-                double scaleP = Math.Min(scaleX, scaleY);
+                double scaleP = System.Math.Min(scaleX, scaleY);
 
                 Point centerP = new Point(
                     bounds.X + bounds.Width * 0.5,
@@ -502,7 +502,7 @@ namespace PelbeTro.Comic
 
                     double scaleX2 = VideoWidth / newBounds.Width;
                     double scaleY2 = VideoHeight / newBounds.Height;
-                    cmd.scaleTo = Math.Min(scaleX2, scaleY2);
+                    cmd.scaleTo = System.Math.Min(scaleX2, scaleY2);
 
                     cmd.centerTo = new Point(
                         newBounds.X + newBounds.Width * 0.5,
@@ -549,7 +549,7 @@ namespace PelbeTro.Comic
                         {
                             double d = endTime - anim.Duration;
                             endTime = anim.Duration;
-                            fadeout = Math.Max(0, fadeout - d);
+                            fadeout = System.Math.Max(0, fadeout - d);
                         }
 
                         // First fit: the sound goes on the first existing track where none of its
@@ -600,7 +600,7 @@ namespace PelbeTro.Comic
 
                 // This is overwritten for every page. After the loop it holds the frame count at
                 // the end of the last fade-out.
-                totalFrames = (int)Math.Round(
+                totalFrames = (int)System.Math.Round(
                     (cmd.StartTime + cmd.Duration) * VideoFps);
 
                 commandQueue.Enqueue(cmd);
@@ -738,7 +738,7 @@ namespace PelbeTro.Comic
                 {
                     double d = endTime - anim.Duration;
                     endTime = anim.Duration;
-                    fadeout = Math.Max(0, fadeout - d);
+                    fadeout = System.Math.Max(0, fadeout - d);
                 }
                 for (int j = 0; j < tracksList.Count; j++)
                 {
@@ -792,7 +792,7 @@ namespace PelbeTro.Comic
 
                 double scaleX = VideoWidth / bounds.Width;
                 double scaleY = VideoHeight / bounds.Height;
-                double scaleP = Math.Min(scaleX, scaleY);
+                double scaleP = System.Math.Min(scaleX, scaleY);
 
                 Point centerP = new Point(
                     bounds.X + bounds.Width * 0.5,
@@ -846,7 +846,7 @@ namespace PelbeTro.Comic
                     
                     double scaleX2 = VideoWidth / newBounds.Width;
                     double scaleY2 = VideoHeight / newBounds.Height;
-                    cmd.scaleTo = Math.Min(scaleX2, scaleY2);
+                    cmd.scaleTo = System.Math.Min(scaleX2, scaleY2);
                     
                     cmd.centerTo = new Point(
                         newBounds.X + newBounds.Width * 0.5,
@@ -885,7 +885,7 @@ namespace PelbeTro.Comic
                         {
                             double d = endTime - anim.Duration;
                             endTime = anim.Duration;
-                            fadeout = Math.Max(0, fadeout - d);
+                            fadeout = System.Math.Max(0, fadeout - d);
                         }
                         for (int j2 = 0; j2 < tracksList.Count; j2++)
                         {
@@ -929,7 +929,7 @@ namespace PelbeTro.Comic
                 cmd.Duration = 1;
                 time += cmd.Duration;
 
-                totalFrames = (int)Math.Round(
+                totalFrames = (int)System.Math.Round(
                     (cmd.StartTime + cmd.Duration) * VideoFps);
 
                 commandQueue.Enqueue(cmd);

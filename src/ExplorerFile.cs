@@ -131,10 +131,10 @@ namespace PelbeTro.Comic
                             var rx = ration / Width;
                             var ry = ration / Height;
 
-                            var scale = Math.Min(rx, ry);
+                            var scale = System.Math.Min(rx, ry);
 
-                            var imageWidth = (int)Math.Round(metafile.PhysicalDimension.Width * scale);
-                            var imageHeight = (int)Math.Round(metafile.PhysicalDimension.Height * scale);
+                            var imageWidth = (int)System.Math.Round(metafile.PhysicalDimension.Width * scale);
+                            var imageHeight = (int)System.Math.Round(metafile.PhysicalDimension.Height * scale);
 
                             var bitmap = new System.Drawing.Bitmap(metafile, imageWidth, imageHeight);
                             var bmpSrc = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
@@ -159,7 +159,7 @@ namespace PelbeTro.Comic
                             double rx = 172d / bitmap.PixelWidth;
                             double ry = 172d / bitmap.PixelHeight;
 
-                            double scale = Math.Min(rx, ry);
+                            double scale = System.Math.Min(rx, ry);
 
                             var scaler = new TransformedBitmap(bitmap, new ScaleTransform(scale, scale));
                             thumbnail = new WriteableBitmap(scaler);
@@ -173,7 +173,7 @@ namespace PelbeTro.Comic
                             double rx = 172d / letteringEntity.Width;
                             double ry = 172d / letteringEntity.Height;
 
-                            double scale = Math.Min(rx, ry);
+                            double scale = System.Math.Min(rx, ry);
 
                             letteringEntity.Width *= scale;
                             letteringEntity.Height *= scale;
@@ -185,8 +185,8 @@ namespace PelbeTro.Comic
 
 
 
-                            int width = (int)Math.Ceiling(drawing.Bounds.Width);
-                            int height = (int)Math.Ceiling(drawing.Bounds.Height);
+                            int width = (int)System.Math.Ceiling(drawing.Bounds.Width);
+                            int height = (int)System.Math.Ceiling(drawing.Bounds.Height);
                             var bitmap = new RenderTargetBitmap(
                                 width,
                                 height,
@@ -198,7 +198,7 @@ namespace PelbeTro.Comic
                             rx = 172d / width;
                             ry = 172d / height;
 
-                            scale = Math.Min(rx, ry);
+                            scale = System.Math.Min(rx, ry);
 
                             var scaler = new TransformedBitmap(bitmap, new ScaleTransform(scale, scale));
 

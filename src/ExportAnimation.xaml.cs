@@ -37,7 +37,7 @@ namespace PelbeTro.Comic
 
       // The rate is rounded here, but #AvgTimePerFrame# uses the exact value, so 29.97 gives "30"
       // here and about 333667 there.
-      profile = profile.Replace("#Fps#", ConverterHelper.ToString(Math.Round(_fps.Value)));
+      profile = profile.Replace("#Fps#", ConverterHelper.ToString(System.Math.Round(_fps.Value)));
       // Each case index must match the item order of _audioFormat in the XAML and the reverse
       // mapping in profil_SelectionChanged.
       switch (_audioFormat.SelectedIndex)
@@ -513,7 +513,7 @@ namespace PelbeTro.Comic
       ExportAnimation effect = (ExportAnimation)sender;
       // Disabled when the rate already rounds to 25, so the button only acts when it would change
       // something.
-      e.CanExecute = !(Math.Round(effect._fps.Value, 2).IsClose(25));
+      e.CanExecute = !(System.Math.Round(effect._fps.Value, 2).IsClose(25));
       e.Handled = true;
     }
 
@@ -534,7 +534,7 @@ namespace PelbeTro.Comic
     {
       ExportAnimation effect = (ExportAnimation)sender;
       // Disabled when the rate already rounds to 29.97.
-      e.CanExecute = !(Math.Round(effect._fps.Value, 2).IsClose(29.97));
+      e.CanExecute = !(System.Math.Round(effect._fps.Value, 2).IsClose(29.97));
       e.Handled = true;
     }
 

@@ -7,10 +7,7 @@ using PelbeTro.Comic.Modules;
 using PelbeTro.Comic.Modules.Edition;
 using PelbeTro.Project;
 using PelbeTro.Project.Design;
-using PelbeTro.Comic.Modules.Production;
 using PelbeTro.Design;
-using PelbeTro.Comic.Modules.Creation;
-using PelbeTro.Project.Resources;
 
 namespace PelbeTro.Comic
 {

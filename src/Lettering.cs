@@ -674,8 +674,8 @@ namespace PelbeTro.Comic
         {
             Size size = base.MeasureOverride(constraint);
             _textBlock.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-            size.Width = Math.Max(size.Width, _textBlock.DesiredSize.Width);
-            size.Height = Math.Max(size.Height, _textBlock.DesiredSize.Height);
+            size.Width = System.Math.Max(size.Width, _textBlock.DesiredSize.Width);
+            size.Height = System.Math.Max(size.Height, _textBlock.DesiredSize.Height);
             return size;
         }
 

@@ -13,8 +13,6 @@ using PelbeTro.Design;
 using PelbeTro.IO;
 using PelbeTro.Project.Design.Animation;
 using PelbeTro.Utilities.Commands;
-using PelbeTro.Project.Section;
-using PelbeTro.IO.Commands;
 using PelbeTro.Project.Design.UndoActions;
 using PelbeTro.Comic.Modules.Animate;
 using System.IO;
@@ -275,8 +273,8 @@ namespace PelbeTro.Comic
                     UndoManager.Current.IsEnabled = false;
                     animation.PositionX = rect.Center().X;
                     animation.PositionY = rect.Center().Y;
-                    animation.Width = Math.Max(rect.Width, 50d);
-                    animation.Height = Math.Max(rect.Height, 50d);
+                    animation.Width = System.Math.Max(rect.Width, 50d);
+                    animation.Height = System.Math.Max(rect.Height, 50d);
                     UndoManager.Current.IsEnabled = true;
 
                     Animate.Current.CurrentAnimation = animation;
@@ -366,8 +364,8 @@ namespace PelbeTro.Comic
                 // frame centred where the user dragged it.
                 Animation.Current.PositionX = dp.X;
                 Animation.Current.PositionY = dp.Y;
-                Animation.Current.Width     = Math.Max(rect.Width, 50d);
-                Animation.Current.Height    = Math.Max(rect.Height, 50d);
+                Animation.Current.Width     = System.Math.Max(rect.Width, 50d);
+                Animation.Current.Height    = System.Math.Max(rect.Height, 50d);
 
                 InvalidateVisual();
             }

@@ -86,7 +86,7 @@ namespace PelbeTro.Comic.Controls
 					// PageTo is capped at the page count, e.g. pages 2 to 9 of 5 copy indexes 1 to
 					// 4.
 					int from = _pDialog.PageRange.PageFrom - 1;
-					int to = Math.Min(_pDialog.PageRange.PageTo, allPages.Count) - 1;
+					int to = System.Math.Min(_pDialog.PageRange.PageTo, allPages.Count) - 1;
 
 					for (int index = from; index <= to; index++)
 					{

@@ -188,7 +188,7 @@ namespace PelbeTro
                 // path in place of XAML. Every other item is serialized with XamlWriter.
                 if (copyList[i] is SoundEffectEntity)
                 {
-                    string tempFile = Path.GetTempFileName();
+                    string tempFile = System.IO.Path.GetTempFileName();
                     copyList[i].Save(tempFile);
                     str[i] = tempFile;
                 }
@@ -221,7 +221,7 @@ namespace PelbeTro
             {
                 if (copyList[i] is SoundEffectEntity)
                 {
-                    string tempFile = Path.GetTempFileName();
+                    string tempFile = System.IO.Path.GetTempFileName();
                     copyList[i].Save(tempFile);
                     str[i] = tempFile;
                 }
@@ -428,7 +428,7 @@ namespace PelbeTro
                 // at 2 and 3: the last gets min(4, 4) = 4, the first min(3, 3) = 3. Items at 3 and
                 // 4 get 3 and 4, so the order stays as it was.
                 max = (i != list.Length - 1) ? newPosition[i + 1] - 1 : firstParent.Children.Count - 1;
-                newPosition[i] = Math.Min(firstParent.Children.IndexOf(list[i]) + 1, max);
+                newPosition[i] = System.Math.Min(firstParent.Children.IndexOf(list[i]) + 1, max);
             }
 
             foreach (Entity entity in list)
@@ -462,7 +462,7 @@ namespace PelbeTro
                 // the slot before it. Example with items at 2 and 4: max(1, 0) = 1 and max(3, 2) =
                 // 3. Items at 0 and 1 stay at 0 and 1.
                 int min = (i == 0) ? 0 : newPosition[i - 1] + 1;
-                newPosition[i] = Math.Max(firstParent.Children.IndexOf(list[i]) - 1, min);
+                newPosition[i] = System.Math.Max(firstParent.Children.IndexOf(list[i]) - 1, min);
             }
 
             foreach (Entity entity in list)
@@ -780,7 +780,7 @@ namespace PelbeTro
                 (ComicDocument.Current.DocElements[i].Entities[0] as ComicScene).PageNumber = i + 1;
 
             // select the page now at the same position, or the last page if the last one was deleted
-            SelectedPageIndex = Math.Min(index, ComicDocument.Current.DocElements.Count - 1);
+            SelectedPageIndex = System.Math.Min(index, ComicDocument.Current.DocElements.Count - 1);
 
             NeedToSave();
         }

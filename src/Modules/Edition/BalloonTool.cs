@@ -12,7 +12,6 @@ using System.IO;
 
 using PelbeTro.Controls;
 using System.Windows.Media.Imaging;
-using PelbeTro.Project.Models;
 
 using PelbeTro.Utilities;
 using PelbeTro.Utilities.Helpers;
@@ -176,12 +175,12 @@ namespace PelbeTro.Comic.Modules.Edition
             _addTail.Content = img1;
             _addTail.Width = 17;
             _addTail.Height = 17;
-            _addTail.ToolTip = StringTableHelper.GetString(typeof(PelbeTro.Comic.Modules.Edition.CreatePresetDialog), "AddBalloonTailToolTip");
+            _addTail.ToolTip = StringTableHelper.GetString(typeof(PelbeTro.Comic.CreatePresetDialog), "AddBalloonTailToolTip");
             _addBalloon = new Button();
             _addBalloon.Content = img2;
             _addBalloon.Width = 17;
             _addBalloon.Height = 17;
-            _addBalloon.ToolTip = StringTableHelper.GetString(typeof(PelbeTro.Comic.Modules.Edition.CreatePresetDialog), "AddBalloonToolTip");
+            _addBalloon.ToolTip = StringTableHelper.GetString(typeof(PelbeTro.Comic.CreatePresetDialog), "AddBalloonToolTip");
             _addTail.Style = Application.Current.Resources["ComicButtonStyle"] as Style;
             _addBalloon.Style = Application.Current.Resources["ComicButtonStyle"] as Style;
             //Add custom tools as our visual children.
