@@ -9,6 +9,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using PelbeTro.Design;
+using PelbeTro.Project.Design.Animation;
 
 namespace PelbeTro.Project
 {
@@ -20,6 +21,7 @@ namespace PelbeTro.Project
     public abstract class Document<T> where T : Scene, new()
     {
         private ObservableCollection<DocElement> _docElements = new ObservableCollection<DocElement>();
+        private ObservableCollection<AudioClip> _soundtrack = new ObservableCollection<AudioClip>();
         private Paper _paper = Paper.Load(0);
         private Thickness _margin;
         private bool _isLandscape;
@@ -35,6 +37,14 @@ namespace PelbeTro.Project
         public ObservableCollection<DocElement> DocElements
         {
             get { return _docElements; }
+        }
+
+        /// <summary>
+        /// Gets the audio clips played under the whole document's video, which subclasses save.
+        /// </summary>
+        public ObservableCollection<AudioClip> Soundtrack
+        {
+            get { return _soundtrack; }
         }
 
         /// <summary>
@@ -112,12 +122,13 @@ namespace PelbeTro.Project
         }
 
         /// <summary>
-        /// Empties the document and gives it back the default paper, no margins, no file and no
-        /// unsaved changes.
+        /// Empties the document and its soundtrack and gives it back the default paper, no margins,
+        /// no file and no unsaved changes.
         /// </summary>
         public virtual void Clear()
         {
             _docElements.Clear();
+            _soundtrack.Clear();
             Paper = Paper.Load(0);
             _margin = new Thickness();
             _isLandscape = false;
