@@ -11,6 +11,8 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Xml;
 using PelbeTro.Design.Core;
+using PelbeTro.Photos;
+using PelbeTro.Plugin;
 
 namespace PelbeTro.Design
 {
@@ -53,8 +55,12 @@ namespace PelbeTro.Design
         public static readonly DependencyProperty EditOpacityProperty =
             DependencyProperty.Register("EditOpacity", typeof(double), typeof(Entity), new FrameworkPropertyMetadata(1.0, OnEditOpacityChanged));
 
+        [Argument(Name = "name_background", Category = "category_Appearance", ControlType = "BrushBox")]
         public static readonly DependencyProperty BackgroundProperty =
             DependencyProperty.Register("Background", typeof(Brush), typeof(Entity), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
+
+        public static readonly DependencyProperty PhotoProperty =
+            DependencyProperty.Register("Photo", typeof(Photo), typeof(Entity), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender, OnPhotoChanged));
 
         #endregion
 
@@ -155,6 +161,15 @@ namespace PelbeTro.Design
         {
             get { return (Brush)GetValue(BackgroundProperty); }
             set { SetValue(BackgroundProperty, value); }
+        }
+
+        /// <summary>
+        /// Gets or sets the picture shown in the entity's outline, over its background, or null.
+        /// </summary>
+        public Photo Photo
+        {
+            get { return (Photo)GetValue(PhotoProperty); }
+            set { SetValue(PhotoProperty, value); }
         }
 
         /// <summary>
@@ -298,6 +313,20 @@ namespace PelbeTro.Design
             ((Entity)d).UpdateTransform();
         }
 
+        private static void OnPhotoChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            Entity entity = (Entity)d;
+            if (e.OldValue != null)
+                ((Photo)e.OldValue).ImageChanged -= entity.Photo_ImageChanged;
+            if (e.NewValue != null)
+                ((Photo)e.NewValue).ImageChanged += entity.Photo_ImageChanged;
+        }
+
+        private void Photo_ImageChanged(object sender, EventArgs e)
+        {
+            InvalidateVisual();
+        }
+
         private static void OnEditOpacityChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             ((Entity)d).Opacity = (double)e.NewValue;
@@ -314,13 +343,21 @@ namespace PelbeTro.Design
         }
 
         /// <summary>
-        /// Fills the entity's outline with its background.
+        /// Fills the entity's outline with its background, then with its photo, which covers the
+        /// outline's bounds keeping its proportions.
         /// </summary>
         protected override void OnRender(DrawingContext drawingContext)
         {
             Brush background = Background;
             if (background != null)
                 drawingContext.DrawGeometry(background, null, GetOutline());
+            Photo photo = Photo;
+            if (photo != null && photo.Image != null)
+            {
+                ImageBrush brush = new ImageBrush(photo.Image);
+                brush.Stretch = Stretch.UniformToFill;
+                drawingContext.DrawGeometry(brush, null, GetOutline());
+            }
         }
 
         #endregion
@@ -417,6 +454,12 @@ namespace PelbeTro.Design
                 element.SetAttribute("Background", XamlWriter.Save(Background));
             if ((bool)GetValue(ContainerEntity.IsLockedProperty))
                 element.SetAttribute("IsLocked", bool.TrueString);
+            if (Photo != null)
+            {
+                XmlElement photo = element.OwnerDocument.CreateElement("Photo");
+                Photo.Save(package, photo);
+                element.AppendChild(photo);
+            }
 
             if (_children.Count > 0)
             {
@@ -449,6 +492,8 @@ namespace PelbeTro.Design
                 Background = (Brush)XamlReader.Parse(element.GetAttribute("Background"));
             if (element.HasAttribute("IsLocked"))
                 SetValue(ContainerEntity.IsLockedProperty, bool.Parse(element.GetAttribute("IsLocked")));
+            if (element["Photo"] != null)
+                Photo = Photo.Load(package, element["Photo"]);
 
             XmlElement children = element["Children"];
             if (children != null)

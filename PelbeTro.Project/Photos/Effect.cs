@@ -2,7 +2,12 @@ using System;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.IO;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Markup;
 using System.Windows.Media.Imaging;
+using System.Xml;
 using PelbeTro.Plugin;
 using PelbeTro.Utilities.Helpers;
 
@@ -89,6 +94,65 @@ namespace PelbeTro.Photos
             _isEnabled = value;
             if (PropertyChanged != null)
                 PropertyChanged(this, new PropertyChangedEventArgs("IsEnabled"));
+        }
+
+        /// <summary>
+        /// Writes the plug-in type, whether the effect applies and the values of the plug-in's
+        /// parameters (its dependency properties marked with <see cref="ArgumentAttribute"/>).
+        /// </summary>
+        internal void Save(XmlElement element)
+        {
+            Type type = _plugin.GetType();
+            element.SetAttribute("Type", type.FullName + ", " + type.Assembly.GetName().Name);
+            element.SetAttribute("IsEnabled", _isEnabled.ToString());
+            DependencyObject plugin = _plugin as DependencyObject;
+            if (plugin == null)
+                return;
+            foreach (DependencyProperty property in GetParameters(type))
+                element.SetAttribute(property.Name, XamlWriter.Save(plugin.GetValue(property)));
+        }
+
+        /// <summary>
+        /// Returns the effect that <see cref="Save"/> wrote, or null when its plug-in cannot be
+        /// found, beside the program in its Plugins folder either.
+        /// </summary>
+        internal static Effect Load(XmlElement element)
+        {
+            string typeName = element.GetAttribute("Type");
+            Type type = Type.GetType(typeName, false);
+            if (type == null)
+            {
+                int comma = typeName.IndexOf(',');
+                string file = System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "Plugins"), typeName.Substring(comma + 1).Trim() + ".dll");
+                if (comma < 0 || !File.Exists(file))
+                    return null;
+                type = Assembly.LoadFrom(file).GetType(typeName.Substring(0, comma), false);
+                if (type == null)
+                    return null;
+            }
+
+            Effect effect = new Effect(type);
+            effect._isEnabled = element.GetAttribute("IsEnabled") != bool.FalseString;
+            DependencyObject plugin = effect._plugin as DependencyObject;
+            if (plugin != null)
+            {
+                foreach (DependencyProperty property in GetParameters(type))
+                {
+                    if (element.HasAttribute(property.Name))
+                        plugin.SetValue(property, XamlReader.Parse(element.GetAttribute(property.Name)));
+                }
+            }
+            return effect;
+        }
+
+        private static System.Collections.Generic.IEnumerable<DependencyProperty> GetParameters(Type type)
+        {
+            foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy))
+            {
+                DependencyProperty property = field.GetValue(null) as DependencyProperty;
+                if (property != null && !property.ReadOnly && field.IsDefined(typeof(ArgumentAttribute), false))
+                    yield return property;
+            }
         }
 
         /// <summary>

@@ -1,8 +1,13 @@
 using System;
+using System.ComponentModel;
+using System.Globalization;
 using System.IO;
+using System.IO.Packaging;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using System.Xml;
+using PelbeTro.Design.Entities;
 using PelbeTro.IO;
 
 namespace PelbeTro.Photos
@@ -11,6 +16,7 @@ namespace PelbeTro.Photos
     /// A picture of the document: an image file, referenced by its <see cref="FileManager"/> path,
     /// decoded on demand (full size or as a thumbnail) and shown through its effects.
     /// </summary>
+    [TypeConverter(typeof(PhotoConverter))]
     public class Photo
     {
         private string _path;
@@ -232,6 +238,40 @@ namespace PelbeTro.Photos
             }));
         }
 
+        /// <summary>
+        /// Writes the photo into <paramref name="element"/>: its file (see
+        /// <see cref="ReferencedFile"/>) and its effects.
+        /// </summary>
+        public void Save(Package package, XmlElement element)
+        {
+            ReferencedFile.Save(package, element, "Source", _path);
+            foreach (Effect effect in _effects)
+            {
+                XmlElement effectElement = element.OwnerDocument.CreateElement("Effect");
+                effect.Save(effectElement);
+                element.AppendChild(effectElement);
+            }
+        }
+
+        /// <summary>
+        /// Returns the photo that <see cref="Save"/> wrote, without its effects whose plug-in is
+        /// missing; nothing is decoded yet.
+        /// </summary>
+        public static Photo Load(Package package, XmlElement element)
+        {
+            Photo photo = new Photo(ReferencedFile.Load(package, element, "Source"));
+            foreach (XmlNode node in element.ChildNodes)
+            {
+                XmlElement effectElement = node as XmlElement;
+                if (effectElement == null || effectElement.Name != "Effect")
+                    continue;
+                Effect effect = Effect.Load(effectElement);
+                if (effect != null)
+                    photo._effects.Add(effect);
+            }
+            return photo;
+        }
+
         private void ApplyEffects()
         {
             _effectsPending = false;
@@ -248,6 +288,37 @@ namespace PelbeTro.Photos
             _image = image;
             if (ImageChanged != null)
                 ImageChanged(this, EventArgs.Empty);
+        }
+    }
+
+    /// <summary>
+    /// Converts a photo to the path of its file and back, so that an entity holding a photo can
+    /// be written as XAML (copy and paste).
+    /// </summary>
+    public class PhotoConverter : TypeConverter
+    {
+        public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+        {
+            return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+        }
+
+        public override bool CanConvertTo(ITypeDescriptorContext context, Type destinationType)
+        {
+            return destinationType == typeof(string) || base.CanConvertTo(context, destinationType);
+        }
+
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            string path = value as string;
+            return path != null ? new Photo(path) : base.ConvertFrom(context, culture, value);
+        }
+
+        public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
+        {
+            Photo photo = value as Photo;
+            if (photo != null && destinationType == typeof(string))
+                return photo.Path;
+            return base.ConvertTo(context, culture, value, destinationType);
         }
     }
 }
