@@ -71,7 +71,7 @@ namespace PelbeTro.Comic
     {
       // Blocks typed characters that are invalid in paths; pasted text does not go through this
       // check.
-      if (e.Text.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
+      if (e.Text.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0)
         e.Handled = true;
     }
 
@@ -79,7 +79,7 @@ namespace PelbeTro.Comic
     {
       // A file name is held to the stricter file-name character set, which also excludes
       // separators.
-      if (e.Text.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+      if (e.Text.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0)
         e.Handled = true;
     }
 

@@ -188,7 +188,7 @@ namespace PelbeTro
                 // path in place of XAML. Every other item is serialized with XamlWriter.
                 if (copyList[i] is SoundEffectEntity)
                 {
-                    string tempFile = Path.GetTempFileName();
+                    string tempFile = System.IO.Path.GetTempFileName();
                     copyList[i].Save(tempFile);
                     str[i] = tempFile;
                 }
@@ -221,7 +221,7 @@ namespace PelbeTro
             {
                 if (copyList[i] is SoundEffectEntity)
                 {
-                    string tempFile = Path.GetTempFileName();
+                    string tempFile = System.IO.Path.GetTempFileName();
                     copyList[i].Save(tempFile);
                     str[i] = tempFile;
                 }

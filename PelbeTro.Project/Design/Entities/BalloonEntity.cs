@@ -388,7 +388,9 @@ namespace PelbeTro.Project.Design.Entities
             Rect bounds = GenerateGeometry().Bounds;
             double start = isWidth ? bounds.X : bounds.Y;
             double length = isWidth ? bounds.Width : bounds.Height;
-            if (System.Math.Abs(start) > 1e-6 || System.Math.Abs(length - oldValue) > 1e-6)
+            // Merged outlines are flattened, so their bounds are only as close as that.
+            double tolerance = 1.0 + oldValue * 1e-3;
+            if (System.Math.Abs(start) > tolerance || System.Math.Abs(length - oldValue) > tolerance)
                 return;
             foreach (BalloonShape balloon in _balloons)
                 balloon.Scale(isWidth ? newValue / oldValue : 1.0, isWidth ? 1.0 : newValue / oldValue);
