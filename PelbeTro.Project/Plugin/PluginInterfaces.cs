@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Xml;
+using PelbeTro.Design;
 
 namespace PelbeTro.Plugin
 {
@@ -38,9 +39,9 @@ namespace PelbeTro.Plugin
     public interface IDataEditPlugin
     {
         /// <summary>
-        /// Starts editing <paramref name="item"/> (the first selected entity).
+        /// Starts editing <paramref name="item"/>, the first selected entity.
         /// </summary>
-        void Activate(object item);
+        void Activate(Entity item);
     }
 
     /// <summary>

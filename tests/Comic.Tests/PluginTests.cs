@@ -2,30 +2,25 @@ using System;
 using System.IO;
 using PelbeTro.Comic;
 using PelbeTro.Plugin;
+using PelbeTro.Plugin.Edition;
 using Xunit;
 
 namespace Comic.Tests
 {
     /// <summary>
-    /// A data edit plug-in of this test assembly, listed twice in the edit pane's table.
+    /// An edit tool plug-in of this test assembly, listed twice in the edit pane's table.
     /// </summary>
     [EditPlugin(Name = "first", ZIndex = 2)]
     [EditPlugin(Name = "second", ZIndex = 1)]
-    public class MarkedDataEditPlugin : IDataEditPlugin
+    public class MarkedEditToolPlugin : IEditToolPlugin
     {
-        public void Activate(object item)
-        {
-        }
     }
 
     /// <summary>
     /// Implements the interface but carries no attribute: not a listed plug-in.
     /// </summary>
-    public class UnmarkedDataEditPlugin : IDataEditPlugin
+    public class UnmarkedEditToolPlugin : IEditToolPlugin
     {
-        public void Activate(object item)
-        {
-        }
     }
 
     public class PluginTests : IDisposable
@@ -59,14 +54,14 @@ namespace Comic.Tests
         [Fact]
         public void FindPlugins_ListsImplementersWithTheirAttributes()
         {
-            PluginCollection plugins = PluginStore.FindPlugins(typeof(IDataEditPlugin), typeof(EditPluginAttribute), AppContext.BaseDirectory, "Comic.Tests.dll");
+            PluginCollection plugins = PluginStore.FindPlugins(typeof(IEditToolPlugin), typeof(EditPluginAttribute), AppContext.BaseDirectory, "Comic.Tests.dll");
 
             Assert.Single(plugins);
-            object[] attributes = plugins[typeof(MarkedDataEditPlugin)];
+            object[] attributes = plugins[typeof(MarkedEditToolPlugin)];
             Assert.Equal(2, attributes.Length);
             Assert.All(attributes, delegate(object a) { Assert.IsType<EditPluginAttribute>(a); });
-            Assert.Empty(PluginStore.FindPlugins(typeof(IDataEditPlugin), typeof(CreatePluginAttribute), AppContext.BaseDirectory, "Comic.Tests.dll"));
-            Assert.Empty(PluginStore.FindPlugins(typeof(IDataEditPlugin), typeof(EditPluginAttribute), _folder, "*.dll"));
+            Assert.Empty(PluginStore.FindPlugins(typeof(IEditToolPlugin), typeof(CreatePluginAttribute), AppContext.BaseDirectory, "Comic.Tests.dll"));
+            Assert.Empty(PluginStore.FindPlugins(typeof(IEditToolPlugin), typeof(EditPluginAttribute), _folder, "*.dll"));
         }
 
         [Fact]
