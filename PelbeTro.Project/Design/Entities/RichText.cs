@@ -86,7 +86,7 @@ namespace PelbeTro.Project.Design.Entities
             if (document == null || !(rect.Width > 0) || !(rect.Height > 0))
                 return null;
             document.PagePadding = new Thickness(0);
-            document.ColumnWidth = double.PositiveInfinity;
+            document.ColumnWidth = rect.Width;
             DocumentPaginator paginator = ((IDocumentPaginatorSource)document).DocumentPaginator;
             paginator.PageSize = rect.Size;
             DocumentPage page = paginator.GetPage(0);
