@@ -21,7 +21,6 @@ using PelbeTro.Comic.Controls;
 using PelbeTro.Controls;
 using PelbeTro.Design;
 using PelbeTro.Math;
-using PelbeTro.Media;
 using PelbeTro.Project;
 using PelbeTro.Project.Design;
 using PelbeTro.Project.Design.Animation;

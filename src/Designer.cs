@@ -23,7 +23,6 @@ using PelbeTro.Project.Design.Entities;
 using PelbeTro.Project.Design.Entities.Shapes;
 using PelbeTro.Project.Design.UndoActions;
 using PelbeTro.Utilities.Helpers;
-using PelbeTro.Obsolete;
 using PelbeTro.Comic.Properties;
 using PelbeTro.IO;
 using PelbeTro.Photos;
