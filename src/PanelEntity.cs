@@ -32,6 +32,7 @@ namespace PelbeTro.Comic
         public PanelEntity()
         {
             _shape.IsHitTestVisible = false;
+            _shape.Background = null;
             AddVisualChild(_shape);
             UpdateShape();
         }
