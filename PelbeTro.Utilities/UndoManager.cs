@@ -121,7 +121,18 @@ namespace PelbeTro.Utilities
                 return null;
             UndoAction action = from[0];
             from.RemoveAt(0);
-            action.Commit();
+            // The change that Commit makes is not a new step: what a handler of that change
+            // registers is ignored.
+            bool isEnabled = _isEnabled;
+            _isEnabled = false;
+            try
+            {
+                action.Commit();
+            }
+            finally
+            {
+                _isEnabled = isEnabled;
+            }
             to.Insert(0, action);
             OnUndoManagerChanged();
             return action._items;

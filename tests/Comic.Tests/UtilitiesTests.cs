@@ -80,6 +80,18 @@ namespace Comic.Tests
         }
 
         [Fact]
+        public void Undo_IgnoresWhatTheUndoneChangeRegisters()
+        {
+            UndoManager manager = new UndoManager();
+            AudioClip a = new AudioClip("audio://a.wav");
+            Move(manager, a, 1, "a");
+            a.PropertyChanged += delegate { Move(manager, a, a.StartTime, "echo"); };
+            manager.Undo();
+            Assert.True(manager.CanRedo);
+            Assert.False(manager.CanUndo);
+        }
+
+        [Fact]
         public void SFMT_GivesTheReferenceSequence()
         {
             SFMT generator = new SFMT(1234);
