@@ -19,11 +19,12 @@ namespace PelbeTro.Utilities.Helpers
         }
 
         /// <summary>
-        /// Reads a number written by <see cref="ToString(double)"/>.
+        /// Reads a number written by <see cref="ToString(double)"/>, or written in a culture whose
+        /// decimal separator is a comma (the document's soundtrack times).
         /// </summary>
         public static double ParseDouble(string text)
         {
-            return double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
+            return double.Parse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture);
         }
 
         /// <summary>

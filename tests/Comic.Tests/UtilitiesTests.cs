@@ -122,6 +122,8 @@ namespace Comic.Tests
                 Assert.Equal("1234.0625", text);
                 Assert.Equal(1234.0625, ConverterHelper.ParseDouble(text));
                 Assert.Equal(0.1 + 0.2, ConverterHelper.ParseDouble(ConverterHelper.ToString(value: 0.1 + 0.2)));
+                // ComicDocument writes its soundtrack times in the current culture.
+                Assert.Equal(1.5, ConverterHelper.ParseDouble((1.5).ToString()));
             }
             finally
             {
