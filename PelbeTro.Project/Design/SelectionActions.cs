@@ -130,6 +130,14 @@ namespace PelbeTro.Design
         }
 
         /// <summary>
+        /// Each group or ungroup is its own step.
+        /// </summary>
+        public override bool CanMerge(UndoAction previousAction)
+        {
+            return false;
+        }
+
+        /// <summary>
         /// Groups the entities if they are not, else ungroups them.
         /// </summary>
         public override void Commit()

@@ -34,10 +34,11 @@ namespace PelbeTro.Design
         private double _renderScale;
 
         private bool _keepAspect;
-        private bool _snapToGrid;
-        private bool _snapToGuides;
-        private bool _snapToMargins;
-        private bool _snapToDocumentBounds;
+        // On, as the window's Snap settings start: the window only hands a frame the ones that change.
+        private bool _snapToGrid = true;
+        private bool _snapToGuides = true;
+        private bool _snapToMargins = true;
+        private bool _snapToDocumentBounds = true;
         private double _gridSnap;
         private double _gridSnapThreshold = 10.0;
         private double _unitCoeff = 1.0;

@@ -50,6 +50,14 @@ namespace PelbeTro.Project.Design.UndoActions
         }
 
         /// <summary>
+        /// Each add or remove is its own step: removing what was just added must stay undoable.
+        /// </summary>
+        public override bool CanMerge(UndoAction previousAction)
+        {
+            return false;
+        }
+
+        /// <summary>
         /// Removes the entities if they are in their containers, else puts them back where they
         /// were.
         /// </summary>

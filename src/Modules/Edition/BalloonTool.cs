@@ -291,6 +291,7 @@ namespace PelbeTro.Comic.Modules.Edition
             // the next click.
             MemoryStream textStream = new MemoryStream();
             textRange.Save(textStream, DataFormats.Xaml);
+            textStream.Position = 0;
             TextRange drawingRange = new TextRange(_textToolBar.RichTextBox.Document.ContentStart, _textToolBar.RichTextBox.Document.ContentEnd);
             drawingRange.Load(textStream, DataFormats.Xaml);
             _textToolBar.RichTextBox.SelectAll();
@@ -425,6 +426,7 @@ namespace PelbeTro.Comic.Modules.Edition
                 TextRange textRange = new TextRange(_textToolBar.RichTextBox.Document.ContentStart, _textToolBar.RichTextBox.Document.ContentEnd);
                 MemoryStream textStream = new MemoryStream();
                 textRange.Save(textStream, DataFormats.Xaml);
+                textStream.Position = 0;
                 TextRange drawingRange = new TextRange(Balloon.Balloons[_balloonIndex].RichText.Document.ContentStart, Balloon.Balloons[_balloonIndex].RichText.Document.ContentEnd);
                 drawingRange.Load(textStream, DataFormats.Xaml);
 
