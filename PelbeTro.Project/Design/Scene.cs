@@ -68,7 +68,8 @@ namespace PelbeTro.Design
         }
 
         /// <summary>
-        /// Gets the selected entities, in the order they were selected. Change them through
+        /// Gets the selected entities, in the order they are drawn (back-most first), as the order
+        /// commands expect them. Change them through
         /// <see cref="Select"/>.
         /// </summary>
         public List<Entity> SelectedItems
@@ -135,7 +136,7 @@ namespace PelbeTro.Design
         }
 
         /// <summary>
-        /// Makes <paramref name="entities"/> the selection and raises
+        /// Makes <paramref name="entities"/> the selection, back-most first, and raises
         /// <see cref="SelectionChanged"/> if it changed.
         /// </summary>
         public void Select(IEnumerable<Entity> entities)
@@ -146,11 +147,17 @@ namespace PelbeTro.Design
                 if (!selection.Contains(entity))
                     selection.Add(entity);
             }
+            selection.Sort(delegate(Entity a, Entity b) { return GetIndex(a).CompareTo(GetIndex(b)); });
             List<Entity> removed = _selectedItems.FindAll(delegate(Entity entity) { return !selection.Contains(entity); });
             List<Entity> added = selection.FindAll(delegate(Entity entity) { return !_selectedItems.Contains(entity); });
             _selectedItems.Clear();
             _selectedItems.AddRange(selection);
             OnSelectionChanged(removed, added);
+        }
+
+        private static int GetIndex(Entity entity)
+        {
+            return entity.ParentEntity != null ? entity.ParentEntity.Children.IndexOf(entity) : -1;
         }
 
         /// <summary>

@@ -99,7 +99,7 @@ namespace PelbeTro.Design
         }
 
         /// <summary>
-        /// Gets the selected entities, in the order they were selected.
+        /// Gets the selected entities, back-most first.
         /// </summary>
         public List<Entity> SelectedItems
         {
