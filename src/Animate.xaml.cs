@@ -307,7 +307,7 @@ namespace PelbeTro.Comic {
 			Current.artboard.Content = null;
 
 			if (status.ShowDialog().Value) {
-				Process.Start(status.FileName);
+				Process.Start(new ProcessStartInfo(status.FileName) { UseShellExecute = true });
 			}
 
 			Current.artboard.Content = content;

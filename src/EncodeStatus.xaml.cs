@@ -624,8 +624,8 @@ namespace PelbeTro.Comic
             border.Background = Brushes.Black;
 
             // Encodes on a thread-pool thread, so the UI thread stays free to serve the frame
-            // callbacks. This relies on delegate BeginInvoke, which .NET Framework provides.
-            new Action(delegate()
+            // callbacks.
+            ThreadPool.QueueUserWorkItem(delegate
             {
                 bool result = anim.Encode(FileName, profil);
                 anim.Dispose();
@@ -640,7 +640,7 @@ namespace PelbeTro.Comic
                 {
                     TaskbarManager.Instance.SetProgressState(TaskbarProgressBarState.NoProgress);
                 }
-            }).BeginInvoke(null, null);
+            });
         }
 
         /// <summary>
@@ -950,7 +950,7 @@ namespace PelbeTro.Comic
 
             border.Background = Brushes.Black;
 
-            new Action(delegate()
+            ThreadPool.QueueUserWorkItem(delegate
             {
                 bool result = anim.Encode(FileName, profil);
                 anim.Dispose();
@@ -963,7 +963,7 @@ namespace PelbeTro.Comic
                 {
                     TaskbarManager.Instance.SetProgressState(TaskbarProgressBarState.NoProgress);
                 }
-            }).BeginInvoke(null, null);
+            });
         }
 
         static void EncodingCompleted(IAsyncResult result)

@@ -91,7 +91,7 @@ namespace PelbeTro.Project.Design.Animation
 
         /// <summary>
         /// Gets or sets whether the actors' updates must not write keys, while the property boxes
-        /// are being bound to them.
+        /// are being bound to them or follow an update.
         /// </summary>
         public static bool DontUpdate
         {
@@ -229,8 +229,12 @@ namespace PelbeTro.Project.Design.Animation
             _entity.Model = _motion;
             _entity.Opacity = _values[5];
 
+            // The property boxes bound to the actor follow the new values without keying them.
+            bool dontUpdate = s_dontUpdate;
+            s_dontUpdate = true;
             for (int i = 0; i < ChannelTitles.Length; i++)
                 OnPropertyChanged(ChannelTitles[i].Replace(".", ""));
+            s_dontUpdate = dontUpdate;
         }
 
         /// <summary>
