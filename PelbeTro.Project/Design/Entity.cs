@@ -31,6 +31,7 @@ namespace PelbeTro.Design
         private static bool s_serializePhotoAsReference;
         private static string s_exportPath;
         private static Dictionary<Type, Dictionary<DependencyProperty, object>> s_defaultValues = new Dictionary<Type, Dictionary<DependencyProperty, object>>();
+        private static Dictionary<Type, List<DependencyProperty>> s_arguments = new Dictionary<Type, List<DependencyProperty>>();
         private static readonly Uri s_entityPartUri = new Uri("/Entity.xml", UriKind.Relative);
 
         private EntityCollection _children;
@@ -251,7 +252,22 @@ namespace PelbeTro.Design
         public void UpdateDefaultValues()
         {
             Dictionary<DependencyProperty, object> values = new Dictionary<DependencyProperty, object>();
-            foreach (FieldInfo field in GetType().GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy))
+            foreach (DependencyProperty property in GetArguments(GetType()))
+                values[property] = GetValue(property);
+            s_defaultValues[GetType()] = values;
+        }
+
+        /// <summary>
+        /// Returns the properties of <paramref name="type"/> that the user edits: those whose
+        /// field is marked with an ArgumentAttribute.
+        /// </summary>
+        private static List<DependencyProperty> GetArguments(Type type)
+        {
+            List<DependencyProperty> properties;
+            if (s_arguments.TryGetValue(type, out properties))
+                return properties;
+            properties = new List<DependencyProperty>();
+            foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy))
             {
                 DependencyProperty property = field.GetValue(null) as DependencyProperty;
                 if (property == null || property.ReadOnly)
@@ -260,12 +276,13 @@ namespace PelbeTro.Design
                 {
                     if (attribute.GetType().Name == "ArgumentAttribute")
                     {
-                        values[property] = GetValue(property);
+                        properties.Add(property);
                         break;
                     }
                 }
             }
-            s_defaultValues[GetType()] = values;
+            s_arguments[type] = properties;
+            return properties;
         }
 
         /// <summary>
@@ -333,13 +350,22 @@ namespace PelbeTro.Design
         }
 
         /// <summary>
-        /// Places the entity again when its size changes, as its centre is its position.
+        /// Places the entity again when its size changes, as its centre is its position. A change
+        /// of a property the user edits (such as from the properties panel) of an entity on a page
+        /// is a step of the page's undo history; callers that make such changes within a step of
+        /// their own turn the undo manager off.
         /// </summary>
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
             base.OnPropertyChanged(e);
             if (e.Property == WidthProperty || e.Property == HeightProperty)
                 UpdateTransform();
+            else if (ParentEntity != null && GetArguments(GetType()).Contains(e.Property))
+            {
+                Scene scene = Scene.GetScene(this);
+                if (scene != null)
+                    scene.UndoManager.Register(new PelbeTro.Project.Design.UndoActions.DependencyPropertyAction(this, e.OldValue, e.Property));
+            }
         }
 
         /// <summary>
