@@ -452,7 +452,7 @@ namespace PelbeTro.Comic
                 centerP.X *= scaleP;
                 centerP.Y *= scaleP;
 
-                double rotationP = 0;
+                double rotationP = scene.Animations.Count > 0 ? scene.Animations[0].Rotation : 0;
 
                 AnimCommand cmd = new AnimCommand();
                 cmd.CmdType = AnimCommand.CommandType.FadeIn;
@@ -800,7 +800,7 @@ namespace PelbeTro.Comic
                 centerP.X *= scaleP;
                 centerP.Y *= scaleP;
 
-                double rotationP = 0;
+                double rotationP = scene.Animations.Count > 0 ? scene.Animations[0].Rotation : 0;
 
                 AnimCommand cmd = new AnimCommand();
                 cmd.CmdType = AnimCommand.CommandType.FadeIn;
