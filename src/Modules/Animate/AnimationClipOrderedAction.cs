@@ -27,6 +27,7 @@ namespace PelbeTro.Comic.Modules.Animate
     {
       _scene = scene;
       _order = SaveOrder();
+      Name = name;
     }
     public override void Commit()
     {
