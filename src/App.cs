@@ -59,7 +59,7 @@ namespace PelbeTro.Comic
 			AppendLine("TemporaryUpdateDirectory: " + Update.TemporaryUpdatePath);
 			// When an update is applied, Main returns before any window or WPF application is
 			// created.
-			if (Update.DoUpdate(typeof(App).Assembly.Location))
+			if (Update.DoUpdate(Environment.ProcessPath))
 			{
 				AppendLine("UpdateAvailable: YES");
 				return;
@@ -320,7 +320,7 @@ namespace PelbeTro.Comic
 					if (!s_restartManager)
 					{
 						Process p = new Process();
-						p.StartInfo.FileName = typeof(App).Assembly.Location;
+						p.StartInfo.FileName = Environment.ProcessPath;
 						p.Start();
 						p.Close();
 					}

@@ -918,6 +918,7 @@ namespace PelbeTro
                 {
                     Process p = new Process();
                     p.StartInfo.FileName = helpFilePath;
+                    p.StartInfo.UseShellExecute = true;
                     p.Start();
                     p.Close();
                 }
@@ -1617,6 +1618,7 @@ namespace PelbeTro
             {
                 Process p = new Process();
                 p.StartInfo.FileName = PelbeTro.Comic.Infos.GetUrl("MainUrl").AbsoluteUri;
+                p.StartInfo.UseShellExecute = true;
                 p.Start();
                 p.Close();
             }
@@ -2103,6 +2105,7 @@ namespace PelbeTro
             {
                 Process p = new Process();
                 p.StartInfo.FileName = PelbeTro.Comic.Infos.GetUrl("BuyUrl").AbsoluteUri;
+                p.StartInfo.UseShellExecute = true;
                 p.Start();
                 p.Close();
             }
