@@ -1,5 +1,5 @@
 // Stand-in for a scanner plug-in: no scanner or TWAIN driver is driven; "scanning" writes a blank
-// (white) page as a BMP file in the temp folder and returns its path.
+// (white) page as a BMP file, a temporary one that the program deletes when it ends, and returns its path.
 using System;
 using System.IO;
 using PelbeTro.Plugin;
@@ -16,12 +16,13 @@ namespace TwainScanner
         private const int PixelsPerMeter = 3937; // 100 dpi
 
         /// <summary>
-        /// Acquires a page: writes a blank 24-bit BMP of a letter page at 100 dpi to a temp file
-        /// and returns its path.
+        /// Acquires a page: writes a blank 24-bit BMP of a letter page at 100 dpi to a temporary
+        /// file, named with "__temporary_twain__" in the user's application data folder, where the
+        /// program deletes it when it ends (App.OnExit), and returns its path.
         /// </summary>
         public static object RunPlugin()
         {
-            string path = Path.Combine(Path.GetTempPath(), "scan_" + Guid.NewGuid().ToString("N") + ".bmp");
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "__temporary_twain__" + Guid.NewGuid().ToString("N") + ".bmp");
             int stride = (PageWidth * 3 + 3) & ~3;
             int imageSize = stride * PageHeight;
 
