@@ -560,9 +560,7 @@ namespace PelbeTro.Comic
                                 }
                             }
 
-                            // The value is truncated to int before display, so fractional values
-                            // such as 1.5 show as 1.
-                            nb.Value = d!=null ? (int)(double)d : (int)(double)e.GetValue(dp);
+                            nb.Value = d!=null ? (double)d : (double)e.GetValue(dp);
                             if (d == null)
                             {
                                 nb.IsMixed = true;
