@@ -21,22 +21,6 @@ namespace PelbeTro.Controls.Dialogs
         }
 
         /// <summary>
-        /// Gets the text shown in the dialog's type list.
-        /// </summary>
-        public string Description
-        {
-            get { return _description; }
-        }
-
-        /// <summary>
-        /// Gets the semicolon-separated patterns that the entry matches.
-        /// </summary>
-        public string Extensions
-        {
-            get { return _extensions; }
-        }
-
-        /// <summary>
         /// Returns the entry in the "text|patterns" form of a Win32 dialog filter.
         /// </summary>
         public override string ToString()

@@ -12,11 +12,6 @@ namespace PelbeTro.Design
     public static class CfXaml
     {
         /// <summary>
-        /// The name of the clipboard format.
-        /// </summary>
-        public const string Format = "cfXaml";
-
-        /// <summary>
         /// Reads the drawing of <paramref name="stream"/> from its start and returns it in a
         /// viewbox, which scales it uniformly to the size it is given. The stream is closed
         /// afterwards when <paramref name="closeStream"/> is true.

@@ -13,6 +13,7 @@ using System.Xml;
 using PelbeTro.Design.Core;
 using PelbeTro.Photos;
 using PelbeTro.Plugin;
+using PelbeTro.Project.Design.Entities;
 
 namespace PelbeTro.Design
 {
@@ -470,12 +471,12 @@ namespace PelbeTro.Design
             Type type = GetType();
             element.SetAttribute("Type", type.FullName + ", " + type.Assembly.GetName().Name);
             element.SetAttribute("Position", Position.ToString(CultureInfo.InvariantCulture));
-            SetAttribute(element, "Width", Width);
-            SetAttribute(element, "Height", Height);
-            SetAttribute(element, "Rotation", Rotation);
-            SetAttribute(element, "ScaleX", ScaleX);
-            SetAttribute(element, "ScaleY", ScaleY);
-            SetAttribute(element, "EditOpacity", EditOpacity);
+            EntityXml.SetDouble(element, "Width", Width);
+            EntityXml.SetDouble(element, "Height", Height);
+            EntityXml.SetDouble(element, "Rotation", Rotation);
+            EntityXml.SetDouble(element, "ScaleX", ScaleX);
+            EntityXml.SetDouble(element, "ScaleY", ScaleY);
+            EntityXml.SetDouble(element, "EditOpacity", EditOpacity);
             if (Background != null)
                 element.SetAttribute("Background", XamlWriter.Save(Background));
             if ((bool)GetValue(ContainerEntity.IsLockedProperty))
@@ -508,12 +509,12 @@ namespace PelbeTro.Design
         {
             if (element.HasAttribute("Position"))
                 Position = Point.Parse(element.GetAttribute("Position"));
-            Width = GetAttribute(element, "Width", Width);
-            Height = GetAttribute(element, "Height", Height);
-            Rotation = GetAttribute(element, "Rotation", Rotation);
-            ScaleX = GetAttribute(element, "ScaleX", ScaleX);
-            ScaleY = GetAttribute(element, "ScaleY", ScaleY);
-            EditOpacity = GetAttribute(element, "EditOpacity", EditOpacity);
+            Width = EntityXml.GetDouble(element, "Width", Width);
+            Height = EntityXml.GetDouble(element, "Height", Height);
+            Rotation = EntityXml.GetDouble(element, "Rotation", Rotation);
+            ScaleX = EntityXml.GetDouble(element, "ScaleX", ScaleX);
+            ScaleY = EntityXml.GetDouble(element, "ScaleY", ScaleY);
+            EditOpacity = EntityXml.GetDouble(element, "EditOpacity", EditOpacity);
             if (element.HasAttribute("Background"))
                 Background = (Brush)XamlReader.Parse(element.GetAttribute("Background"));
             if (element.HasAttribute("IsLocked"))
@@ -574,26 +575,6 @@ namespace PelbeTro.Design
             Entity entity = (Entity)Activator.CreateInstance(type);
             entity.Load(package, element);
             return entity;
-        }
-
-        /// <summary>
-        /// Writes <paramref name="value"/> in the invariant culture, so that it reads back the same
-        /// on any computer.
-        /// </summary>
-        protected static void SetAttribute(XmlElement element, string name, double value)
-        {
-            element.SetAttribute(name, value.ToString("R", CultureInfo.InvariantCulture));
-        }
-
-        /// <summary>
-        /// Reads a number written by <see cref="SetAttribute"/>, or returns
-        /// <paramref name="defaultValue"/> when the attribute is missing.
-        /// </summary>
-        protected static double GetAttribute(XmlElement element, string name, double defaultValue)
-        {
-            if (!element.HasAttribute(name))
-                return defaultValue;
-            return double.Parse(element.GetAttribute(name), CultureInfo.InvariantCulture);
         }
 
         #endregion

@@ -217,11 +217,6 @@ namespace PelbeTro.Design
             set { _verticalRuler = value; }
         }
 
-        internal bool HasItems
-        {
-            get { return _hasItems; }
-        }
-
         #endregion
 
         #region Layout

@@ -20,13 +20,5 @@ namespace PelbeTro.Utilities.Extensions
             double delta = value - other;
             return -epsilon < delta && epsilon > delta;
         }
-
-        /// <summary>
-        /// Whether a decimal and a number are equal but for rounding errors.
-        /// </summary>
-        public static bool IsClose(this decimal value, double other)
-        {
-            return IsClose((double)value, other);
-        }
     }
 }

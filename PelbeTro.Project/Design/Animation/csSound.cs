@@ -36,14 +36,6 @@ namespace PelbeTro.Project.Design.Animation
         }
 
         /// <summary>
-        /// Gets whether a file is open.
-        /// </summary>
-        public bool IsOpen
-        {
-            get { return _alias != null; }
-        }
-
-        /// <summary>
         /// Gets the length of the open file, in seconds (0 when none is open).
         /// </summary>
         public double Length
@@ -91,15 +83,6 @@ namespace PelbeTro.Project.Design.Animation
                 int level = (int)(System.Math.Max(0.0, System.Math.Min(1.0, volume)) * 1000.0);
                 Send("setaudio " + _alias + " volume to " + level.ToString(CultureInfo.InvariantCulture), null);
             }
-        }
-
-        /// <summary>
-        /// Stops the playback.
-        /// </summary>
-        public void Stop()
-        {
-            if (_alias != null)
-                Send("stop " + _alias, null);
         }
 
         /// <summary>

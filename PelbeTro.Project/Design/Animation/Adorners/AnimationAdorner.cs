@@ -152,7 +152,7 @@ namespace PelbeTro.Project.Design.Animation.Adorners
                 keys.AddRange(actor.envPosY.Keyframes);
                 foreach (KeyFrame key in keys)
                 {
-                    KeyHandle handle = new KeyHandle(actor, key.Time, toPage.Transform(GetPosition(actor, key.Time)));
+                    KeyHandle handle = new KeyHandle(key.Time, toPage.Transform(GetPosition(actor, key.Time)));
                     _handles.Add(handle);
                     drawingContext.DrawRectangle(Brushes.White, pen, RectHelper.FromCenterRadius(handle.Position, 3 * scale));
                 }

@@ -7,25 +7,17 @@ namespace PelbeTro.Project.Design.Animation.Keys
     /// </summary>
     public class KeyHandle
     {
-        private Actor _actor;
         private double _time;
         private Point _position;
 
         /// <summary>
-        /// Creates the handle of the key of <paramref name="actor"/> at <paramref name="time"/>
-        /// seconds, shown at <paramref name="position"/> on the page.
+        /// Creates the handle of a key at <paramref name="time"/> seconds, shown at
+        /// <paramref name="position"/> on the page.
         /// </summary>
-        public KeyHandle(Actor actor, double time, Point position)
+        public KeyHandle(double time, Point position)
         {
-            _actor = actor;
             _time = time;
             _position = position;
-        }
-
-        /// <summary>Gets the actor.</summary>
-        public Actor Actor
-        {
-            get { return _actor; }
         }
 
         /// <summary>Gets the time of the key, in seconds.</summary>
