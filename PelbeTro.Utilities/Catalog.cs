@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Reflection;
+using PelbeTro.Utilities.Helpers;
 
 namespace PelbeTro.Utilities
 {
@@ -20,7 +20,7 @@ namespace PelbeTro.Utilities
         /// </summary>
         public bool Load(string path)
         {
-            string entryDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            string entryDirectory = PathHelper.EntryDirectory();
             string file = Path.Combine(Path.Combine(entryDirectory, CultureInfo.CurrentUICulture.Name), path);
             if (!File.Exists(file))
                 file = Path.Combine(entryDirectory, path);

@@ -123,7 +123,7 @@ namespace PelbeTro.Photos
             if (type == null)
             {
                 int comma = typeName.IndexOf(',');
-                string file = System.IO.Path.Combine(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "Plugins"), typeName.Substring(comma + 1).Trim() + ".dll");
+                string file = System.IO.Path.Combine(System.IO.Path.Combine(PathHelper.EntryDirectory(), "Plugins"), typeName.Substring(comma + 1).Trim() + ".dll");
                 if (comma < 0 || !File.Exists(file))
                     return null;
                 type = Assembly.LoadFrom(file).GetType(typeName.Substring(0, comma), false);
