@@ -722,6 +722,21 @@ namespace PelbeTro
         {
             DocElement from = ((ListBoxItem)e.DragItem).Content as DocElement;
             DocElement to = ((ListBoxItem)e.DropItem).Content as DocElement;
+
+            // The list moves nothing itself: the dragged page lands just before or after the one
+            // it was dropped on (Move counts the places with the page taken out), then all pages
+            // are renumbered.
+            int drag = ComicDocument.Current.DocElements.IndexOf(from);
+            int drop = ComicDocument.Current.DocElements.IndexOf(to);
+            if (e.After)
+                ComicDocument.Current.DocElements.Move(drag, drag > drop ? drop + 1 : drop);
+            else
+                ComicDocument.Current.DocElements.Move(drag, drag < drop ? drop - 1 : drop);
+
+            for (int i = 0; i < ComicDocument.Current.DocElements.Count; i++)
+                (ComicDocument.Current.DocElements[i].Entities[0] as ComicScene).PageNumber = i + 1;
+
+            NeedToSave();
         }
 
         #endregion

@@ -1290,6 +1290,7 @@ namespace PelbeTro
 
             PelbeTro.Comic.Properties.Settings.Default.Width = Width;
             PelbeTro.Comic.Properties.Settings.Default.Height = Height;
+            PelbeTro.Comic.Properties.Settings.Default.Save();
         }
 
         public MessageBoxResult ShowMessageBox(string messageBoxText, MessageBoxButton button)
