@@ -129,11 +129,13 @@ namespace PelbeTro
 
                 PelbeTro.Comic.ComicDocument.Current.NeedToSave = true;
 
+                if (window.editionModule.artboard.RoiAdorner != null)
                 window.editionModule.artboard.RoiAdorner.Brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(192, dlg.color.Color.R, dlg.color.Color.G, dlg.color.Color.B));
                 if (window.animateModule.artboard.AnimationAdorner != null)
                 window.animateModule.artboard.AnimationAdorner.Brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(192, dlg.color.Color.R, dlg.color.Color.G, dlg.color.Color.B));
                 
                 window.editionModule.artboard.GridAdorner.Margins = PelbeTro.Comic.ComicDocument.Current.Margin;
+                if (window.editionModule.artboard.SelectionAdorner != null)
                 window.editionModule.artboard.SelectionAdorner.Selection.Margins = PelbeTro.Comic.ComicDocument.Current.Margin;
 
                 PelbeTro.Design.Scene.Current.InvalidateVisual();
