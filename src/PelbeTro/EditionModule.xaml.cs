@@ -148,6 +148,7 @@ namespace PelbeTro
             CommandBindings.Add(new CommandBinding(MyApplicationCommands.SelectPrevious, SelectPreviousExecuted, SelectNextCanExecute));
 
             window1.addPage.Click += addPage_Click;
+            window1.duplicatePage.Click += duplicatePage_Click;
 
 			// Delete Page
             window1.deletePage.Command = s_DeletePage;
@@ -818,6 +819,7 @@ namespace PelbeTro
             foreach (Entity entity in (page.Entities[0] as Scene).Children)
                 (newPage.Entities[0] as Scene).Children.Add(entity.Clone() as Entity);
 
+            (newPage.Entities[0] as ComicScene).PageNumber = ComicDocument.Current.DocElements.Count;
             SelectedPage = newPage;
 
             NeedToSave();
