@@ -134,14 +134,13 @@ namespace PelbeTro.Comic
             }
 
             var elements = doc.CreateElement("Elements");
+            // ExportPath is set while the elements and the soundtrack save and is reset after, so
+            // element and clip code see a target folder only during an export.
+            Design.Entity.ExportPath = IsExporting ? System.IO.Path.GetDirectoryName(filename) : null;
             foreach (var element in DocElements)
             {
                 var e = doc.CreateElement("Element");
-                // ExportPath is set only while each element saves and is reset right after, so
-                // element code sees a target folder only during an export.
-                Design.Entity.ExportPath = IsExporting ? System.IO.Path.GetDirectoryName(filename) : null;
                 element.Save(package, e);
-                Design.Entity.ExportPath = null;
 
                 elements.AppendChild(e);
             }
@@ -238,6 +237,7 @@ namespace PelbeTro.Comic
                 }
                 document.AppendChild(_soundtrack);
             }
+            Design.Entity.ExportPath = null;
 
             doc.AppendChild(declaration);
             doc.AppendChild(document);
