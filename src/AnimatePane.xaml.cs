@@ -1255,8 +1255,12 @@ private void ToolTip_Opened(object sender, RoutedEventArgs e)
         System.Windows.Controls.MediaElement me = new MediaElement();
         string local;
         FileSystem fs = PelbeTro.IO.FileManager.Current.FindFileSystem(tag, out local);
+        // The ".." above the file systems lies in none of them: its preview plays nothing.
+        if (fs != null)
+        {
         string uri = Path.Combine(fs.Uri.LocalPath, local);
         me.Source = new Uri(uri);
+        }
        System.Windows.Controls.ToolTipService.SetShowDuration(toolTips.PlacementTarget, 1000000);
         baseG.Children.Add(me);
     }

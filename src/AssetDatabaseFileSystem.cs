@@ -36,7 +36,7 @@ namespace PelbeTro.Comic
         /// <inheritdoc/>
         public override bool Find(string path)
         {
-            return GetAssetId(path) >= 0;
+            return GetAssetId(path) >= 0 || GetCategoryId(path) >= 0;
         }
 
         /// <inheritdoc/>

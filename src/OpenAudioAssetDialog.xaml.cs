@@ -112,8 +112,12 @@ namespace PelbeTro.Comic
             
             string strPath;
             FileSystem fileSystem = FileManager.Current.FindFileSystem(path, out strPath);
-            string fullPath = System.IO.Path.Combine(fileSystem.Uri.LocalPath, strPath);
-            me.Source = new Uri(fullPath);
+            // The ".." above the file systems lies in none of them: its preview plays nothing.
+            if (fileSystem != null)
+            {
+                string fullPath = System.IO.Path.Combine(fileSystem.Uri.LocalPath, strPath);
+                me.Source = new Uri(fullPath);
+            }
             // A very long show duration keeps the tooltip, and the preview inside it, from closing
             // while the mouse stays on the item.
             ToolTipService.SetShowDuration(tt.PlacementTarget, 1000000);

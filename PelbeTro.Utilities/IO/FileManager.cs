@@ -80,8 +80,8 @@ namespace PelbeTro.IO
         }
 
         /// <summary>
-        /// The first file system named by <paramref name="path"/> that holds the file, or null, and
-        /// the path inside it.
+        /// The first file system named by <paramref name="path"/> that holds the file or folder, or
+        /// null, and the path inside it.
         /// </summary>
         public FileSystem FindFileSystem(string path, out string relativePath)
         {
@@ -94,7 +94,7 @@ namespace PelbeTro.IO
         }
 
         /// <summary>
-        /// Whether the file exists.
+        /// Whether the file or folder exists.
         /// </summary>
         public bool Exists(string path)
         {

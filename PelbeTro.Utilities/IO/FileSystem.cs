@@ -50,7 +50,7 @@ namespace PelbeTro.IO
         }
 
         /// <summary>
-        /// Whether the file exists.
+        /// Whether the file or folder exists.
         /// </summary>
         public abstract bool Find(string path);
 

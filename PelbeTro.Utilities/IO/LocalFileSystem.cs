@@ -32,7 +32,7 @@ namespace PelbeTro.IO
         /// <inheritdoc/>
         public override bool Find(string path)
         {
-            return File.Exists(GetFullPath(path));
+            return File.Exists(GetFullPath(path)) || Directory.Exists(GetFullPath(path));
         }
 
         /// <inheritdoc/>

@@ -66,6 +66,17 @@ namespace Comic.Tests
         }
 
         [Fact]
+        public void FindFileSystem_NamesTheFileSystemAFolderLiesIn()
+        {
+            // The audio lists' tooltips look up folders and their roots, as well as files.
+            FileSystem[] mounted = Mount("ioFolders");
+            string relativePath;
+            Assert.Same(mounted[1], FileManager.Current.FindFileSystem("ioFolders://sub", out relativePath));
+            Assert.Same(mounted[0], FileManager.Current.FindFileSystem("ioFolders://", out relativePath));
+            Assert.Null(FileManager.Current.FindFileSystem("ioFolders://none", out relativePath));
+        }
+
+        [Fact]
         public void AssignWithoutAddReplacesAndExportPathsResolve()
         {
             Mount("ioDrive");
