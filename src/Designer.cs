@@ -871,15 +871,17 @@ namespace PelbeTro.Comic
                     Color currentColor = ((System.Windows.Media.SolidColorBrush)ComicDocument.Current.PageColor).Color;
                     _roiAdorner.Brush = new System.Windows.Media.SolidColorBrush(Color.FromArgb(0xC0, currentColor.R, currentColor.G, currentColor.B));
 
+                    // The saved choices are read first: each set below writes its setting.
+                    bool snapToGrid = Settings.Default.SnapToGrid, snapToGuides = Settings.Default.SnapToGuides, snapToMargins = Settings.Default.SnapToMargins, snapToDocumentBounds = Settings.Default.SnapToDocumentBounds;
                     Window1.Current.SnapToGrid = true;
                     Window1.Current.SnapToGuides = true;
                     Window1.Current.SnapToMargins = true;
                     Window1.Current.SnapToDocumentBounds = true;
 
-                    Window1.Current.SnapToGrid = Settings.Default.SnapToGrid;
-                    Window1.Current.SnapToGuides = Settings.Default.SnapToGuides;
-                    Window1.Current.SnapToMargins = Settings.Default.SnapToMargins;
-                    Window1.Current.SnapToDocumentBounds = Settings.Default.SnapToDocumentBounds;
+                    Window1.Current.SnapToGrid = snapToGrid;
+                    Window1.Current.SnapToGuides = snapToGuides;
+                    Window1.Current.SnapToMargins = snapToMargins;
+                    Window1.Current.SnapToDocumentBounds = snapToDocumentBounds;
 
                     Design.ToolManager.Current.DefaultTool = this._selectionAdorner;
                     _selectionAdorner.Selection.UnitCoeff = RegionInfo.CurrentRegion.IsMetric ? Paper.GetUnitCoeff("cm") : Paper.GetUnitCoeff("inch");
@@ -935,14 +937,16 @@ namespace PelbeTro.Comic
             _roiAdorner = new RegionOfInterestAdorner(e.NewValue);
             Color currentColor = ((System.Windows.Media.SolidColorBrush)ComicDocument.Current.PageColor).Color;
             _roiAdorner.Brush = new System.Windows.Media.SolidColorBrush(Color.FromArgb(0xC0, currentColor.R, currentColor.G, currentColor.B));
+            // The saved choices are read first: each set below writes its setting.
+            bool snapToGrid = Settings.Default.SnapToGrid, snapToGuides = Settings.Default.SnapToGuides, snapToMargins = Settings.Default.SnapToMargins, snapToDocumentBounds = Settings.Default.SnapToDocumentBounds;
             Window1.Current.SnapToGrid = true;
             Window1.Current.SnapToGuides = true;
             Window1.Current.SnapToMargins = true;
             Window1.Current.SnapToDocumentBounds = true;
-            Window1.Current.SnapToGrid = Settings.Default.SnapToGrid;
-            Window1.Current.SnapToGuides = Settings.Default.SnapToGuides;
-            Window1.Current.SnapToMargins = Settings.Default.SnapToMargins;
-            Window1.Current.SnapToDocumentBounds = Settings.Default.SnapToDocumentBounds;
+            Window1.Current.SnapToGrid = snapToGrid;
+            Window1.Current.SnapToGuides = snapToGuides;
+            Window1.Current.SnapToMargins = snapToMargins;
+            Window1.Current.SnapToDocumentBounds = snapToDocumentBounds;
             Design.ToolManager.Current.DefaultTool = this._selectionAdorner;
             _selectionAdorner.Selection.UnitCoeff = RegionInfo.CurrentRegion.IsMetric ? Paper.GetUnitCoeff("cm") : Paper.GetUnitCoeff("inch");
             if (GridAdorner != null) _selectionAdorner.Selection.GridSnap = GridAdorner.SquareSize * 0.1;

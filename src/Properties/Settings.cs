@@ -231,6 +231,7 @@ namespace PelbeTro.Comic.Properties
         /// Recently opened projects, most recent first.
         /// </summary>
         [UserScopedSetting]
+        [DefaultSettingValue("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfString xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" />")]
         public StringCollection RecentFiles
         {
             get { return (StringCollection)this["RecentFiles"]; }
