@@ -146,6 +146,42 @@ namespace PelbeTro.Project.Design.Animation
             set { _updated = value; }
         }
 
+        /// <summary>Gets the position along X at the last update.</summary>
+        public double PositionX
+        {
+            get { return _values[0]; }
+        }
+
+        /// <summary>Gets the position along Y at the last update.</summary>
+        public double PositionY
+        {
+            get { return _values[1]; }
+        }
+
+        /// <summary>Gets the rotation at the last update.</summary>
+        public double Rotation
+        {
+            get { return _values[2]; }
+        }
+
+        /// <summary>Gets the scale along X at the last update.</summary>
+        public double ScaleX
+        {
+            get { return _values[3]; }
+        }
+
+        /// <summary>Gets the scale along Y at the last update.</summary>
+        public double ScaleY
+        {
+            get { return _values[4]; }
+        }
+
+        /// <summary>Gets the opacity at the last update.</summary>
+        public double Opacity
+        {
+            get { return _values[5]; }
+        }
+
         #endregion
 
         /// <summary>
