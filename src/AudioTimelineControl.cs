@@ -122,10 +122,25 @@ namespace PelbeTro.Comic
         }
 
         /// <summary>
+        /// Asks for the height of the ruler, the shots and the rows of sounds (one at least).
+        /// </summary>
+        protected override Size MeasureOverride(Size availableSize)
+        {
+            double height = RulerHeight + ShotsHeight + ClipHeight;
+            foreach (KeyValuePair<AudioClip, Rect> pair in GetClipBoxes(new Rect(0, RulerHeight, ActualWidth, ActualHeight)))
+                height = System.Math.Max(height, pair.Value.Bottom + 2);
+            return new Size(0, height);
+        }
+
+        /// <summary>
         /// Draws the shots, then the sounds with their fades; the current shot's sounds stand out.
         /// </summary>
         protected override void OnRenderFrames(DrawingContext drawingContext, Rect area)
         {
+            // The rows change with the sounds, and the first measure has no width to place them
+            // in: the strip asks again when the height it needs changed.
+            if (MeasureOverride(RenderSize).Height != DesiredSize.Height)
+                InvalidateMeasure();
             if (Scene.Current == null)
                 return;
             int[] starts = GetShotStarts();

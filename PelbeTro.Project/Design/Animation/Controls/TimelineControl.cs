@@ -54,6 +54,7 @@ namespace PelbeTro.Project.Design.Animation.Controls
         }
 
         private const double KeySize = 4;
+        private const double RowHeight = 18;
 
         private ObservableCollection<SelectedKey> _selectedKeys = new ObservableCollection<SelectedKey>();
         private AnimationAdorner _animationAdorner;
@@ -179,6 +180,14 @@ namespace PelbeTro.Project.Design.Animation.Controls
         #endregion
 
         #region Rendering and mouse
+
+        /// <summary>
+        /// Asks for the height of the ruler and of a row per channel.
+        /// </summary>
+        protected override Size MeasureOverride(Size availableSize)
+        {
+            return new Size(0, RulerHeight + Actor.ChannelTitles.Length * RowHeight);
+        }
 
         /// <summary>
         /// The row of channel <paramref name="channel"/> in <paramref name="area"/>.
