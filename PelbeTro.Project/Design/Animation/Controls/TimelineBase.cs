@@ -14,8 +14,8 @@ namespace PelbeTro.Project.Design.Animation.Controls
     /// <see cref="TotalFrames"/>, under a ruler of frame numbers or seconds and with a cursor at
     /// <see cref="CurrentFrame"/>. A click or a drag on the ruler moves the cursor, the mouse wheel
     /// zooms around the pointer, and <see cref="IsPlaying"/> plays the frames at
-    /// <see cref="Animation.FramesPerSecond"/>, from the start again after the last, until
-    /// <see cref="Stop"/>.
+    /// <see cref="Animation.FramesPerSecond"/>, from the start again after the last, until it is
+    /// cleared (a pause, where the cursor is) or <see cref="Stop"/> (back to frame 0).
     /// </summary>
     public class TimelineBase : FrameworkElement
     {
@@ -89,7 +89,8 @@ namespace PelbeTro.Project.Design.Animation.Controls
             }
             else
             {
-                timeline.Stop();
+                timeline._timer.Stop();
+                timeline._timer = null;
             }
         }
 
@@ -180,11 +181,6 @@ namespace PelbeTro.Project.Design.Animation.Controls
         /// </summary>
         public void Stop()
         {
-            if (_timer != null)
-            {
-                _timer.Stop();
-                _timer = null;
-            }
             IsPlaying = false;
             CurrentFrame = 0;
         }
