@@ -849,6 +849,11 @@ namespace PelbeTro.Comic
 							actor.envScaY = env;
 						else if (env.Title == "Opacity")
 							actor.envOpacity = env;
+						// The pasted envelope brings its key at time zero, which RestoreKeyZero then
+						// keeps (it clears the flag of an envelope that has none).
+						int channel = Array.IndexOf(Actor.ChannelTitles, env.Title);
+						if (channel >= 0)
+							actor.HasKeyZero[channel] = true;
 					}
 				}
 			}
@@ -906,6 +911,9 @@ namespace PelbeTro.Comic
 						actor.envScaY = env;
 					else if (env.Title == "Opacity")
 						actor.envOpacity = env;
+					int channel = Array.IndexOf(Actor.ChannelTitles, env.Title);
+					if (channel >= 0)
+						actor.HasKeyZero[channel] = true;
 				}
 			}
 		}

@@ -645,13 +645,17 @@ namespace PelbeTro.Comic
                 new ActorEnvelopeChangedAction(
                 selected,
                 63));
-            // A single Smooth key at the current frame is added to the opacity envelope of each
-            // selected figure, after one undo action for all of them is registered.
+            // A Smooth key of its own at the current frame is added to the opacity envelope of
+            // each selected figure, after one undo action for all of them is registered.
             double timeAt = (double)timeline.CurrentFrame / (double)Animation.FramesPerSecond;
-            KeyFrame key = new KeyFrame(timeAt, value);
-            key.IncomingCurve = IncomingCurves.Smooth;
             foreach (Actor actor in selected)
+            {
+                KeyFrame key = new KeyFrame(timeAt, value);
+                key.IncomingCurve = IncomingCurves.Smooth;
                 actor.envOpacity.AddKeyFrame(key);
+                if (timeAt == 0.0)
+                    actor.HasKeyZero[5] = true;
+            }
             // Update is given the current time, so the view reflects the new opacity at this
             // frame.
             Animation.Current.Update(timeAt);
