@@ -7,8 +7,10 @@
 //     <video width="640" height="480" fps="25" vbrQuality="90" avgTimePerFrame="400000"/>
 //     <audio vbrQuality="98" samplesPerSec="44100" sampleSize="10923" avgBytesPerSec="2147483480"/>
 //   </profile>
-// Numbers are written with the invariant culture. EncodingProfile reads the name and the video
-// attributes width, height, fps and vbrQuality (0-100); the rest is kept for the program, which
+// Numbers are written with the invariant culture. EncodingProfile reads the name, the video
+// attributes width, height and vbrQuality (0-100), and the rate: 10,000,000 / avgTimePerFrame (the
+// frame duration in 100-nanosecond units) where the file has it, so that a fractional rate such as
+// 29.97 is kept (the program writes fps rounded), else fps. The rest is kept for the program, which
 // writes the custom profile from CustomProfile._prx by replacing #Name#, #Width#, #Height#, #Fps#,
 // #VideoVbrQuality#, #AvgTimePerFrame#, #AudioVbrQuality#, #SamplesPerSec#, #SampleSize# and
 // #AvgBytesPerSec#.
@@ -40,7 +42,8 @@ namespace PelbeTro.Video.CallBack
             _name = profile.GetAttribute("name");
             _width = int.Parse(video.GetAttribute("width"), CultureInfo.InvariantCulture);
             _height = int.Parse(video.GetAttribute("height"), CultureInfo.InvariantCulture);
-            _fps = double.Parse(video.GetAttribute("fps"), CultureInfo.InvariantCulture);
+            string avgTimePerFrame = video.GetAttribute("avgTimePerFrame");
+            _fps = (avgTimePerFrame.Length > 0) ? 10000000 / double.Parse(avgTimePerFrame, CultureInfo.InvariantCulture) : double.Parse(video.GetAttribute("fps"), CultureInfo.InvariantCulture);
             _vbrQuality = int.Parse(video.GetAttribute("vbrQuality"), CultureInfo.InvariantCulture);
         }
 
