@@ -145,7 +145,7 @@ namespace PelbeTro.Project
         /// Saves the document into the package file <paramref name="filename"/>, which becomes its
         /// file.
         /// </summary>
-        public void Save(string filename)
+        public virtual void Save(string filename)
         {
             using (Package package = Package.Open(filename, FileMode.Create))
                 SaveDocument(filename, package, true);

@@ -80,6 +80,22 @@ namespace PelbeTro.Comic
 
         public bool IsExporting { get => _isExporting; set => _isExporting = value; }
 
+        /// <summary>
+        /// While exporting, writes the copy and leaves the document's file and its need to save as
+        /// they were.
+        /// </summary>
+        public override void Save(string filename)
+        {
+            string documentFile = Filename;
+            bool needToSave = NeedToSave;
+            base.Save(filename);
+            if (IsExporting)
+            {
+                Filename = documentFile;
+                NeedToSave = needToSave;
+            }
+        }
+
         private int _framesPerSecond;
         public int FramesPerSecond { get => _framesPerSecond; set => _framesPerSecond = value; }
 

@@ -61,6 +61,9 @@ namespace PelbeTro.Design
         public static readonly DependencyProperty BackgroundProperty =
             DependencyProperty.Register("Background", typeof(Brush), typeof(Entity), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
 
+        public static readonly new DependencyProperty NameProperty =
+            DependencyProperty.Register("Name", typeof(string), typeof(Entity), new FrameworkPropertyMetadata(string.Empty));
+
         public static readonly DependencyProperty PhotoProperty =
             DependencyProperty.Register("Photo", typeof(Photo), typeof(Entity), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender, OnPhotoChanged));
 
@@ -163,6 +166,19 @@ namespace PelbeTro.Design
         {
             get { return (Brush)GetValue(BackgroundProperty); }
             set { SetValue(BackgroundProperty, value); }
+        }
+
+        /// <summary>
+        /// Gets or sets the name the user gives the entity, kept as typed: unlike
+        /// FrameworkElement.Name, it need not be an identifier. A binding to "Name" finds this
+        /// property before FrameworkElement's; XamlWriter leaves it out, as XAML would register
+        /// it as an identifier.
+        /// </summary>
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+        public new string Name
+        {
+            get { return (string)GetValue(NameProperty); }
+            set { SetValue(NameProperty, value); }
         }
 
         /// <summary>
@@ -470,6 +486,7 @@ namespace PelbeTro.Design
         {
             Type type = GetType();
             element.SetAttribute("Type", type.FullName + ", " + type.Assembly.GetName().Name);
+            element.SetAttribute("Name", Name);
             element.SetAttribute("Position", Position.ToString(CultureInfo.InvariantCulture));
             EntityXml.SetDouble(element, "Width", Width);
             EntityXml.SetDouble(element, "Height", Height);
@@ -507,6 +524,8 @@ namespace PelbeTro.Design
         /// </summary>
         public virtual void Load(Package package, XmlElement element)
         {
+            if (element.HasAttribute("Name"))
+                Name = element.GetAttribute("Name");
             if (element.HasAttribute("Position"))
                 Position = Point.Parse(element.GetAttribute("Position"));
             Width = EntityXml.GetDouble(element, "Width", Width);

@@ -201,7 +201,7 @@ namespace PelbeTro.Design
         public override void Save(Package package, XmlElement element)
         {
             base.Save(package, element);
-            _animations.Save(element);
+            _animations.Save(package, element);
         }
 
         /// <summary>
@@ -210,7 +210,7 @@ namespace PelbeTro.Design
         public override void Load(Package package, XmlElement element)
         {
             base.Load(package, element);
-            _animations.Load(this, element);
+            _animations.Load(package, this, element);
         }
     }
 }

@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO.Packaging;
 using System.Windows;
 using System.Windows.Media;
 using System.Xml;
 using PelbeTro.Design;
+using PelbeTro.Design.Entities;
 using PelbeTro.Math;
 using PelbeTro.Utilities;
 
@@ -338,9 +340,10 @@ namespace PelbeTro.Project.Design.Animation
         /// Writes the shot into <paramref name="element"/>: the frame and lengths as attributes; an
         /// "Actor" child per actor, with the index of its entity and of the entity of the actor it
         /// is placed under (-1 for the container) among the container's entities depth first, the
-        /// channels keyed at time 0, and its envelopes; an "AudioClip" child per sound.
+        /// channels keyed at time 0, and its envelopes; an "AudioClip" child per sound, its file
+        /// saved through <see cref="ReferencedFile"/>.
         /// </summary>
-        public void Save(XmlElement element)
+        public void Save(Package package, XmlElement element)
         {
             element.SetAttribute("PositionX", XmlConvert.ToString(PositionX));
             element.SetAttribute("PositionY", XmlConvert.ToString(PositionY));
@@ -365,7 +368,7 @@ namespace PelbeTro.Project.Design.Animation
             foreach (AudioClip clip in _audioClips)
             {
                 XmlElement xc = AppendChild(element, "AudioClip");
-                xc.SetAttribute("Source", clip.FileName);
+                ReferencedFile.Save(package, xc, "Source", clip.FileName);
                 foreach (string name in s_clipValues)
                     xc.SetAttribute(name, XmlConvert.ToString((double)typeof(AudioClip).GetProperty(name).GetValue(clip, null)));
             }
@@ -381,7 +384,7 @@ namespace PelbeTro.Project.Design.Animation
         /// <summary>
         /// Reads what <see cref="Save"/> wrote, once the container holds its entities.
         /// </summary>
-        public void Load(XmlElement element)
+        public void Load(Package package, XmlElement element)
         {
             PositionX = XmlConvert.ToDouble(element.GetAttribute("PositionX"));
             PositionY = XmlConvert.ToDouble(element.GetAttribute("PositionY"));
@@ -409,7 +412,7 @@ namespace PelbeTro.Project.Design.Animation
             }
             foreach (XmlElement xc in element.SelectNodes("AudioClip"))
             {
-                AudioClip clip = new AudioClip(xc.GetAttribute("Source"));
+                AudioClip clip = new AudioClip(ReferencedFile.Load(package, xc, "Source"));
                 foreach (string name in s_clipValues)
                     typeof(AudioClip).GetProperty(name).SetValue(clip, XmlConvert.ToDouble(xc.GetAttribute(name)), null);
                 _audioClips.Add(clip);

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO.Packaging;
 using System.Xml;
 using PelbeTro.Design;
 
@@ -13,13 +14,13 @@ namespace PelbeTro.Project.Design.Animation
         /// Writes the shots into an "Animations" child of the page's <paramref name="element"/>,
         /// one "Animation" element each.
         /// </summary>
-        public void Save(XmlElement element)
+        public void Save(Package package, XmlElement element)
         {
             XmlElement animations = element.OwnerDocument.CreateElement("Animations");
             foreach (Animation animation in this)
             {
                 XmlElement xa = element.OwnerDocument.CreateElement("Animation");
-                animation.Save(xa);
+                animation.Save(package, xa);
                 animations.AppendChild(xa);
             }
             element.AppendChild(animations);
@@ -29,13 +30,13 @@ namespace PelbeTro.Project.Design.Animation
         /// Replaces the shots with those <see cref="Save"/> wrote into <paramref name="element"/>,
         /// shots of the entities of <paramref name="container"/>, which must hold them already.
         /// </summary>
-        public void Load(ContainerEntity container, XmlElement element)
+        public void Load(Package package, ContainerEntity container, XmlElement element)
         {
             Clear();
             foreach (XmlElement xa in element.SelectNodes("Animations/Animation"))
             {
                 Animation animation = new Animation(container);
-                animation.Load(xa);
+                animation.Load(package, xa);
                 Add(animation);
             }
         }
