@@ -212,12 +212,13 @@ namespace PelbeTro.Photos
         }
 
         /// <summary>
-        /// Applies the effects to the image, which is loaded first when it is not.
+        /// Gives the full image with its effects: a released image or a thumbnail is replaced by
+        /// the full image (see <see cref="Reload"/>), else the effects are applied again.
         /// </summary>
         public void DoEffects()
         {
-            if (_source == null)
-                DoLoadImage();
+            if (_source == null || _loadAsThumbnail)
+                Reload();
             else
                 ApplyEffects();
         }

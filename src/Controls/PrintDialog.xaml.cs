@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Markup;
+using System.Windows.Media;
 using System.Windows.Xps;
 using System.Windows.Xps.Packaging;
 using PelbeTro.Project;
@@ -186,9 +187,11 @@ namespace PelbeTro.Comic.Controls
 					XpsDocumentWriter writer = XpsDocument.CreateXpsDocumentWriter(document);
 
 					FixedDocument doc = new FixedDocument();
+					SetFullQuality(page, true);
 					ComicDocument.Current.PrintPage(page, doc, null, 0.0, false);
 
 					writer.Write(doc);
+					SetFullQuality(page, false);
 
 					document.Close();
 					package.Close();
@@ -217,6 +220,32 @@ namespace PelbeTro.Comic.Controls
 			}));
 		}
 
+
+		/// <summary>
+		/// Gives the pictures of the page's scenes that are not on screen their full quality
+		/// (<paramref name="full"/>) or their thumbnails back, as the designer does when a page
+		/// enters or leaves the artboard; the page on screen is already at full quality.
+		/// </summary>
+		private static void SetFullQuality(Page page, bool full)
+		{
+			foreach (PelbeTro.Design.Entity scene in page.Element.Entities)
+			{
+				if (VisualTreeHelper.GetParent(scene) != null)
+					continue;
+				foreach (PelbeTro.Design.Entity entity in ((PelbeTro.Design.Scene)scene).GetChildren())
+				{
+					if (entity.Photo != null)
+					{
+						if (full)
+							entity.Photo.Reload();
+						else
+							entity.Photo.CleanUp();
+					}
+					else if (entity is PelbeTro.Project.Design.Entities.MetafileEntity)
+						((PelbeTro.Project.Design.Entities.MetafileEntity)entity).IsThumbnail = !full;
+				}
+			}
+		}
 
 		private string _tempFileName;
 		private int _count = 0;
