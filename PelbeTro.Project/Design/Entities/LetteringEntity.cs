@@ -24,15 +24,16 @@ namespace PelbeTro.Project.Design.Entities
 
         /// <summary>
         /// The width of the space <see cref="WrapGrid"/>'s points are in (the entity's width when
-        /// the grid was made); NaN when it is the entity's width.
+        /// the grid was made); NaN when it is the entity's width. A property, as XamlWriter writes
+        /// no field.
         /// </summary>
-        public double _lastWidth = double.NaN;
+        public double _lastWidth { get; set; } = double.NaN;
 
         /// <summary>
         /// The height of the space <see cref="WrapGrid"/>'s points are in; NaN when it is the
         /// entity's height.
         /// </summary>
-        public double _lastHeight = double.NaN;
+        public double _lastHeight { get; set; } = double.NaN;
 
         #region Dependency properties
 
@@ -105,6 +106,16 @@ namespace PelbeTro.Project.Design.Entities
                 pen.LineJoin = PenLineJoin.Round;
                 Pens = new PenCollection(new Pen[] { pen });
             }
+        }
+
+        /// <summary>
+        /// Starts a XAML load, which adds the saved pens to <see cref="Pens"/>: they replace the
+        /// default ones.
+        /// </summary>
+        public override void BeginInit()
+        {
+            base.BeginInit();
+            Pens = new PenCollection();
         }
 
         #region Properties
