@@ -16,6 +16,7 @@ namespace PelbeTro.Utilities
         protected internal object[] _items;
 
         private string _name;
+        private bool _isRepeated;
 
         /// <summary>
         /// Creates an action on a single object. The array holds the object's own type.
@@ -44,13 +45,26 @@ namespace PelbeTro.Utilities
         }
 
         /// <summary>
+        /// Gets or sets whether the action is registered again and again within one edit, as a
+        /// value box registers each change of its value while it is typed in or dragged: only
+        /// such actions merge. An action that records a whole gesture (a drag, a command) leaves
+        /// it false and stays its own step.
+        /// </summary>
+        public bool IsRepeated
+        {
+            get { return _isRepeated; }
+            set { _isRepeated = value; }
+        }
+
+        /// <summary>
         /// Whether this action, registered right after <paramref name="previousAction"/>, can be
         /// folded into it: the previous action already holds the older state, so this one is
-        /// dropped. By default, actions of the same type on the same items merge.
+        /// dropped. By default, repeated actions (<see cref="IsRepeated"/>) of the same type on
+        /// the same items merge.
         /// </summary>
         public virtual bool CanMerge(UndoAction previousAction)
         {
-            if (previousAction == null || previousAction.GetType() != GetType())
+            if (previousAction == null || !_isRepeated || !previousAction._isRepeated || previousAction.GetType() != GetType())
                 return false;
             if (previousAction._items.Length != _items.Length)
                 return false;

@@ -19,6 +19,7 @@ namespace PelbeTro.Utilities
         private ObservableCollection<UndoAction> _undoList = new ObservableCollection<UndoAction>();
         private ObservableCollection<UndoAction> _redoList = new ObservableCollection<UndoAction>();
         private bool _isEnabled = true;
+        private bool _canMerge;
 
         /// <summary>
         /// Raised when an action is registered, undone or redone.
@@ -78,15 +79,17 @@ namespace PelbeTro.Utilities
 
         /// <summary>
         /// Records an action whose change is already made, and empties the redo list. An action
-        /// that can merge with the last one is dropped, the last one keeping the older state.
+        /// that can merge with the last one registered, with no undo or redo since, is dropped,
+        /// the last one keeping the older state.
         /// </summary>
         public void Register(UndoAction action)
         {
             if (!_isEnabled || action == null)
                 return;
             _redoList.Clear();
-            if (_undoList.Count == 0 || !action.CanMerge(_undoList[0]))
+            if (!_canMerge || !action.CanMerge(_undoList[0]))
                 _undoList.Insert(0, action);
+            _canMerge = true;
             OnUndoManagerChanged();
         }
 
@@ -113,6 +116,7 @@ namespace PelbeTro.Utilities
         {
             _undoList.Clear();
             _redoList.Clear();
+            _canMerge = false;
         }
 
         private object[] Move(ObservableCollection<UndoAction> from, ObservableCollection<UndoAction> to)
@@ -121,6 +125,7 @@ namespace PelbeTro.Utilities
                 return null;
             UndoAction action = from[0];
             from.RemoveAt(0);
+            _canMerge = false;
             // The change that Commit makes is not a new step: what a handler of that change
             // registers is ignored.
             bool isEnabled = _isEnabled;

@@ -354,7 +354,10 @@ namespace PelbeTro.Design
         /// Places the entity again when its size changes, as its centre is its position. A change
         /// of a property the user edits (such as from the properties panel) of an entity on a page
         /// is a step of the page's undo history; callers that make such changes within a step of
-        /// their own turn the undo manager off.
+        /// their own turn the undo manager off. A selected entity's step holds the property of
+        /// every selected entity that has it: the panel changes them one after the other, the
+        /// others are not changed yet, and their changes merge with this step, so that one change
+        /// of the selection is one step.
         /// </summary>
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
@@ -364,8 +367,15 @@ namespace PelbeTro.Design
             else if (ParentEntity != null && GetArguments(GetType()).Contains(e.Property))
             {
                 Scene scene = Scene.GetScene(this);
-                if (scene != null)
-                    scene.UndoManager.Register(new PelbeTro.Project.Design.UndoActions.DependencyPropertyAction(this, e.OldValue, e.Property));
+                if (scene == null)
+                    return;
+                Entity[] items = new Entity[] { this };
+                if (scene.SelectedItems.Contains(this))
+                    items = scene.SelectedItems.FindAll(delegate(Entity item) { return GetArguments(item.GetType()).Contains(e.Property); }).ToArray();
+                EntitiesAction action = new EntitiesAction(items, new DependencyProperty[] { e.Property }, e.Property.Name);
+                action.SetOldValue(this, e.OldValue);
+                action.IsRepeated = true;
+                scene.UndoManager.Register(action);
             }
         }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using PelbeTro.Utilities;
@@ -6,7 +7,8 @@ namespace PelbeTro.Design
 {
     /// <summary>
     /// Undoes the change of some dependency properties of several entities at once, as a resize,
-    /// a turn or a lock of the selection; it is built before the change.
+    /// a turn or a lock of the selection, or a value the user edits; it is built before the
+    /// change.
     /// </summary>
     internal class EntitiesAction : UndoAction
     {
@@ -36,11 +38,21 @@ namespace PelbeTro.Design
         }
 
         /// <summary>
-        /// Each resize or turn is its own step.
+        /// Keeps <paramref name="value"/> as the value of the first property that
+        /// <paramref name="entity"/>, already changed, had before the change.
+        /// </summary>
+        internal void SetOldValue(Entity entity, object value)
+        {
+            _values[System.Array.IndexOf(_items, entity), 0] = value;
+        }
+
+        /// <summary>
+        /// Only a repeated change of the same properties of the same entities merges; each resize
+        /// or turn is its own step.
         /// </summary>
         public override bool CanMerge(UndoAction previousAction)
         {
-            return false;
+            return base.CanMerge(previousAction) && ((EntitiesAction)previousAction)._properties.SequenceEqual(_properties);
         }
 
         public override void Commit()

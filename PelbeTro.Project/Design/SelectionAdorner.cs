@@ -420,7 +420,8 @@ namespace PelbeTro.Design
         }
 
         /// <summary>
-        /// Moves the selection with the arrow keys (by 10 with Shift); Escape selects nothing.
+        /// Moves the selection with the arrow keys (by 10 with Shift); Escape selects nothing. The
+        /// moves of a row of key presses, as a held key makes, are one undo step.
         /// </summary>
         protected override void OnKeyDown(KeyEventArgs e)
         {
@@ -454,6 +455,7 @@ namespace PelbeTro.Design
             if (!HasItemsSelected || _currentTask != Task.None)
                 return;
             MoveAction action = new MoveAction(SelectedItems.ToArray());
+            action.IsRepeated = true;
             _selection.Translate(offset);
             Scene.UndoManager.Register(action);
         }

@@ -55,7 +55,7 @@ namespace PelbeTro.Photos
     }
 
     /// <summary>
-    /// Undo step for a change of one parameter of an effect.
+    /// Undo step for a change of one parameter of an effect, registered at each change of it.
     /// </summary>
     public class EffectPropertyChangedAction : UndoAction
     {
@@ -70,6 +70,7 @@ namespace PelbeTro.Photos
             : base(photo)
         {
             Name = name;
+            IsRepeated = true;
             _effect = effect;
             _property = e.Property;
             _value = e.OldValue;

@@ -17,11 +17,12 @@ namespace Comic.Tests
     {
         /// <summary>
         /// Changes the clip as the audio properties do: the action holds the values before the
-        /// change and is registered after it.
+        /// change, is registered after it and is registered again at each change.
         /// </summary>
         private static void Change(UndoManager manager, AudioClip clip, double startTime, double length, string name)
         {
             AudioClipPropertyChangedAction action = new AudioClipPropertyChangedAction(clip, clip.StartTime, clip.Length, clip.FadeIn, clip.FadeOut, clip.MediaStart, clip.Volume, name);
+            action.IsRepeated = true;
             clip.StartTime = startTime;
             clip.Length = length;
             clip.FadeIn = length / 4;

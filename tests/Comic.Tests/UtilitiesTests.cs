@@ -16,11 +16,13 @@ namespace Comic.Tests
     {
         /// <summary>
         /// Moves a clip as the audio timeline does: the program's action holds the values before
-        /// the change and is registered after it.
+        /// the change and is registered after it. A repeated move is one of those that a value
+        /// box registers at each change.
         /// </summary>
-        private static void Move(UndoManager manager, AudioClip clip, double startTime, string name)
+        private static void Move(UndoManager manager, AudioClip clip, double startTime, string name, bool isRepeated = false)
         {
             UndoAction action = new AudioClipPropertyChangedAction(clip, clip.StartTime, clip.Length, clip.FadeIn, clip.FadeOut, clip.MediaStart, clip.Volume, name);
+            action.IsRepeated = isRepeated;
             clip.StartTime = startTime;
             manager.Register(action);
         }
@@ -59,24 +61,38 @@ namespace Comic.Tests
         }
 
         [Fact]
-        public void Register_MergesOnlyTheSameItemsAndSkipsWhileDisabled()
+        public void Register_MergesOnlyRepeatsOfOneEditAndSkipsWhileDisabled()
         {
             UndoManager manager = new UndoManager();
             AudioClip a = new AudioClip("audio://a.wav");
             AudioClip b = new AudioClip("audio://b.wav");
+            // Two drags of the same clip are two steps.
             Move(manager, a, 1, "drag");
             Move(manager, a, 2, "drag");
-            Move(manager, b, 3, "drag");
-            Assert.Equal(2, manager.UndoList.Count);
+            // The repeats of one value edit are one step, which holds the value before the edit;
+            // a drag or another clip starts another one.
+            Move(manager, a, 3, "StartTime", true);
+            Move(manager, a, 4, "StartTime", true);
+            Move(manager, b, 5, "StartTime", true);
+            Assert.Equal(4, manager.UndoList.Count);
+
+            // After an undo, a repeat is a new step.
+            manager.Undo();
+            Move(manager, a, 6, "StartTime", true);
+            Assert.Equal(4, manager.UndoList.Count);
 
             manager.IsEnabled = false;
-            Move(manager, b, 4, "ignored");
+            Move(manager, b, 7, "StartTime", true);
             manager.IsEnabled = true;
-            Assert.Equal(2, manager.UndoList.Count);
+            Assert.Equal(4, manager.UndoList.Count);
 
             manager.Undo();
+            Assert.Equal(4, a.StartTime);
             manager.Undo();
-            Assert.Equal(new double[] { 0, 0 }, new double[] { a.StartTime, b.StartTime });
+            Assert.Equal(2, a.StartTime);
+            manager.Undo();
+            manager.Undo();
+            Assert.Equal(new double[] { 0, 7 }, new double[] { a.StartTime, b.StartTime });
         }
 
         [Fact]
