@@ -12,11 +12,13 @@ using System.Windows.Media.Animation;
 using System.Windows.Input;
 using System.Windows.Data;
 using System.Collections.Specialized;
+using System.ComponentModel;
 
 using PelbeTro.Design;
 using PelbeTro.Project;
 using PelbeTro.Project.Design.Commands;
 using PelbeTro.Project.Design.Animation;
+using PelbeTro.Comic.Modules.Animate;
 using PelbeTro.Controls;
 using PelbeTro.Photos;
 
@@ -73,6 +75,8 @@ namespace PelbeTro.Comic {
 
 			horizontalScrollBar.Scroll += new ScrollEventHandler(horizontalScrollBar_Scroll);
 
+			Animation.ValueChanged += Animation_ValueChanged;
+			AudioClip.ValueChanging += AudioClip_ValueChanging;
 		}
 
 		private void Animate_Loaded(object sender, RoutedEventArgs e) {
@@ -363,6 +367,42 @@ namespace PelbeTro.Comic {
 		#region Undo Manager stuff
 
 		private UndoManager _undoManager = new UndoManager();
+
+		/// <summary>
+		/// The shot values that an AnimationClipPropertyChangedAction holds, in the order of its
+		/// constructor.
+		/// </summary>
+		private static readonly DependencyProperty[] s_clipProperties = {
+			Animation.PositionXProperty, Animation.PositionYProperty, Animation.WidthProperty,
+			Animation.HeightProperty, Animation.TotalFramesProperty, Animation.TransitionDurationProperty };
+
+		/// <summary>
+		/// A change of a value of the shot being edited, made while the current undo manager is
+		/// enabled, is an undo step; the next changes of the same value merge with it.
+		/// </summary>
+		private static void Animation_ValueChanged(object sender, DependencyPropertyChangedEventArgs e) {
+
+			Animation a = (Animation)sender;
+			int index = Array.IndexOf(s_clipProperties, e.Property);
+			if (a != Animation.Current || index < 0 || UndoManager.Current == null)
+				return;
+			// The action takes the values before the change: the changed one is the old value.
+			double[] values = { a.PositionX, a.PositionY, a.Width, a.Height, a.TotalFrames, a.TransitionDuration };
+			values[index] = Convert.ToDouble(e.OldValue);
+			UndoManager.Current.Register(new AnimationClipPropertyChangedAction(a, values[0], values[1], values[2], values[3], (int)values[4], (int)values[5], e.Property.Name) { IsRepeated = true });
+		}
+
+		/// <summary>
+		/// A change of a value of a sound of the shot being edited, made while the current undo
+		/// manager is enabled, is an undo step that keeps all the sound's values as they were; the
+		/// next changes of the same value merge with it.
+		/// </summary>
+		private static void AudioClip_ValueChanging(object sender, PropertyChangingEventArgs e) {
+
+			AudioClip clip = (AudioClip)sender;
+			if (UndoManager.Current != null && Animation.Current != null && Animation.Current.AudioClips.Contains(clip))
+				UndoManager.Current.Register(new AudioClipPropertyChangedAction(clip, clip.StartTime, clip.Length, clip.FadeIn, clip.FadeOut, clip.MediaStart, clip.Volume, e.PropertyName) { IsRepeated = true });
+		}
 
 		public UndoManager UndoManager {
 			get { return _undoManager; }

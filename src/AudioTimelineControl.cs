@@ -184,7 +184,10 @@ namespace PelbeTro.Comic
             if (_dragged != null)
             {
                 double frames = XToFrame(e.GetPosition(this).X) - XToFrame(_dragX);
+                // The drag is one step, registered when it ends.
+                UndoManager.Current.IsEnabled = false;
                 _dragged.StartTime = System.Math.Max(0, _dragStartTime + frames / Animation.FramesPerSecond);
+                UndoManager.Current.IsEnabled = true;
                 InvalidateVisual();
             }
         }

@@ -49,6 +49,22 @@ namespace PelbeTro.Project.Design.Animation
             ((Animation)d).Update();
         }
 
+        /// <summary>
+        /// Raised when a value of any shot changes, with the value it had, so that the program can
+        /// record the change as an undo step.
+        /// </summary>
+        public static event DependencyPropertyChangedEventHandler ValueChanged;
+
+        /// <summary>
+        /// Raises <see cref="ValueChanged"/>.
+        /// </summary>
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnPropertyChanged(e);
+            if (ValueChanged != null)
+                ValueChanged(this, e);
+        }
+
         #endregion
 
         /// <summary>

@@ -24,6 +24,12 @@ namespace PelbeTro.Project.Design.Animation
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
+        /// Raised for any clip before one of its values changes, so that the program can keep the
+        /// values as they were as an undo step.
+        /// </summary>
+        public static event PropertyChangingEventHandler ValueChanging;
+
+        /// <summary>
         /// Creates a clip that plays the whole media file <paramref name="fileName"/> (a file
         /// manager path or a local path), whose length is read from the file; it is 0 when the file
         /// cannot be opened for playback.
@@ -149,6 +155,8 @@ namespace PelbeTro.Project.Design.Animation
         {
             if (field != value)
             {
+                if (ValueChanging != null)
+                    ValueChanging(this, new PropertyChangingEventArgs(name));
                 field = value;
                 if (PropertyChanged != null)
                     PropertyChanged(this, new PropertyChangedEventArgs(name));
