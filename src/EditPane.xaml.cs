@@ -814,8 +814,8 @@ namespace PelbeTro.Comic
         }
 
         /// <summary>
-        /// Any tool deactivation clears the generated options and hides the plugin group. Edit
-        /// tools also bring the selection adorner back.
+        /// Any tool deactivation clears the generated options and hides the plugin group unless it
+        /// lists plug-ins. Edit tools also bring the selection adorner back.
         /// </summary>
         private void OnToolDeactivated(object sender, EventArgs e)
         {
@@ -826,7 +826,8 @@ namespace PelbeTro.Comic
             }
 
             options.Children.Clear();
-            pluginGroup.Visibility = Visibility.Collapsed;
+            if (_plugins.Count == 0)
+                pluginGroup.Visibility = Visibility.Collapsed;
         }
 
         /// <summary>
@@ -889,19 +890,22 @@ namespace PelbeTro.Comic
 
         /// <summary>
         /// Moves the dropped entity before, after or into the item it was dropped on, or into the
-        /// scene for the empty area, as the CanDrop handlers below allowed.
+        /// scene for the empty area, as the CanDrop handlers below allowed. It keeps its place on
+        /// the page.
         /// </summary>
         private void sceneGraph_CollectionChanged(object sender, DragListBoxCollectionChangedEventArgs e)
         {
             Entity source = e.DragItem.DataContext as Entity;
             Entity target = (e.DropItem == null) ? Scene.Current : e.DropItem.DataContext as Entity;
             Entity parent = (e.Into || target.ParentEntity == null) ? target : target.ParentEntity;
-            if (source.ParentEntity == null || source == parent)
+            Entity oldParent = source.ParentEntity;
+            if (oldParent == null || source == parent)
                 return;
             Scene.Current.UndoManager.Register(new PelbeTro.Comic.Modules.Edition.EntityParentChangedAction(source,
                 StringTableHelper.GetString(typeof(PelbeTro.Project.Design.UndoActions.MoveAction), "move")));
-            source.ParentEntity.Children.Remove(source);
+            oldParent.Children.Remove(source);
             parent.Children.Insert((parent == target) ? parent.Children.Count : parent.Children.IndexOf(target) + (e.After ? 1 : 0), source);
+            PelbeTro.Comic.Modules.Edition.EntityParentChangedAction.KeepPlace(source, oldParent);
         }
 
         /// <summary>

@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Media;
 using PelbeTro.Design;
 using PelbeTro.Utilities;
 
@@ -24,8 +26,8 @@ namespace PelbeTro.Comic.Modules.Edition
         }
 
         /// <summary>
-        /// Puts the entity back at the kept place and keeps the one it leaves, so that the next
-        /// call redoes the move.
+        /// Puts the entity back at the kept place, where it keeps its place on the page, and keeps
+        /// the one it leaves, so that the next call redoes the move.
         /// </summary>
         public override void Commit()
         {
@@ -34,8 +36,24 @@ namespace PelbeTro.Comic.Modules.Edition
             int index = parent.Children.IndexOf(item);
             parent.Children.RemoveAt(index);
             _parent.Children.Insert(_index, item);
+            KeepPlace(item, parent);
             _parent = parent;
             _index = index;
+        }
+
+        /// <summary>
+        /// Places <paramref name="item"/>, just moved out of <paramref name="oldParent"/> into
+        /// another container, where it was on the page: its centre, turn and scale in the old
+        /// container are carried into the new one.
+        /// </summary>
+        public static void KeepPlace(Entity item, Entity oldParent)
+        {
+            Matrix matrix = ((Transform)oldParent.TransformToVisual(item.ParentEntity)).Value;
+            Vector axis = matrix.Transform(new Vector(1.0, 0.0));
+            item.Position = matrix.Transform(item.Position);
+            item.Rotation += Vector.AngleBetween(new Vector(1.0, 0.0), axis);
+            item.ScaleX *= axis.Length;
+            item.ScaleY *= matrix.Transform(new Vector(0.0, 1.0)).Length;
         }
     }
 }
