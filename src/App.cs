@@ -224,8 +224,8 @@ namespace PelbeTro.Comic
 			try
 			{
 				AppendLine("RunTheApp");
-				Window1 window1 = UnityServiceLocator.Current.Resolve<Window1>();
-				app.Run(window1);
+				app.StartupUri = new Uri("WelcomeWindow.xaml", UriKind.Relative);
+				app.Run();
 			}
 			catch (Exception e)
 			{

@@ -90,7 +90,7 @@ namespace PelbeTro.Comic
       Window1 main;
       try
       {
-        main = new Window1();
+        main = UnityServiceLocator.Current.Resolve<Window1>();
       }
       catch(Exception)
       {
