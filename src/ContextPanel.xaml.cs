@@ -277,6 +277,7 @@ namespace PelbeTro.Comic
 
                 TextBlock l = null;
                 e = Scene.Current.SelectedItems[0];
+                _lastEntity = e;
 
 
                 // A property editor is offered only for public static fields (the dependency

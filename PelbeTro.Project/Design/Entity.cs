@@ -275,6 +275,30 @@ namespace PelbeTro.Design
         }
 
         /// <summary>
+        /// Starts a XAML load: the values kept for the entity's type give way, so that it gets
+        /// exactly the values read.
+        /// </summary>
+        public override void BeginInit()
+        {
+            base.BeginInit();
+            ClearDefaultValues();
+        }
+
+        /// <summary>
+        /// Clears the values the constructor took from the type's kept values; an entity read back
+        /// gets only its saved ones.
+        /// </summary>
+        private void ClearDefaultValues()
+        {
+            Dictionary<DependencyProperty, object> values;
+            if (s_defaultValues.TryGetValue(GetType(), out values))
+            {
+                foreach (DependencyProperty property in values.Keys)
+                    ClearValue(property);
+            }
+        }
+
+        /// <summary>
         /// Returns the properties of <paramref name="type"/> that the user edits: those whose
         /// field is marked with an ArgumentAttribute.
         /// </summary>
@@ -602,6 +626,7 @@ namespace PelbeTro.Design
         {
             Type type = Type.GetType(element.GetAttribute("Type"), true);
             Entity entity = (Entity)Activator.CreateInstance(type);
+            entity.ClearDefaultValues();
             entity.Load(package, element);
             return entity;
         }
