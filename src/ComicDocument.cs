@@ -6,6 +6,7 @@ using System.Xml;
 using PelbeTro.Utilities;
 using PelbeTro.IO;
 using PelbeTro.Utilities.Helpers;
+using PelbeTro.Utilities.Extensions;
 using PelbeTro.Project;
 using PelbeTro.Project.Design.Animation;
 using System.IO.Packaging;
@@ -378,8 +379,8 @@ namespace PelbeTro.Comic
                     {
                         var node = (XmlElement)elt.ChildNodes[k];
                         AudioClip clip = null;
-                        // Clips are only restored in reference mode; otherwise clip stays null and
-                        // embedded clips are skipped.
+                        // In reference mode a clip plays its source file; an embedded clip plays a
+                        // temporary copy of its package part.
                         if (Design.Entity.SerializePhotoAsReference)
                         {
                             var filename = node.GetAttribute("Source");
@@ -407,6 +408,16 @@ namespace PelbeTro.Comic
                                 }
                             }
                             clip = new AudioClip(filename);
+                        }
+                        else
+                        {
+                            var uri = new Uri(node.GetAttribute("Source"), UriKind.Relative);
+                            var tempFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + System.IO.Path.GetExtension(uri.OriginalString));
+                            using (Stream source = package.GetPart(uri).GetStream(FileMode.Open, FileAccess.Read))
+                            using (Stream target = System.IO.File.Create(tempFile))
+                                source.CopyTo(target);
+                            Application.Current.AddTemporaryFile(tempFile);
+                            clip = new AudioClip(tempFile);
                         }
 
                         if (clip != null)
