@@ -363,9 +363,9 @@ namespace PelbeTro.Comic
                 // For files lacking stored page size, the first scene's size divided by the unit
                 // coefficient gives the zone size; this needs at least one element.
                 var s = new Size();
-                s.Width = DocElements[0].Entities[0].Width / ComicDocument.Current.Paper.GetUnitCoeff();
-                s.Height = DocElements[0].Entities[0].Height / ComicDocument.Current.Paper.GetUnitCoeff();
-                Paper.Size = Paper.Zones[0].Element.Size;
+                s.Width = DocElements[0].Entities[0].Width / Paper.GetUnitCoeff();
+                s.Height = DocElements[0].Entities[0].Height / Paper.GetUnitCoeff();
+                Paper.Size = s;
                 Paper.Zones[0].Element.Size = s;
                 Paper = Paper;
             }
@@ -566,6 +566,9 @@ namespace PelbeTro.Comic
                     PelbeTro.EditionModule.Singleton.artboard.Content = null;
                 }
 
+                // A failure of the dialog is thrown again, with its stack trace, once the scenes
+                // and the artboard are restored.
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo error = null;
                 try
                 {
                     status.Owner = Application.Current.MainWindow;
@@ -574,7 +577,7 @@ namespace PelbeTro.Comic
                 }
                 catch (Exception ex)
                 {
-                    throw ex;
+                    error = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex);
                 }
 
                 // After encoding, clipping and vector mode are turned back off for every scene.
@@ -600,7 +603,7 @@ namespace PelbeTro.Comic
                     PelbeTro.EditionModule.Singleton.artboard.Content = previousContent;
                     // On the edition artboard, animation state left by encoding is reset: each
                     // entity gets its edit opacity and an identity model matrix.
-                    foreach (var element in Current.DocElements)
+                    foreach (var element in DocElements)
                     {
                         var docScene = element as DocElement;
                         var scene = (ComicScene)docScene.Entities[0];
@@ -611,6 +614,8 @@ namespace PelbeTro.Comic
                         }
                     }
                 }
+                if (error != null)
+                    error.Throw();
             }
         }
     }
