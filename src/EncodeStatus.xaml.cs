@@ -627,7 +627,17 @@ namespace PelbeTro.Comic
             // callbacks.
             ThreadPool.QueueUserWorkItem(delegate
             {
-                bool result = anim.Encode(FileName, profil);
+                // A failure of the encoder closes the window as cancelled and is shown to the user.
+                bool result = false;
+                Exception error = null;
+                try
+                {
+                    result = anim.Encode(FileName, profil);
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
                 anim.Dispose();
                 // This is set before DialogResult closes the window, so OnClosing lets that close
                 // go through.
@@ -635,6 +645,8 @@ namespace PelbeTro.Comic
                 Dispatcher.Invoke(DispatcherPriority.Normal, new Action(delegate()
                 {
                     DialogResult = result;
+                    if (error != null)
+                        Window1.Current.ShowMessageBox(error.Message, MessageBoxButton.OK);
                 }));
                 if (TaskbarManager.IsPlatformSupported)
                 {
@@ -952,12 +964,23 @@ namespace PelbeTro.Comic
 
             ThreadPool.QueueUserWorkItem(delegate
             {
-                bool result = anim.Encode(FileName, profil);
+                bool result = false;
+                Exception error = null;
+                try
+                {
+                    result = anim.Encode(FileName, profil);
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
                 anim.Dispose();
                 _encodingFinished = true;
                 Dispatcher.Invoke(DispatcherPriority.Normal, new Action(delegate()
                 {
                     DialogResult = result;
+                    if (error != null)
+                        Window1.Current.ShowMessageBox(error.Message, MessageBoxButton.OK);
                 }));
                 if (TaskbarManager.IsPlatformSupported)
                 {
