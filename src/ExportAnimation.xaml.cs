@@ -93,8 +93,9 @@ namespace PelbeTro.Comic
           break;
       }
       profile = profile.Replace("#VideoVbrQuality#", _videoQuality.Value.ToString());
-      // The frame duration is in 100-nanosecond units, for example 10000000 / 25 = 400000.
-      profile = profile.Replace("#AvgTimePerFrame#", ConverterHelper.ToString(10000000 / _fps.Value));
+      // The frame duration is a whole count of 100-nanosecond units, for example 10000000 / 25 =
+      // 400000, and 10000000 / 29.97 rounds to 333667.
+      profile = profile.Replace("#AvgTimePerFrame#", ConverterHelper.ToString(System.Math.Round(10000000 / _fps.Value)));
                   
       // The template is read with the default encoding and written back as UTF-16.
       File.WriteAllText(outputFile, profile, Encoding.Unicode); // UTF8 2 UTF16
@@ -432,9 +433,9 @@ namespace PelbeTro.Comic
       SaveFileDialog fd = new SaveFileDialog();
       if (this.fileName.Text.Length > 0) fd.FileName = this.fileName.Text;
 
-      fd.Filter = "WMV (*.wmv)|*.wmv";
-      // Only one filter is defined, so an index of 1 (MP4) points past the WMV-only filter list.
-      fd.FilterIndex = this._format.SelectedIndex;
+      fd.Filter = "WMV (*.wmv)|*.wmv|MP4 (*.mp4)|*.mp4";
+      // The filter index counts from 1, so it is the format's index plus one.
+      fd.FilterIndex = this._format.SelectedIndex + 1;
 
       fd.RestoreDirectory = true;
 
@@ -469,18 +470,18 @@ namespace PelbeTro.Comic
         string oldFilename = fileName.Text;
         if (_format.SelectedIndex == 1)
         {
-          // Only the first occurrence of the extension is swapped. The dot is kept and the three
+          // Only the extension at the end of the name is swapped. The dot is kept and the three
           // letters after it are replaced.
-          int index = oldFilename.IndexOf(".wmv", StringComparison.InvariantCultureIgnoreCase);
-          if (index != -1)
+          int index = oldFilename.LastIndexOf(".wmv", StringComparison.InvariantCultureIgnoreCase);
+          if (index != -1 && index == oldFilename.Length - 4)
           {
              oldFilename = oldFilename.Remove(index + 1, 3).Insert(index + 1, "mp4");
           }
         }
         else
         {
-          int index = oldFilename.IndexOf(".mp4", StringComparison.InvariantCultureIgnoreCase);
-          if (index != -1)
+          int index = oldFilename.LastIndexOf(".mp4", StringComparison.InvariantCultureIgnoreCase);
+          if (index != -1 && index == oldFilename.Length - 4)
           {
             oldFilename = oldFilename.Remove(index + 1, 3).Insert(index + 1, "wmv");
           }
