@@ -171,10 +171,13 @@ namespace PelbeTro.Comic.Controls
 
 		public void Print(Page page)
 		{
+			// From here until its writing completes, a page is being printed.
+			_printing = true;
 			// Runs on the UI thread because it reads text blocks and the print queue created
 			// there.
 			System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new NoArgumentDelegate(delegate
 			{
+				Package package = null;
 				try
 				{
 					string temp = _title;
@@ -182,7 +185,7 @@ namespace PelbeTro.Comic.Controls
 					// Each page is first written to its own temporary XPS file, then that file is
 					// sent to the printer.
 					_tempFileName = System.IO.Path.GetTempFileName();
-					Package package = Package.Open(_tempFileName, FileMode.Create);
+					package = Package.Open(_tempFileName, FileMode.Create);
 					XpsDocument document = new XpsDocument(package);
 					XpsDocumentWriter writer = XpsDocument.CreateXpsDocumentWriter(document);
 
@@ -208,7 +211,8 @@ namespace PelbeTro.Comic.Controls
 				catch (Exception)
 				{
 					// After a failure the remaining pages are dropped and only the finish request
-					// is left, so the dialog still closes.
+					// is left, so the dialog still closes; the page's temporary file is closed and
+					// deleted.
 					Window1.Current.ShowMessageBox(StringTableHelper.GetString("/StringTable.xaml", "PrintError"), MessageBoxButton.OK);
 					lock (s_syncObject)
 					{
@@ -216,6 +220,11 @@ namespace PelbeTro.Comic.Controls
 						s_queue.Enqueue(new FinishPrintRequest(this));
 					}
 					s_event.Set();
+					if (package != null)
+					{
+						package.Close();
+						System.IO.File.Delete(_tempFileName);
+					}
 				}
 			}));
 		}
@@ -249,10 +258,22 @@ namespace PelbeTro.Comic.Controls
 
 		private string _tempFileName;
 		private int _count = 0;
+		private bool _printing;
 
 		private void writer_WritingCompleted(object sender, WritingCompletedEventArgs e)
 		{
 			System.IO.File.Delete(_tempFileName);
+			_printing = false;
+			// A job that failed or was cancelled drops the remaining pages, as a failed page does.
+			if (e.Error != null || e.Cancelled)
+			{
+				Window1.Current.ShowMessageBox(StringTableHelper.GetString("/StringTable.xaml", "PrintError"), MessageBoxButton.OK);
+				lock (s_syncObject)
+				{
+					s_queue.Clear();
+					s_queue.Enqueue(new FinishPrintRequest(this));
+				}
+			}
 			// _count is the number of pages done; the label shows the next page, e.g. after 2
 			// pages it reads 3.
 			progress.Value = ++_count;
@@ -265,11 +286,12 @@ namespace PelbeTro.Comic.Controls
 			lock (s_syncObject)
 			{
 				// Pending pages are dropped but the finish request is kept, so the dialog closes
-				// after the page already being printed.
+				// after the page already being printed: its completion wakes the worker.
 				s_queue.Clear();
 				s_queue.Enqueue(new FinishPrintRequest(this));
 			}
-			s_event.Set();
+			if (!_printing)
+				s_event.Set();
 		}
 	}
 }
