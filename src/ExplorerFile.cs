@@ -25,6 +25,9 @@ namespace PelbeTro.Comic
         private static readonly AutoResetEvent _largeImageEvent = new AutoResetEvent(false);
         private static Thread[] _largeImageThread;
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         private static BitmapImage _hourGlass = new BitmapImage(new Uri("pack://application:,,,/" + typeof(ExplorerFile).Assembly.FullName + ";Component/Images/HourGlass.png"));
 
         private bool _canDelete = false;
@@ -116,7 +119,7 @@ namespace PelbeTro.Comic
                     using (Stream stream = FileManager.Current.Read(Path))
                     {
 
-                        if (new Regex(@"^.+\.((xaml)|(kbd)|(chr)|(prop)|(emf))$", RegexOptions.IgnoreCase).IsMatch(Path))
+                        if (new Regex(@"^.+\.((xaml)|(kbd)|(chr)|(prop))$", RegexOptions.IgnoreCase).IsMatch(Path))
                         {
                         }
 
@@ -137,11 +140,17 @@ namespace PelbeTro.Comic
                             var imageHeight = (int)System.Math.Round(metafile.PhysicalDimension.Height * scale);
 
                             var bitmap = new System.Drawing.Bitmap(metafile, imageWidth, imageHeight);
+                            var hBitmap = bitmap.GetHbitmap();
                             var bmpSrc = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                                    bitmap.GetHbitmap(),
+                                    hBitmap,
                                     IntPtr.Zero,
                                     System.Windows.Int32Rect.Empty,
                                     System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                            // The bitmap source holds its own copy of the pixels: the GDI bitmap,
+                            // the bitmap and the metafile are released here.
+                            DeleteObject(hBitmap);
+                            bitmap.Dispose();
+                            metafile.Dispose();
 
                             thumbnail = new WriteableBitmap(bmpSrc);
                             thumbnail.Freeze();
@@ -216,6 +225,15 @@ namespace PelbeTro.Comic
                 catch (Exception)
                 {
                 }
+            }
+
+            // A file that gives no thumbnail (unreadable, or of a type not drawn here) gets a blank
+            // one: left null, the hourglass would stay and each read of Thumbnail would queue it
+            // again.
+            if (thumbnail == null)
+            {
+                thumbnail = new WriteableBitmap(48, 48, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null);
+                thumbnail.Freeze();
             }
 
             // set value
