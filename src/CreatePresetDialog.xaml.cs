@@ -123,9 +123,9 @@ namespace PelbeTro.Comic
 
         private void create_Click(object sender, RoutedEventArgs e)
         {
-            // An empty name is not saved. It is reset to the default and the dialog stays open for
-            // editing.
-            if (presetName.Text == "")
+            // An empty name, or one that a file name cannot hold (a separator, a colon...), is not
+            // saved. It is reset to the default and the dialog stays open for editing.
+            if (presetName.Text == "" || presetName.Text.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             {
                 presetName.Text = StringTableHelper.GetString(typeof(CreatePresetDialog), "untitledPreset");
                 presetName.Focus();
