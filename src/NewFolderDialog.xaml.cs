@@ -38,7 +38,7 @@ namespace PelbeTro.Comic
         { 
             // Assigning Text inside its own TextChanged handler raises the event again; the next
             // pass finds nothing to replace, which ends the recursion.
-            foreach (char c in Path.GetInvalidPathChars())
+            foreach (char c in Path.GetInvalidFileNameChars())
                 folderName.Text = folderName.Text.Replace(c, '-');
         }
 
@@ -77,9 +77,9 @@ namespace PelbeTro.Comic
                 // Create folder.
                 string presetDir = Path.Combine(Infos.LocalAppDataDirectory, "Animation Presets");
                 string folderPath = Path.Combine(presetDir, folderName.Text);
-                // Only a directory counts as existing; the dialog stays open so the user can pick
-                // another name.
-                if (Directory.Exists(folderPath))
+                // A folder or a file of that name counts as existing; the dialog stays open so the
+                // user can pick another name.
+                if (Directory.Exists(folderPath) || File.Exists(folderPath))
                     Window1.Current.ShowMessageBox(StringTableHelper.GetString(typeof(CreatePresetDialog), "folderAlreadyExists"), MessageBoxButton.OK);
                 else
                 {
