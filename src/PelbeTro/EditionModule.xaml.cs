@@ -768,8 +768,8 @@ namespace PelbeTro
         public static void DeletePageCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
             EditionModule module = ((Window1)sender).editionModule;
-            // At least one page must always remain.
-            e.CanExecute = ComicDocument.Current.DocElements.Count > 1;
+            // At least one page must always remain, and a page must be selected.
+            e.CanExecute = ComicDocument.Current.DocElements.Count > 1 && module.SelectedPageIndex >= 0;
             e.Handled = true;
         }
 
@@ -811,6 +811,9 @@ namespace PelbeTro
         private void duplicatePage_Click(object sender, RoutedEventArgs e)
         {
             DocElement page = SelectedPage;
+            // With no page selected there is nothing to copy.
+            if (page == null)
+                return;
 
             DocElement newPage = ComicDocument.Current.AddElement();
 
@@ -865,9 +868,8 @@ namespace PelbeTro
         public static void MoveDownCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
             EditionModule module = ((Window1)sender).editionModule;
-            // Enabled only when the selected page is not the last. A -1 index counts as movable
-            // here.
-            e.CanExecute = module.SelectedPageIndex < ComicDocument.Current.DocElements.Count - 1;
+            // Enabled only when a page is selected and it is not the last.
+            e.CanExecute = module.SelectedPageIndex >= 0 && module.SelectedPageIndex < ComicDocument.Current.DocElements.Count - 1;
             e.Handled = true;
         }
 
