@@ -235,9 +235,9 @@ namespace PelbeTro.Comic
 
 				string message = StringTableHelper.GetString("/StringTable.xaml", "EncounteredProblem");
 				message = string.Format(message, Infos.GetApplicationName());
-				// Window1.Current must already exist here; if the failure happened before the main
-				// window was created, this call can throw out of Main.
-				if (Window1.Current.ShowMessageBox(message, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+				// A failure before the main window was created leaves no project to save: the
+				// error stays logged only.
+				if (Window1.Current != null && Window1.Current.ShowMessageBox(message, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
 				{
 					string filename;
 					if (ComicDocument.Current.Filename != null && ComicDocument.Current.Filename.Length > 0)
