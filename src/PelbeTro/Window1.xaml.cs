@@ -642,10 +642,12 @@ namespace PelbeTro
 
             ADOX.CatalogClass catalog = new ADOX.CatalogClass();
             PelbeTro.Comic.App.AppendLine("ADOX.CatalogClass");
-            catalog.Create("Provider=Microsoft.Jet.OLEDB.4.0;" +
+            object catalogConnection = catalog.Create("Provider=Microsoft.Jet.OLEDB.4.0;" +
                     "Data Source=" + path + ";" +
                     "Jet OLEDB:Engine Type=5; " +
                     "Jet OLEDB:Database Password=");
+            // Create leaves the catalog's connection open, which keeps the file locked.
+            catalogConnection.GetType().InvokeMember("Close", System.Reflection.BindingFlags.InvokeMethod, null, catalogConnection, null);
 
             PelbeTro.Comic.App.AppendLine("Catalog created.");
 
@@ -674,6 +676,10 @@ namespace PelbeTro
             catch (Exception e)
             {
                 PelbeTro.Comic.App.AppendLine("!!! OleDbConnectionException:" + e.Message);
+                // A file without its tables would stop the next start from creating them, so it is
+                // removed; the pool first lets go of the connections that keep it open.
+                OleDbConnection.ReleaseObjectPool();
+                File.Delete(path);
             }
         }
 
@@ -1728,6 +1734,13 @@ namespace PelbeTro
                     }
                 }
 
+                // Without a page template no page can be laid out: the current document is kept.
+                if (templates.Count == 0)
+                {
+                    this.Cursor = oldCursor;
+                    return;
+                }
+
                 PelbeTro.Utilities.SFMT mr = new PelbeTro.Utilities.SFMT();
 
                 List<PelbeTro.Comic.PanelEntity> panels = new List<PelbeTro.Comic.PanelEntity>();
@@ -1848,6 +1861,11 @@ namespace PelbeTro
 
                     panel.Children.Add(rectangle);
                 }
+
+                // With no image among the chosen files the album starts with one empty page, as a
+                // new project does.
+                if (_document.DocElements.Count == 0)
+                    _document.AddElement();
 
                 pages.ItemsSource = _document.DocElements;
                 pages.SelectedIndex = 0;
@@ -2074,8 +2092,8 @@ namespace PelbeTro
                 string newFilePath = commonDlg.FileName;
 
                 System.IO.FileStream saveFileStream = null;
-                string saveExtension = System.IO.Path.GetExtension(newFilePath);
-                if (saveExtension.Contains(".jpg") || saveExtension.Contains(".jpeg"))
+                string saveExtension = System.IO.Path.GetExtension(newFilePath).ToLowerInvariant();
+                if (saveExtension.Contains(".jpg") || saveExtension.Contains(".jpeg") || saveExtension == ".jpe")
                 {
                 }
                 else
