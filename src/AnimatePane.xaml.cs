@@ -87,7 +87,7 @@ namespace PelbeTro.Comic
 				int index = Scene.Current.Animations.IndexOf(animatePanel.clips.SelectedItem as Animation);
                 // Moving forward needs at least two clips and a selection that is not already
                 // last.
-                e.CanExecute = Animate.Current.artboard.EditMode == AnimationDesigner.AnimateEditMode.EditMotions && Scene.Current.Animations.Count > 1 && index < Scene.Current.Animations.Count - 1;
+                e.CanExecute = Animate.Current.artboard.EditMode == AnimationDesigner.AnimateEditMode.EditMotions && Scene.Current.Animations.Count > 1 && index >= 0 && index < Scene.Current.Animations.Count - 1;
             }
 			e.Handled = true;
 		}
