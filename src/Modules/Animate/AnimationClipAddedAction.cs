@@ -57,8 +57,10 @@ namespace PelbeTro.Comic.Modules.Animate
             }
             else
             {
-                // Clips are reinserted in item order at their saved indices, and _add is flipped
+                // Clips are reinserted at their saved indices, lowest first so that each insert
+                // lands where it was with the clips before it already back, and _add is flipped
                 // after each Commit so the action alternates between removing and restoring.
+                Array.Sort(_order, _items);
                 for (int n = 0; n < _items.Length; n++)
                 {
                     _scene.Animations.Insert(_order[n], (Animation)_items[n]);

@@ -31,13 +31,14 @@ namespace PelbeTro.Comic.Modules.Animate
     }
     public override void Commit()
     {
+      Array.Sort(_order, _items);
       int[] save = SaveOrder();
 
       foreach (Project.Design.Animation.Animation a in _items)
         _scene.Animations.Remove(a);
 
-      // Inserts run in item order, so an index is taken against a list already holding the earlier
-      // reinserted clips.
+      // The items are sorted by their target index above, so each insert is taken against a list
+      // already holding the clips that go before it.
       for (int i = 0; i < _items.Length; ++i)
         _scene.Animations.Insert(_order[i], _items[i] as Project.Design.Animation.Animation);
 
