@@ -202,13 +202,16 @@ namespace PelbeTro.Controls
             Pen blackPen = new Pen(Brushes.Black, 1);
             Pen grayPen = new Pen(new SolidColorBrush(Color.FromArgb(64, 0, 0, 0)), 1);
             // The bottom 25 pixels are reserved for the time ruler's ticks and labels, so the grid
-            // area ends above them.
+            // area ends above them; a control no higher than that, or with no width, has no grid.
+            if (ActualHeight <= 25 || ActualWidth <= 0)
+                return;
             Rect rectFull = new Rect(0, 0, ActualWidth, ActualHeight - 25);
             Rect rect = rectFull;
             rect.Inflate(-25, -25);
 
             // These are candidate grid steps. The first step whose on-screen spacing reaches 50
-            // pixels is used, and it is divided into 5 minor steps.
+            // pixels is used (the largest one when none does), and it is divided into 5 minor
+            // steps.
             int[] subdivs = new int[] { 1, 2, 5, 10, 20, 50, 100, 200, 500, 1000, 2000, 5000, 10000, 20000, 50000 };
 
             drawingContext.DrawLine(blackPen, new Point(0, rectFull.Bottom), new Point(ActualWidth, rectFull.Bottom));
@@ -227,7 +230,7 @@ namespace PelbeTro.Controls
             // to reach 50, giving minor lines about 10.8 px apart.
             double scale = contRect.Height / displayRect.Height;
             int i = 0;
-            while (scale * subdivs[i] < 50) i++;
+            while (i < subdivs.Length - 1 && scale * subdivs[i] < 50) i++;
             double subdivision = scale * subdivs[i] / 5;
             double fullstepdown, fullstepup;
             // Integer division truncates toward zero, so each sign needs its own rounding.
@@ -268,7 +271,7 @@ namespace PelbeTro.Controls
             }
             double tscale = contRect.Width / displayRect.Width;
             int tx = 0;
-            while (tscale * subdivs[tx] < 50)
+            while (tx < subdivs.Length - 1 && tscale * subdivs[tx] < 50)
                 tx++;
             double tsubdiv = tscale * subdivs[tx] / 5;
             cc = svalue = 0;

@@ -487,8 +487,8 @@ namespace PelbeTro.Comic
 
 		protected override void OnRender( DrawingContext drawingContext )
 		{
-			//	avoid drawing before onloaded
-			if(ActualWidth == 0 || ActualHeight == 0)
+			//	avoid drawing before onloaded, or with no room above the bottom 25 pixels
+			if(ActualWidth == 0 || ActualHeight < 25)
 				return;
 
 			//	capture mouse
