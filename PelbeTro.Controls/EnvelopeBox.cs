@@ -233,10 +233,12 @@ namespace PelbeTro.Controls
             while (i < subdivs.Length - 1 && scale * subdivs[i] < 50) i++;
             double subdivision = scale * subdivs[i] / 5;
             double fullstepdown, fullstepup;
-            // Integer division truncates toward zero, so each sign needs its own rounding.
-            // Non-negative values are rounded up and negative values are rounded down by adding or
-            // subtracting step-1. For example, a MinValue of 0 with a step of 20 gives an upper
-            // bound of 0 and a lower bound of -20.
+            // Integer division truncates toward zero, so each sign needs its own rounding. The
+            // upper bound is the first multiple of the step at or above the value: non-negative
+            // values are rounded up by adding step-1, and negative values, which truncation rounds
+            // up already, have a whole step subtracted to give the lower bound. For example, a
+            // MinValue of 0 with a step of 20 gives an upper bound of 0 and a lower bound of -20,
+            // and a MinValue of -20 gives -20 and -40.
             if (MinValue >= 0)
             {
                 fullstepup = (int)(MinValue + (subdivs[i] - 1)) / subdivs[i] * subdivs[i];
@@ -244,12 +246,12 @@ namespace PelbeTro.Controls
             }
             else
             {
-                fullstepdown = (int)(MinValue - (subdivs[i] - 1)) / subdivs[i] * subdivs[i];
+                fullstepdown = (int)(MinValue - subdivs[i]) / subdivs[i] * subdivs[i];
                 fullstepup = fullstepdown + subdivs[i];
             }
-            // pos is MinValue's fraction of the way through its major step, from 0 to 1. cc counts
-            // minor steps so that every fifth one lands on a major line. koor is the sub-pixel
-            // offset of the first line.
+            // pos is MinValue's fraction of the way through its major step, above 0 and up to 1.
+            // cc counts minor steps so that every fifth one lands on a major line. koor is the
+            // sub-pixel offset of the first line.
             double pos = (MinValue - fullstepdown) / (fullstepup - fullstepdown);
             int cc = (int)(pos * 5);
             double koor = (pos * 5 - cc) * subdivision;
@@ -277,7 +279,7 @@ namespace PelbeTro.Controls
             cc = svalue = 0;
             koor = 0;
             // The time axis uses the same rounding. For example, a MinTime of -5 with a step of 10
-            // gives (-5-9)/10*10 = -10, so the upper bound is 0, tpos is 0.5, cc is 2 and the
+            // gives (-5-10)/10*10 = -10, so the upper bound is 0, tpos is 0.5, cc is 2 and the
             // first line is half a minor step to the left.
             if (MinTime >= 0)
             {
@@ -286,7 +288,7 @@ namespace PelbeTro.Controls
             }
             else
             {
-                fullstepdown = (int)(MinTime - (subdivs[tx] - 1)) / subdivs[tx] * subdivs[tx];
+                fullstepdown = (int)(MinTime - subdivs[tx]) / subdivs[tx] * subdivs[tx];
                 fullstepup = fullstepdown + subdivs[tx];
             }
             double tpos = (MinTime - fullstepdown) / (fullstepup - fullstepdown);
