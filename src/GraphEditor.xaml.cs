@@ -210,6 +210,7 @@ namespace PelbeTro.Comic {
 				this.tension.Text=tension;
 				this.continuity.Text=continuity;
 				this.bias.Text=bias;
+				this.ToValueText();
 				if(enableUnknownCurve) {
 					// The item count guards against adding "---" twice when the selection changes
 					// again while curves are still mixed.
