@@ -761,6 +761,9 @@ namespace PelbeTro.Comic {
 			var window = Window1.Current;
 
 			window.pages.ItemContainerStyle = Application.Current.Resources["ComicPurpleListBoxItemStyle"] as Style;
+			// Loaded may have attached the handler already: it is attached once, so that a page
+			// change is handled once.
+			window.pages.SelectionChanged -= pages_SelectionChanged;
 			window.pages.SelectionChanged += pages_SelectionChanged;
 
 			// Change to current page
