@@ -518,14 +518,15 @@ namespace PelbeTro.Comic
 			Rect inner = outer;
 			Rect range = new Rect( env.MinTime, env.MinValue, env.MaxTime - env.MinTime, env.MaxValue - env.MinValue );
 			// The curve is sampled every 2 px across the full width, e.g. 100 samples for 200 px,
-			// and joined with straight segments.
+			// and joined with straight segments; the segment from the figure's start at the
+			// top-left corner to the first sample is not stroked.
 			for(double x = 0; x < inner.Width; x += 2)
 			{
 				double t = x / inner.Width * range.Width + range.X;
 				double v = e.Evaluate( t );
 				double y = (v - range.Y) / range.Height;
 				y = inner.Bottom - y * inner.Height;
-				sgc.LineTo( new Point( x, y ),true,true );
+				sgc.LineTo( new Point( x, y ),x > 0,true );
 			}
 			sgc.Close();
 			// The curve colour follows the channel suffix of the title: X/R red, Y/G green, Z/B
