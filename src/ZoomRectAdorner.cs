@@ -70,7 +70,7 @@ namespace PelbeTro.Comic
             // cursor instead of failing construction.
             try
             {
-                Uri uri = new Uri("pack://application:,,,/" + typeof(ZoomRectAdorner).Assembly.FullName + ";Component/Images/camera.cur");
+                Uri uri = new Uri("pack://application:,,,/" + typeof(ZoomRectAdorner).Assembly.GetName().Name + ";Component/Images/camera.cur");
                 StreamResourceInfo sri = System.Windows.Application.GetResourceStream(uri);
                 using (Stream s = sri.Stream) {
                     DefaultCursor = new Cursor(s);
