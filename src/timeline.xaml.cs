@@ -763,7 +763,7 @@ namespace PelbeTro.Comic
                     {
                         show.Visibility = Visibility.Hidden;
                         hide.Visibility = Visibility.Visible;
-                        showHide.Visibility = Visibility.Visible;
+                        showHide.Visibility = Visibility.Hidden;
                     }
                     else if (minValue != maxValue)
                     {
