@@ -485,6 +485,16 @@ namespace PelbeTro.Comic
 			else base.OnMouseRightButtonUp( e );
 		}
 
+		/// <summary>
+		/// A capture lost before the button is released (another window taking the focus) ends the
+		/// task, as the button-up would have.
+		/// </summary>
+		protected override void OnLostMouseCapture( MouseEventArgs e )
+		{
+			base.OnLostMouseCapture( e );
+			CurrentTask = Task.None;
+		}
+
 		protected override void OnRender( DrawingContext drawingContext )
 		{
 			//	avoid drawing before onloaded, or with no room above the bottom 25 pixels
