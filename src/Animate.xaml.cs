@@ -287,8 +287,10 @@ namespace PelbeTro.Comic {
 			// Encode the preview into a temporary video file
 			//
 			string fileName = System.IO.Path.GetTempFileName();
-			// The temporary file is renamed by extension only, so the .wmv path is not created on
-			// disk here; it is recorded so it can be removed with the other temp files.
+			// GetTempFileName creates the empty .tmp file, which is recorded to be removed with the
+			// other temp files. The preview takes its name with the .wmv extension, which is not
+			// created on disk here; it is recorded too.
+			Window1.Current.TempFiles.Add(fileName);
 			fileName = fileName.Replace(".tmp", ".wmv");
 			Window1.Current.TempFiles.Add(fileName);
 
