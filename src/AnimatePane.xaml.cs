@@ -929,7 +929,12 @@ namespace PelbeTro.Comic
 
 		private void edit_Checked(object sender, RoutedEventArgs e)
 		{
-			SetClip(clips.SelectedItem as Animation);
+			// Editing needs a selected clip, as the Edit command does: with none the toggle goes
+			// back and the artboard stays in shot mode.
+			if (clips.SelectedItem == null)
+				edit.IsChecked = false;
+			else
+				SetClip(clips.SelectedItem as Animation);
 		}
 
 		private void edit_Unchecked(object sender, RoutedEventArgs e)
