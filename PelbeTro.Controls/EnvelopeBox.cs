@@ -202,13 +202,16 @@ namespace PelbeTro.Controls
             Pen blackPen = new Pen(Brushes.Black, 1);
             Pen grayPen = new Pen(new SolidColorBrush(Color.FromArgb(64, 0, 0, 0)), 1);
             // The bottom 25 pixels are reserved for the time ruler's ticks and labels, so the grid
-            // area ends above them.
+            // area ends above them; a control no higher than that, or with no width, has no grid.
+            if (ActualHeight <= 25 || ActualWidth <= 0)
+                return;
             Rect rectFull = new Rect(0, 0, ActualWidth, ActualHeight - 25);
             Rect rect = rectFull;
             rect.Inflate(-25, -25);
 
             // These are candidate grid steps. The first step whose on-screen spacing reaches 50
-            // pixels is used, and it is divided into 5 minor steps.
+            // pixels is used (the largest one when none does), and it is divided into 5 minor
+            // steps.
             int[] subdivs = new int[] { 1, 2, 5, 10, 20, 50, 100, 200, 500, 1000, 2000, 5000, 10000, 20000, 50000 };
 
             drawingContext.DrawLine(blackPen, new Point(0, rectFull.Bottom), new Point(ActualWidth, rectFull.Bottom));
@@ -227,13 +230,15 @@ namespace PelbeTro.Controls
             // to reach 50, giving minor lines about 10.8 px apart.
             double scale = contRect.Height / displayRect.Height;
             int i = 0;
-            while (scale * subdivs[i] < 50) i++;
+            while (i < subdivs.Length - 1 && scale * subdivs[i] < 50) i++;
             double subdivision = scale * subdivs[i] / 5;
             double fullstepdown, fullstepup;
-            // Integer division truncates toward zero, so each sign needs its own rounding.
-            // Non-negative values are rounded up and negative values are rounded down by adding or
-            // subtracting step-1. For example, a MinValue of 0 with a step of 20 gives an upper
-            // bound of 0 and a lower bound of -20.
+            // Integer division truncates toward zero, so each sign needs its own rounding. The
+            // upper bound is the first multiple of the step at or above the value: non-negative
+            // values are rounded up by adding step-1, and negative values, which truncation rounds
+            // up already, have a whole step subtracted to give the lower bound. For example, a
+            // MinValue of 0 with a step of 20 gives an upper bound of 0 and a lower bound of -20,
+            // and a MinValue of -20 gives -20 and -40.
             if (MinValue >= 0)
             {
                 fullstepup = (int)(MinValue + (subdivs[i] - 1)) / subdivs[i] * subdivs[i];
@@ -241,12 +246,12 @@ namespace PelbeTro.Controls
             }
             else
             {
-                fullstepdown = (int)(MinValue - (subdivs[i] - 1)) / subdivs[i] * subdivs[i];
+                fullstepdown = (int)(MinValue - subdivs[i]) / subdivs[i] * subdivs[i];
                 fullstepup = fullstepdown + subdivs[i];
             }
-            // pos is MinValue's fraction of the way through its major step, from 0 to 1. cc counts
-            // minor steps so that every fifth one lands on a major line. koor is the sub-pixel
-            // offset of the first line.
+            // pos is MinValue's fraction of the way through its major step, above 0 and up to 1.
+            // cc counts minor steps so that every fifth one lands on a major line. koor is the
+            // sub-pixel offset of the first line.
             double pos = (MinValue - fullstepdown) / (fullstepup - fullstepdown);
             int cc = (int)(pos * 5);
             double koor = (pos * 5 - cc) * subdivision;
@@ -268,13 +273,13 @@ namespace PelbeTro.Controls
             }
             double tscale = contRect.Width / displayRect.Width;
             int tx = 0;
-            while (tscale * subdivs[tx] < 50)
+            while (tx < subdivs.Length - 1 && tscale * subdivs[tx] < 50)
                 tx++;
             double tsubdiv = tscale * subdivs[tx] / 5;
             cc = svalue = 0;
             koor = 0;
             // The time axis uses the same rounding. For example, a MinTime of -5 with a step of 10
-            // gives (-5-9)/10*10 = -10, so the upper bound is 0, tpos is 0.5, cc is 2 and the
+            // gives (-5-10)/10*10 = -10, so the upper bound is 0, tpos is 0.5, cc is 2 and the
             // first line is half a minor step to the left.
             if (MinTime >= 0)
             {
@@ -283,7 +288,7 @@ namespace PelbeTro.Controls
             }
             else
             {
-                fullstepdown = (int)(MinTime - (subdivs[tx] - 1)) / subdivs[tx] * subdivs[tx];
+                fullstepdown = (int)(MinTime - subdivs[tx]) / subdivs[tx] * subdivs[tx];
                 fullstepup = fullstepdown + subdivs[tx];
             }
             double tpos = (MinTime - fullstepdown) / (fullstepup - fullstepdown);

@@ -87,7 +87,7 @@ namespace PelbeTro.Comic
 				int index = Scene.Current.Animations.IndexOf(animatePanel.clips.SelectedItem as Animation);
                 // Moving forward needs at least two clips and a selection that is not already
                 // last.
-                e.CanExecute = Animate.Current.artboard.EditMode == AnimationDesigner.AnimateEditMode.EditMotions && Scene.Current.Animations.Count > 1 && index < Scene.Current.Animations.Count - 1;
+                e.CanExecute = Animate.Current.artboard.EditMode == AnimationDesigner.AnimateEditMode.EditMotions && Scene.Current.Animations.Count > 1 && index >= 0 && index < Scene.Current.Animations.Count - 1;
             }
 			e.Handled = true;
 		}
@@ -929,7 +929,12 @@ namespace PelbeTro.Comic
 
 		private void edit_Checked(object sender, RoutedEventArgs e)
 		{
-			SetClip(clips.SelectedItem as Animation);
+			// Editing needs a selected clip, as the Edit command does: with none the toggle goes
+			// back and the artboard stays in shot mode.
+			if (clips.SelectedItem == null)
+				edit.IsChecked = false;
+			else
+				SetClip(clips.SelectedItem as Animation);
 		}
 
 		private void edit_Unchecked(object sender, RoutedEventArgs e)
