@@ -95,6 +95,9 @@ namespace PelbeTro.Comic.Controls {
 			Trace.WriteLine("OnClick");
 
 			_pipetteMode = true;
+			Current = this;
+			_source = PresentationSource.FromVisual(this) as HwndSource;
+			_source.AddHook(Hook);
 
 			CaptureMouse();
 		}
@@ -104,21 +107,24 @@ namespace PelbeTro.Comic.Controls {
 		/// CopyFromScreen takes screen coordinates, not control coordinates.
 		/// </summary>
 		private void Pipette() {
-			System.Drawing.Bitmap pixel = new System.Drawing.Bitmap(1, 1);
-			Graphics g = Graphics.FromImage(pixel);
-			g.CopyFromScreen(new System.Drawing.Point(MouseHelper.CursorPos.X, MouseHelper.CursorPos.Y), new System.Drawing.Point(0, 0), new System.Drawing.Size(1, 1));
-			System.Drawing.Color c = pixel.GetPixel(0, 0);
-			CurrentColor = Color.FromArgb(c.A, c.R, c.G, c.B);
-			pixel.Dispose();
-			g.Dispose();
+			using ( System.Drawing.Bitmap pixel = new System.Drawing.Bitmap(1, 1) )
+			using ( Graphics g = Graphics.FromImage(pixel) ) {
+				g.CopyFromScreen(new System.Drawing.Point(MouseHelper.CursorPos.X, MouseHelper.CursorPos.Y), new System.Drawing.Point(0, 0), new System.Drawing.Size(1, 1));
+				System.Drawing.Color c = pixel.GetPixel(0, 0);
+				CurrentColor = Color.FromArgb(c.A, c.R, c.G, c.B);
+			}
 		}
 
 		protected override void OnMouseLeftButtonUp( MouseButtonEventArgs e ) {
 
 			Trace.WriteLine("OnMouseLeftButtonUp: _pipetteMode = " + _pipetteMode);
 
-			// While sampling, the base release handling is skipped.
+			// While sampling, a release ends it (hook, capture) in place of the base release handling.
 			if ( _pipetteMode ) {
+				_pipetteMode = false;
+				_source.RemoveHook(Hook);
+				Current = null;
+				ReleaseMouseCapture();
 			}
 			else base.OnMouseLeftButtonUp(e);
 		}
