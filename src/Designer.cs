@@ -457,7 +457,7 @@ namespace PelbeTro.Comic
                                 {
                                     LetteringEntity lettering = XamlReader.Load(stream) as LetteringEntity;
                                     lettering.UserName = StringTableHelper.GetString(typeof(LetteringEntity), "lettering");
-                                    if (selectedEntity != null && (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt)) && !(Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)))
+                                    if (selectedEntity is LetteringEntity && (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt)) && !(Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)))
                                     {
                                         LetteringEntity seletedLettering = selectedEntity as LetteringEntity;
                                         Scene.Current.UndoManager.Register(new LetteringChangedAction(selectedEntity as LetteringEntity));
@@ -523,7 +523,7 @@ namespace PelbeTro.Comic
                                     outerPath.AddGeometry(outerGeometry);
                                     PathGeometry innerPath = new PathGeometry();
                                     innerPath.AddGeometry(innerGeometry);
-                                    if (selectedEntity != null && (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt)) && !(Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)))
+                                    if (selectedEntity is BalloonEntity && (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt)) && !(Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)))
                                     {
                                         Scene.Current.UndoManager.Register(new BalloonChangedAction(selectedEntity as BalloonEntity));
                                         foreach (BalloonShape shape in (selectedEntity as BalloonEntity).Balloons)
@@ -596,6 +596,9 @@ namespace PelbeTro.Comic
                                         p.Position = new Point(viewBox.Left + viewBox.Width * offsetX, viewBox.Top + viewBox.Height * offsetY);
                                         if (oldTransform != null && oldTransform != System.Windows.Media.Transform.Identity)
                                         {
+                                            // A single scale or rotation is read as a group of one.
+                                            if (!(oldTransform is TransformGroup))
+                                                oldTransform = new TransformGroup() { Children = { oldTransform } };
                                             if (oldTransform is TransformGroup)
                                             {
                                                 foreach (Transform t in (oldTransform as TransformGroup).Children)
