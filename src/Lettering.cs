@@ -491,7 +491,7 @@ namespace PelbeTro.Comic
                 {
                     // V runs from -0.05 to 1.05 so the caret line overshoots the mesh slightly at
                     // both edges.
-                    double v = ((double)j / (double)_grid2.N - 0.05d) * 1.1;
+                    double v = (double)j / (double)_grid2.N * 1.1 - 0.05d;
                     context.LineTo(_grid2.GetPointCatmullRom(position, v), true, true);
                 }
                 context.Close();
@@ -650,11 +650,13 @@ namespace PelbeTro.Comic
                     text = StringTableHelper.GetString(typeof(SelectionAdorner), "pressAltToInsert");
                     DropContainer = containerAt;
                 }
+                else
+                    DropContainer = null;
             } else
             {
-                // DropEntity is not reset here, so it keeps the last entity found.
                 DropContainer = null;
             }
+            DropEntity = entityAt;
             if (entityAt != null)
             {
                 Geometry geometry = entityAt.VisualGeometry.Adjust(
@@ -664,8 +666,6 @@ namespace PelbeTro.Comic
                     text += Environment.NewLine;
                 text += StringTableHelper.GetString("/StringTable.xaml", "pressAltToReplace");
                 visibility = Visibility.Visible;
-
-                DropEntity = entityAt;
             }
             _textBlock.Text = text;
             _textBlock.Visibility = visibility;
