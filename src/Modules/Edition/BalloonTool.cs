@@ -521,6 +521,10 @@ namespace PelbeTro.Comic.Modules.Edition
                         // negative size. For example, left 100 and right 90 after a drag give X 90
                         // and width 10.
                         Balloon.Balloons[_balloonIndex].Rect = new Rect(System.Math.Min(left, right), System.Math.Min(top, bottom), System.Math.Abs(right - left), System.Math.Abs(bottom - top));
+                        // The dragged handle flips with the rect, so the next steps still move the
+                        // edge under the cursor: left and right columns swap, top and bottom rows.
+                        if (right < left) _selectedHandle += _selectedHandle % 3 == 1 ? 2 : -2;
+                        if (bottom < top) _selectedHandle += _selectedHandle < 4 ? 6 : -6;
                     }
                     else
                     {
@@ -616,6 +620,8 @@ namespace PelbeTro.Comic.Modules.Edition
                         }
                     }
 
+                    // The deleted point no longer stands where the handle pointed.
+                    _selectedHandle = -1;
                     InvalidateVisual();
                 }
                 else if (Balloon.Balloons.Count > 1)
