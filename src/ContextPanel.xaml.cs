@@ -98,8 +98,8 @@ namespace PelbeTro.Comic
         }
 
         /// <summary>
-        /// Hides the panel and subscribes to selection changes of the new scene, or unsubscribes
-        /// from the old scene when there is no new one.
+        /// Hides the panel and moves its subscription to selection changes from the old scene to
+        /// the new one.
         /// </summary>
         void CurrentDesigner_ContentChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
@@ -108,7 +108,7 @@ namespace PelbeTro.Comic
             {
                 (e.NewValue as Scene).SelectionChanged += new SelectionChangedEventHandler(Current_SelectionChanged);
             }
-            else if (e.OldValue != null)
+            if (e.OldValue != null)
             {
                 (e.OldValue as Scene).SelectionChanged -= new SelectionChangedEventHandler(Current_SelectionChanged);
             }
@@ -412,6 +412,10 @@ namespace PelbeTro.Comic
                             // never writes to one entity directly; strokeComboBox_SelectionChanged
                             // applies the choice to every selected item instead.
                             BindingOperations.ClearBinding(b, Selector.SelectedValueProperty);
+                            // Clearing the binding also cleared the shown value, so the item's
+                            // value is set once, before the selection handler is hooked.
+                            DependencyProperty dp = DependencyObjectHelper.GetDependencyProperty(e, property.Name.Replace("Property", ""), true);
+                            b.SelectedValue = e.GetValue(dp);
                             
                             b.Loaded += new RoutedEventHandler(strokeComboBox_Loaded);
                             element = b;
