@@ -271,9 +271,8 @@ namespace PelbeTro.Comic
             // by the localized header. Effects with the same key share one submenu.
             SortedList<string, MenuItem> categories = new SortedList<string, MenuItem>();
 
-            // A single try wraps the whole scan. An exception from one assembly stops the
-            // remaining files from being scanned, but the categories collected so far are still
-            // added to the menu below.
+            // The outer try catches a failing folder listing; a file that cannot be loaded, or
+            // whose types cannot all be loaded, is skipped and the scan goes on with the next.
             try
             {
                 // Load each plugin assembly and find plugins in them            
@@ -282,8 +281,17 @@ namespace PelbeTro.Comic
                 {
                     foreach (string plugin in plugins)
                     {
-                        Assembly ass = Assembly.LoadFrom(plugin);
-                        foreach (Type type in ass.GetTypes())
+                        Type[] types;
+                        try
+                        {
+                            types = Assembly.LoadFrom(plugin).GetTypes();
+                        }
+                        catch (Exception ex)
+                        {
+                            Debug.WriteLine(ex);
+                            continue;
+                        }
+                        foreach (Type type in types)
                         {
                             // The interface is matched by its full name, with case-sensitive
                             // comparison, on every type in the assembly.
