@@ -348,15 +348,15 @@ namespace PelbeTro.Math
             element.SetAttribute("PostBehavior", _postBehavior.ToString());
             foreach (KeyFrame key in _keyframes)
             {
-                XmlElement xk = element.OwnerDocument.CreateElement("Key");
-                xk.SetAttribute("Time", XmlConvert.ToString(key.Time));
-                xk.SetAttribute("Value", XmlConvert.ToString(key.Value));
-                xk.SetAttribute("IncomingCurve", key.IncomingCurve.ToString());
+                XmlElement keyElement = element.OwnerDocument.CreateElement("Key");
+                keyElement.SetAttribute("Time", XmlConvert.ToString(key.Time));
+                keyElement.SetAttribute("Value", XmlConvert.ToString(key.Value));
+                keyElement.SetAttribute("IncomingCurve", key.IncomingCurve.ToString());
                 string[] parameters = new string[key.Parameters.Length];
                 for (int i = 0; i < parameters.Length; i++)
                     parameters[i] = XmlConvert.ToString(key.Parameters[i]);
-                xk.SetAttribute("Parameters", string.Join(" ", parameters));
-                element.AppendChild(xk);
+                keyElement.SetAttribute("Parameters", string.Join(" ", parameters));
+                element.AppendChild(keyElement);
             }
         }
 
@@ -369,11 +369,11 @@ namespace PelbeTro.Math
             _preBehavior = (Behavior)Enum.Parse(typeof(Behavior), element.GetAttribute("PreBehavior"));
             _postBehavior = (Behavior)Enum.Parse(typeof(Behavior), element.GetAttribute("PostBehavior"));
             _keyframes.Clear();
-            foreach (XmlElement xk in element.SelectNodes("Key"))
+            foreach (XmlElement keyElement in element.SelectNodes("Key"))
             {
-                KeyFrame key = new KeyFrame(XmlConvert.ToDouble(xk.GetAttribute("Time")), XmlConvert.ToDouble(xk.GetAttribute("Value")));
-                key.IncomingCurve = (IncomingCurves)Enum.Parse(typeof(IncomingCurves), xk.GetAttribute("IncomingCurve"));
-                string[] parameters = xk.GetAttribute("Parameters").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                KeyFrame key = new KeyFrame(XmlConvert.ToDouble(keyElement.GetAttribute("Time")), XmlConvert.ToDouble(keyElement.GetAttribute("Value")));
+                key.IncomingCurve = (IncomingCurves)Enum.Parse(typeof(IncomingCurves), keyElement.GetAttribute("IncomingCurve"));
+                string[] parameters = keyElement.GetAttribute("Parameters").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < parameters.Length && i < key.Parameters.Length; i++)
                     key.Parameters[i] = XmlConvert.ToDouble(parameters[i]);
                 _keyframes.Add(key);
