@@ -99,7 +99,7 @@ namespace PelbeTro.Controls
         {
             base.OnPreviewMouseLeftButtonDown(e);
             _startPoint = e.GetPosition(this);
-            _pressedItem = ItemsControl.ContainerFromElement((ItemsControl)null, (DependencyObject)e.OriginalSource) as TreeViewItem;
+            _pressedItem = ItemsControl.ContainerFromElement(null, (DependencyObject)e.OriginalSource) as TreeViewItem;
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace PelbeTro.Controls
         /// </summary>
         private bool CanDrop(DragEventArgs e, out TreeViewItem dropItem, out RoutedEvent zone)
         {
-            dropItem = ItemsControl.ContainerFromElement((ItemsControl)null, (DependencyObject)e.OriginalSource) as TreeViewItem;
+            dropItem = ItemsControl.ContainerFromElement(null, (DependencyObject)e.OriginalSource) as TreeViewItem;
             zone = CanDropCenterEvent;
             for (TreeViewItem item = dropItem; item != null; item = ItemsControlFromItemContainer(item) as TreeViewItem)
             {

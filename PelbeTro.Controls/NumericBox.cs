@@ -117,9 +117,9 @@ namespace PelbeTro.Controls
             binding.Converter = new MixedConverter(this);
             foreach (object source in sources)
             {
-                Binding b = new Binding(path);
-                b.Source = source;
-                binding.Bindings.Add(b);
+                Binding sourceBinding = new Binding(path);
+                sourceBinding.Source = source;
+                binding.Bindings.Add(sourceBinding);
             }
             SetBinding(ValueProperty, binding);
         }
