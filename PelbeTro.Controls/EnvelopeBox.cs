@@ -189,10 +189,10 @@ namespace PelbeTro.Controls
             env.AddKeyFrame(50, 50);
             env.AddKeyFrame(60, 100);
             // Linear keys get a tension of 1.0. Custom keys keep their explicit Parameters.
-            foreach (KeyFrame k1 in env.Keyframes)
+            foreach (KeyFrame keyFrame in env.Keyframes)
             {
-                if (k1.IncomingCurve == IncomingCurves.Linear)
-                    k1.Tension = 1.0;
+                if (keyFrame.IncomingCurve == IncomingCurves.Linear)
+                    keyFrame.Tension = 1.0;
             }
         }
 
@@ -250,36 +250,36 @@ namespace PelbeTro.Controls
                 fullstepup = fullstepdown + subdivs[i];
             }
             // pos is MinValue's fraction of the way through its major step, above 0 and up to 1.
-            // cc counts minor steps so that every fifth one lands on a major line. koor is the
-            // sub-pixel offset of the first line.
+            // minorLine counts minor steps so that every fifth one lands on a major line.
+            // firstLineOffset is the sub-pixel offset of the first line.
             double pos = (MinValue - fullstepdown) / (fullstepup - fullstepdown);
-            int cc = (int)(pos * 5);
-            double koor = (pos * 5 - cc) * subdivision;
+            int minorLine = (int)(pos * 5);
+            double firstLineOffset = (pos * 5 - minorLine) * subdivision;
 
             int svalue = (int)fullstepup;
-            // Lines are drawn from the bottom upward, and only every fifth line, where cc%5==0,
+            // Lines are drawn from the bottom upward, and only every fifth line, where minorLine%5==0,
             // gets a gray line and a label. svalue starts at the rounded-up major value and grows
             // by one step per label.
-            for (double yy = contRect.Bottom + koor; yy >= contRect.Y; yy -= subdivision)
+            for (double yy = contRect.Bottom + firstLineOffset; yy >= contRect.Y; yy -= subdivision)
             {
-                if (cc % 5 == 0)
+                if (minorLine % 5 == 0)
                 {
                     drawingContext.DrawLine(grayPen, new Point(contRect.X, yy), new Point(contRect.Right, yy));
                     FormattedText ft = new FormattedText(svalue.ToString(), System.Globalization.CultureInfo.InvariantCulture, System.Windows.FlowDirection.LeftToRight, fontType, FontSize, Foreground);
                     drawingContext.DrawText(ft, new Point(contRect.X, yy - ft.Height));
                     svalue += subdivs[i];
                 }
-                cc++;
+                minorLine++;
             }
             double tscale = contRect.Width / displayRect.Width;
             int tx = 0;
             while (tx < subdivs.Length - 1 && tscale * subdivs[tx] < 50)
                 tx++;
             double tsubdiv = tscale * subdivs[tx] / 5;
-            cc = svalue = 0;
-            koor = 0;
+            minorLine = svalue = 0;
+            firstLineOffset = 0;
             // The time axis uses the same rounding. For example, a MinTime of -5 with a step of 10
-            // gives (-5-10)/10*10 = -10, so the upper bound is 0, tpos is 0.5, cc is 2 and the
+            // gives (-5-10)/10*10 = -10, so the upper bound is 0, tpos is 0.5, minorLine is 2 and the
             // first line is half a minor step to the left.
             if (MinTime >= 0)
             {
@@ -292,14 +292,14 @@ namespace PelbeTro.Controls
                 fullstepup = fullstepdown + subdivs[tx];
             }
             double tpos = (MinTime - fullstepdown) / (fullstepup - fullstepdown);
-            cc = (int)(tpos * 5);
+            minorLine = (int)(tpos * 5);
             svalue = (int)fullstepup;
-            koor = (tpos * 5 - cc) * tsubdiv;
+            firstLineOffset = (tpos * 5 - minorLine) * tsubdiv;
             // Lines run left to right. Major positions get a grid line, a 10 px tick and a
             // centered label. Minor positions only get a 5 px tick.
-            for (double xx = contRect.X - koor; xx <= contRect.Right; xx += tsubdiv)
+            for (double xx = contRect.X - firstLineOffset; xx <= contRect.Right; xx += tsubdiv)
             {
-                if (cc % 5 == 0)
+                if (minorLine % 5 == 0)
                 {
                     drawingContext.DrawLine(grayPen, new Point(xx, contRect.Y), new Point(xx, contRect.Bottom));
                     drawingContext.DrawLine(blackPen, new Point(xx, contRect.Bottom), new Point(xx, contRect.Bottom + 10));
@@ -312,7 +312,7 @@ namespace PelbeTro.Controls
                 {
                     drawingContext.DrawLine(blackPen, new Point(xx, contRect.Bottom), new Point(xx, contRect.Bottom + 5));
                 }
-                cc++;
+                minorLine++;
             }
         }
     }
