@@ -38,20 +38,20 @@ namespace PelbeTro.Comic {
 
 		public static void ValidateCanExecute(object sender, CanExecuteRoutedEventArgs e) {
 
-			OpenAssetDialog w = sender as OpenAssetDialog;
+			OpenAssetDialog dialog = sender as OpenAssetDialog;
 
 			// Enabled only for exactly one selected item that is not a directory, so
 			// ValidateExecuted can take item 0 as a file.
-			e.CanExecute = w.explorer.SelectedItems.Count == 1 && !(w.explorer.SelectedItems[0] is ExplorerDirectory);
+			e.CanExecute = dialog.explorer.SelectedItems.Count == 1 && !(dialog.explorer.SelectedItems[0] is ExplorerDirectory);
 			e.Handled = true;
 		}
 
 		public static void ValidateExecuted(object sender, ExecutedRoutedEventArgs e) {
 
-			OpenAssetDialog w = sender as OpenAssetDialog;
+			OpenAssetDialog dialog = sender as OpenAssetDialog;
 
-			w.Filename = (w.explorer.SelectedItems[0] as ExplorerFile).Path;
-			w.DialogResult = true;
+			dialog.Filename = (dialog.explorer.SelectedItems[0] as ExplorerFile).Path;
+			dialog.DialogResult = true;
 
 			e.Handled = true;
 		}
@@ -64,9 +64,9 @@ namespace PelbeTro.Comic {
 
 			// The starting directory has empty path and name; double-clicking any directory with
 			// that path returns to the stacked layout used here.
-			ExplorerDirectory De = new ExplorerDirectory(String.Empty, String.Empty, contentType);
+			ExplorerDirectory root = new ExplorerDirectory(String.Empty, String.Empty, contentType);
 
-			explorer.ItemsSource = De.Files;
+			explorer.ItemsSource = root.Files;
 			explorer.MouseDoubleClick += new MouseButtonEventHandler(explorer_MouseDoubleClick);
 			// OK's command routes to this binding, so CanExecute keeps OK disabled until a single
 			// file is selected.
@@ -86,29 +86,29 @@ namespace PelbeTro.Comic {
 			}
 			if (depObj == null) return;
 
-			ExplorerDirectory eded = explorer.ItemContainerGenerator.ItemFromContainer(depObj) as ExplorerDirectory;
+			ExplorerDirectory directory = explorer.ItemContainerGenerator.ItemFromContainer(depObj) as ExplorerDirectory;
 
-			if (eded != null) {
+			if (directory != null) {
 
-				if (eded.Path == String.Empty) {
+				if (directory.Path == String.Empty) {
 					explorer.ItemsPanel = (ItemsPanelTemplate)Resources["StackPanelTemplate"];
 				}
 				else {
 					explorer.ItemsPanel = (ItemsPanelTemplate)Resources["WrapPanelTemplate"];
 				}
 
-				ObservableCollection<ExplorerFile> of = explorer.ItemsSource as ObservableCollection<ExplorerFile>;
-				if (of != null) of.Clear();
-				explorer.ItemsSource = eded.Files;
+				ObservableCollection<ExplorerFile> files = explorer.ItemsSource as ObservableCollection<ExplorerFile>;
+				if (files != null) files.Clear();
+				explorer.ItemsSource = directory.Files;
 			}
 			else {
 
-				ExplorerFile df = explorer.ItemContainerGenerator.ItemFromContainer(depObj) as ExplorerFile;
+				ExplorerFile file = explorer.ItemContainerGenerator.ItemFromContainer(depObj) as ExplorerFile;
 
 				// Double-clicking a file accepts it the same way OK does.
-				if (df != null) {
+				if (file != null) {
 
-					Filename = df.Path;
+					Filename = file.Path;
 					DialogResult = true;
 				}
 			}

@@ -36,18 +36,18 @@ namespace PelbeTro.Comic
 
         public static void ValidateCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            OpenAudioAssetDialog oaad = (OpenAudioAssetDialog)sender;
+            OpenAudioAssetDialog dialog = (OpenAudioAssetDialog)sender;
             // Allows only a single selected item that is not a directory.
-            e.CanExecute = oaad.explorer.SelectedItems.Count == 1 && !(oaad.explorer.SelectedItems[0] is ExplorerDirectory);
+            e.CanExecute = dialog.explorer.SelectedItems.Count == 1 && !(dialog.explorer.SelectedItems[0] is ExplorerDirectory);
             e.Handled = true;
         }
         public static void ValidateExecuted(object sender, ExecutedRoutedEventArgs e)
         {
-            OpenAudioAssetDialog oaad = (OpenAudioAssetDialog)sender;
+            OpenAudioAssetDialog dialog = (OpenAudioAssetDialog)sender;
             // Runs only after ValidateCanExecute has allowed the command, so exactly one
             // non-directory item is selected.
-            oaad.Filename = (oaad.explorer.SelectedItems[0] as ExplorerFile).Path;
-            oaad.DialogResult = true;
+            dialog.Filename = (dialog.explorer.SelectedItems[0] as ExplorerFile).Path;
+            dialog.DialogResult = true;
             e.Handled = true;
         }
         public OpenAudioAssetDialog(ContentFlags contentType)
@@ -56,8 +56,8 @@ namespace PelbeTro.Comic
 
             Icon = Infos.IconWindow;
 
-            ExplorerDirectory ed = new ExplorerDirectory("", contentType);
-            explorer.ItemsSource = ed.Files;
+            ExplorerDirectory root = new ExplorerDirectory("", contentType);
+            explorer.ItemsSource = root.Files;
             explorer.MouseDoubleClick += new MouseButtonEventHandler(explorer_MouseDoubleClick);
 
             CommandBindings.Add(new CommandBinding(s_Validate, ValidateExecuted, ValidateCanExecute));

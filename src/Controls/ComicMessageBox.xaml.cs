@@ -13,7 +13,7 @@ namespace PelbeTro.Comic.Controls
         /// <summary>
         /// Holds which button closed the dialog.
         /// </summary>
-        private MessageBoxResult u;
+        private MessageBoxResult _result;
 
         public ComicMessageBox()
         {
@@ -24,8 +24,8 @@ namespace PelbeTro.Comic.Controls
 
         public MessageBoxResult Result
         {
-            get { return u; }
-            set{ u = value; }
+            get { return _result; }
+            set{ _result = value; }
         }
 
         /// <summary>

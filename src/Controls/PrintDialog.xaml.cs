@@ -72,7 +72,7 @@ namespace PelbeTro.Comic.Controls
 				}
 				_title += " - ";
 
-				PrintTicket tmp = _pDialog.PrintQueue.UserPrintTicket;
+				PrintTicket userTicket = _pDialog.PrintQueue.UserPrintTicket;
 
 				List<Page> allPages = ComicDocument.Current.GetPages();
 				List<Page> pages = null;
@@ -180,7 +180,7 @@ namespace PelbeTro.Comic.Controls
 				Package package = null;
 				try
 				{
-					string temp = _title;
+					string jobTitle = _title;
 
 					// Each page is first written to its own temporary XPS file, then that file is
 					// sent to the printer.
@@ -199,10 +199,10 @@ namespace PelbeTro.Comic.Controls
 					document.Close();
 					package.Close();
 
-					temp += mypage.Text;
-					temp += this.page.Text;
-					temp += myof.Text;
-					temp += totalPages.Text;
+					jobTitle += mypage.Text;
+					jobTitle += this.page.Text;
+					jobTitle += myof.Text;
+					jobTitle += totalPages.Text;
 
 					XpsDocumentWriter docWriter = PrintQueue.CreateXpsDocumentWriter(_pDialog.PrintQueue);
 					docWriter.WritingCompleted += new WritingCompletedEventHandler(writer_WritingCompleted);
