@@ -90,8 +90,8 @@ namespace PelbeTro.Comic
 			// The culture name is used as a folder name under the entry directory. If there is no
 			// such folder, the program falls back to "en-US", even when that culture came from the
 			// saved setting.
-			string xamlFile = Path.Combine(Infos.EntryDirectory, culture);
-			if (!Directory.Exists(xamlFile))
+			string cultureDirectory = Path.Combine(Infos.EntryDirectory, culture);
+			if (!Directory.Exists(cultureDirectory))
 				culture = "en-US";
 
 			if (culture.Length > 0)

@@ -27,13 +27,13 @@ namespace PelbeTro.Comic
         {
             get
             {
-                bool b1 = File.Exists(Path.Combine(EntryDirectory, "MACbVideo.dll"));
-                bool b2 = File.Exists(Path.Combine(EntryDirectory, "PelbeTro.Video.CallBack.Wrapper.dll"));
-                bool b3 = Directory.Exists(Path.Combine(EntryDirectory, "Data\\Profiles"));
+                bool hasEncoder = File.Exists(Path.Combine(EntryDirectory, "MACbVideo.dll"));
+                bool hasWrapper = File.Exists(Path.Combine(EntryDirectory, "PelbeTro.Video.CallBack.Wrapper.dll"));
+                bool hasProfiles = Directory.Exists(Path.Combine(EntryDirectory, "Data\\Profiles"));
 
                 // All three checks always run and there is no caching, so each read hits the file
                 // system three times.
-                return b1 && b2 && b3;
+                return hasEncoder && hasWrapper && hasProfiles;
             }
         }
 
