@@ -100,7 +100,7 @@ namespace PelbeTro.Comic
                         renderImage.StreamSource = stream;
                         renderImage.EndInit();
 
-                        thumbnail = new WriteableBitmap((BitmapSource)renderImage);
+                        thumbnail = new WriteableBitmap(renderImage);
                         thumbnail.Freeze();
                     }
                 }
@@ -128,11 +128,11 @@ namespace PelbeTro.Comic
                             // Read Emf directly, since GDI+ disposes stream
 
                             var metafile = (Metafile)System.Drawing.Image.FromStream(stream);
-                            var Width = metafile.PhysicalDimension.Width;
-                            var Height = metafile.PhysicalDimension.Height;
-                            var ration = 172d;
-                            var rx = ration / Width;
-                            var ry = ration / Height;
+                            var width = metafile.PhysicalDimension.Width;
+                            var height = metafile.PhysicalDimension.Height;
+                            var thumbnailSize = 172d;
+                            var rx = thumbnailSize / width;
+                            var ry = thumbnailSize / height;
 
                             var scale = System.Math.Min(rx, ry);
 
@@ -398,7 +398,7 @@ namespace PelbeTro.Comic
                             thumbnail.StreamSource = stream;
                             thumbnail.EndInit();
 
-                            var writableBitmap = new WriteableBitmap((BitmapSource)thumbnail);
+                            var writableBitmap = new WriteableBitmap(thumbnail);
                             writableBitmap.Freeze();
                             return writableBitmap;
                         }
@@ -519,7 +519,7 @@ namespace PelbeTro.Comic
                         ///////////////////////////////////
                         string[] splittedPath = StringHelper.Split (Path , "://");
                         string[] splittedDisplayPath = StringHelper.Split (DisplayPath , "://");
-                        bool readOnly = false;
+                        bool canDelete = false;
                         if (splittedPath.Length == 1)
                         {
                             ExplorerDirectory pd = new ExplorerDirectory("", "", _contentType);
@@ -558,7 +558,7 @@ namespace PelbeTro.Comic
 
                         foreach (FileSystem fs in FileManager.Current.GetFileSystems(Path, out var path))
                         {
-                            readOnly = (fs is AssetDatabaseFileSystem) && (fs as AssetDatabaseFileSystem).Uri.LocalPath.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+                            canDelete = (fs is AssetDatabaseFileSystem) && (fs as AssetDatabaseFileSystem).Uri.LocalPath.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
 
                             var filter = "";
                             switch (_contentType)
@@ -600,7 +600,7 @@ namespace PelbeTro.Comic
                                 var newFile = new ExplorerFile(fs.Name + "://" + file, fs.DisplayName + "://" + displayNames[j]);
                                 if (fs is AssetDatabaseFileSystem)
                                     newFile._displayName = ""; // NOTE: hack for asset database
-                                newFile.CanDelete = readOnly;
+                                newFile.CanDelete = canDelete;
 
                                 Files.Add(newFile);
                                 j++;
