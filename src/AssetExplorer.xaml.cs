@@ -28,7 +28,7 @@ namespace PelbeTro.Comic
       /// </summary>
       internal Dictionary<ContentFlags, string> _lastDirs = new Dictionary<ContentFlags, string>();
       PelbeTro.Controls.Adorners.DragAdorner _dragAdorner = null;
-      IInputElement _iInputElement = null;
+      IInputElement _previousCapture = null;
 
       public static AssetExplorer Current
       {
@@ -218,7 +218,7 @@ namespace PelbeTro.Comic
                   {
                      // Remember who held the capture, so that capture can be handed back if the
                      // pointer leaves again without dropping.
-                     _iInputElement = Mouse.Captured;
+                     _previousCapture = Mouse.Captured;
 
                      Mouse.Capture(this);
                      CreateDragAdorner();
@@ -271,7 +271,7 @@ namespace PelbeTro.Comic
             // its contents.
             if (clone is PanelEntity)
             {
-               ((PelbeTro.Design.Entity)((PanelEntity)clone)).Children.Clear();
+               clone.Children.Clear();
             }
 
             // Moves each copy so the selection position lands at the centre of the container.
@@ -280,7 +280,7 @@ namespace PelbeTro.Comic
                   clone.Position.X + adornedcontainer.Width / 2 - p.X,
                   clone.Position.Y + adornedcontainer.Height / 2 - p.Y);
 
-            ((PelbeTro.Design.Entity)adornedcontainer).Children.Add(clone);
+            adornedcontainer.Children.Add(clone);
          }
 
          PelbeTro.Design.Scene.Current.UndoManager.IsEnabled = true;
@@ -315,7 +315,7 @@ namespace PelbeTro.Comic
                _dragAdorner.Child = null;
                _dragAdorner.Visibility = Visibility.Collapsed;
 
-               Mouse.Capture(this._iInputElement);
+               Mouse.Capture(this._previousCapture);
             }
 
             // Checked again because the branch above may have just cleared the child.
@@ -507,27 +507,25 @@ namespace PelbeTro.Comic
             // for Panel and PageTemplate. Nothing is saved when the count is zero.
             foreach (PelbeTro.Design.Entity entity in PelbeTro.Design.SelectionAdorner.Current.SelectedItems)
             {
-               PelbeTro.Design.Entity temp = entity;
-
-               bool checkCompatibility = true;
+               bool incompatible = true;
 
                switch (this.AssetType)
                {
                   case ContentFlags.Lettering:
-                     if (temp is PelbeTro.Project.Design.Entities.LetteringEntity)
-                        checkCompatibility = false;
+                     if (entity is PelbeTro.Project.Design.Entities.LetteringEntity)
+                        incompatible = false;
                      break;
                   case ContentFlags.Panel:
-                     if (temp is PanelEntity)
-                        checkCompatibility = false;
+                     if (entity is PanelEntity)
+                        incompatible = false;
                      break;
                   case ContentFlags.PageTemplate:
-                     if (temp is PanelEntity)
-                        checkCompatibility = false;
+                     if (entity is PanelEntity)
+                        incompatible = false;
                      break;
                }
 
-               if (checkCompatibility)
+               if (incompatible)
                   continue;
 
                count += 1;
@@ -559,34 +557,32 @@ namespace PelbeTro.Comic
 
                   foreach (PelbeTro.Design.Entity entity in PelbeTro.Design.SelectionAdorner.Current.SelectedItems)
                   {
-                     PelbeTro.Design.Entity temp = entity;
-
-                     if (temp is PanelEntity)
+                     if (entity is PanelEntity)
                      {
-                        PanelEntity panelEntity = (PanelEntity)temp;
-                        System.Windows.Shapes.Path path2 = new System.Windows.Shapes.Path();
-                        path2.Data = panelEntity.Shape.RenderedGeometry.Clone();
-                        path2.Fill = new SolidColorBrush(System.Windows.Media.Color.FromRgb(240, 240, 240));
-                        path2.Stroke = Brushes.Black;
+                        PanelEntity panelEntity = (PanelEntity)entity;
+                        System.Windows.Shapes.Path outline = new System.Windows.Shapes.Path();
+                        outline.Data = panelEntity.Shape.RenderedGeometry.Clone();
+                        outline.Fill = new SolidColorBrush(System.Windows.Media.Color.FromRgb(240, 240, 240));
+                        outline.Stroke = Brushes.Black;
                         // Dividing by the scale keeps the outline about 5 pixels thick once the
                         // page is shrunk to thumbnail size. For example, a scale of 0.25 gives a
                         // stroke of 20.
-                        path2.StrokeThickness = 5 / scale;
-                        path2.Width = path2.Data.Bounds.Width;
-                        path2.Height = path2.Data.Bounds.Height;
+                        outline.StrokeThickness = 5 / scale;
+                        outline.Width = outline.Data.Bounds.Width;
+                        outline.Height = outline.Data.Bounds.Height;
 
                         TransformGroup tg = new TransformGroup();
-                        tg.Children.Add(new ScaleTransform(temp.ScaleX, temp.ScaleY));
-                        tg.Children.Add(new RotateTransform(temp.Rotation));
+                        tg.Children.Add(new ScaleTransform(entity.ScaleX, entity.ScaleY));
+                        tg.Children.Add(new RotateTransform(entity.Rotation));
 
                         // Positions are centre-based and measured from the page corner, so
                         // subtract half the size and the page margin.
-                        path2.SetValue(Canvas.LeftProperty, temp.Position.X - path2.Width * 0.5 - ComicDocument.Current.Margin.Left);
-                        path2.SetValue(Canvas.TopProperty, temp.Position.Y - path2.Height * 0.5 - ComicDocument.Current.Margin.Top);
-                        path2.RenderTransformOrigin = new Point(0.5, 0.5);
-                        path2.RenderTransform = tg;
+                        outline.SetValue(Canvas.LeftProperty, entity.Position.X - outline.Width * 0.5 - ComicDocument.Current.Margin.Left);
+                        outline.SetValue(Canvas.TopProperty, entity.Position.Y - outline.Height * 0.5 - ComicDocument.Current.Margin.Top);
+                        outline.RenderTransformOrigin = new Point(0.5, 0.5);
+                        outline.RenderTransform = tg;
                         
-                        canvas.Children.Add(path2);
+                        canvas.Children.Add(outline);
                      }
                   }
                   // The canvas has to be measured and arranged before it can be rendered. The grid
@@ -621,9 +617,7 @@ namespace PelbeTro.Comic
                {
                   foreach (PelbeTro.Design.Entity entity in PelbeTro.Design.SelectionAdorner.Current.SelectedItems)
                   {
-                     PelbeTro.Design.Entity temp = entity;
-
-                     bool checkCompatibility = true;
+                     bool incompatible = true;
 
                      // PageTemplate never reaches this branch; for the other categories this keeps
                      // lettering for Lettering and panels for Panel.
@@ -631,32 +625,32 @@ namespace PelbeTro.Comic
                      {
                         case ContentFlags.PageTemplate:
                         case ContentFlags.Lettering:
-                           if (temp is PelbeTro.Project.Design.Entities.LetteringEntity)
-                              checkCompatibility = false;
+                           if (entity is PelbeTro.Project.Design.Entities.LetteringEntity)
+                              incompatible = false;
                            break;
                         case ContentFlags.Panel:
-                           if (temp is PanelEntity)
-                              checkCompatibility = false;
+                           if (entity is PanelEntity)
+                              incompatible = false;
                            break;
                      }
 
-                     if (checkCompatibility)
+                     if (incompatible)
                         continue;
 
 
                      using (MemoryStream stream = new MemoryStream())
                      {
 
-                        if (temp is PelbeTro.Project.Design.Entities.LetteringEntity)
+                        if (entity is PelbeTro.Project.Design.Entities.LetteringEntity)
                         {
                            // The stored data is the entity's XAML, and the thumbnail comes from
                            // its drawing.
-                           System.Windows.Markup.XamlWriter.Save(temp, stream);
+                           System.Windows.Markup.XamlWriter.Save(entity, stream);
 
                            byte[] data = stream.ToArray();
 
                            System.Windows.Media.Drawing drawing =
-                                 ((PelbeTro.Project.Design.Entities.LetteringEntity)temp).GetDrawing();
+                                 ((PelbeTro.Project.Design.Entities.LetteringEntity)entity).GetDrawing();
 
                            System.Windows.Media.DrawingVisual visual = new System.Windows.Media.DrawingVisual();
                            DrawingContext dc = visual.RenderOpen();
@@ -684,14 +678,14 @@ namespace PelbeTro.Comic
 
                            // Lettering assets use their text as the name prefix, so a text "Boom"
                            // with id 7 gives "Boom_A0007.sfx".
-                           AddAsset(connection, pathName, ".sfx", data, width, height, image, temp is PelbeTro.Project.Design.Entities.LetteringEntity ? ((PelbeTro.Project.Design.Entities.LetteringEntity)temp).Text : "");
+                           AddAsset(connection, pathName, ".sfx", data, width, height, image, entity is PelbeTro.Project.Design.Entities.LetteringEntity ? ((PelbeTro.Project.Design.Entities.LetteringEntity)entity).Text : "");
                         }
-                        else if (temp is PanelEntity)
+                        else if (entity is PanelEntity)
                         {
                            System.Windows.Media.Imaging.BitmapSource image = null;
                            int width;
                            int height;
-                           ((PanelEntity)temp).Save(stream, out image, out width, out height);
+                           ((PanelEntity)entity).Save(stream, out image, out width, out height);
                            byte[] data = stream.ToArray();
 
                            AddAsset(connection, pathName, ".pnl", data, width, height, image, "");
@@ -1031,10 +1025,8 @@ namespace PelbeTro.Comic
                }
             }
 
-            foreach (ExplorerFile d in deletefiles)
+            foreach (ExplorerFile f in deletefiles)
             {
-               ExplorerFile f = d;
-
                string path;
 
                string name = f.Name;
