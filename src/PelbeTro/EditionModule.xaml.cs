@@ -42,8 +42,8 @@ namespace PelbeTro
 				// Undo may touch items inside a group, so the active container moves to the parent
 				// of the first item, or to the scene when that parent is not a container. This
 				// lets the restored items be selected in their own container.
-				ContainerEntity con = ((FrameworkElement)list[0]).Parent as ContainerEntity;                
-                Scene.Current.ActiveContainer = con ?? (ContainerEntity)Scene.Current;
+				ContainerEntity parent = list[0].Parent as ContainerEntity;                
+                Scene.Current.ActiveContainer = parent ?? Scene.Current;
 				
 				Designer.Current.SelectionAdorner.Select(list);
 			}
@@ -58,8 +58,8 @@ namespace PelbeTro
             {
                 Entity[] list = (Entity[])objList;
 
-                ContainerEntity con = ((FrameworkElement)list[0]).Parent as ContainerEntity;
-                Scene.Current.ActiveContainer = con ?? (ContainerEntity)Scene.Current;
+                ContainerEntity parent = list[0].Parent as ContainerEntity;
+                Scene.Current.ActiveContainer = parent ?? Scene.Current;
 
                 Designer.Current.SelectionAdorner.Select(list);
             }
@@ -228,8 +228,7 @@ namespace PelbeTro
                 }
                 else
                 {
-                    string xaml = XamlWriter.Save(copyList[i]);
-                    str[i] = xaml;
+                    str[i] = XamlWriter.Save(copyList[i]);
                 }
             }
 
@@ -270,9 +269,8 @@ namespace PelbeTro
 
         public void SelectAllCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            // The active container is cast to Entity to read its children. Select all is disabled
-            // on an empty container.
-            e.CanExecute = ((Entity)Scene.Current.ActiveContainer).Children.Count > 0;
+            // Select all is disabled on an empty container.
+            e.CanExecute = Scene.Current.ActiveContainer.Children.Count > 0;
             e.Handled = true;
         }
 
