@@ -362,10 +362,9 @@ namespace PelbeTro
 
             foreach (string mdb in mdbs)
             {
-                string _mdb = mdb;
                 try
                 {
-                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(_mdb), "");
+                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(mdb), "");
                     PelbeTro.IO.FileManager.Current.Assign("dbPictures", fs, true);
                     fs.DisplayName = displayName;
                     FileSystemFlags.Add(fs, PelbeTro.Comic.ContentFlags.Picture);
@@ -384,11 +383,9 @@ namespace PelbeTro
 
             foreach (string mdb in mdbs)
             {
-                string _mdb = mdb;
-
                 try
                 {
-                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(_mdb), "");
+                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(mdb), "");
                     PelbeTro.IO.FileManager.Current.Assign("dbCharacters", fs, true);
                     fs.DisplayName = displayName;
                     FileSystemFlags.Add(fs, PelbeTro.Comic.ContentFlags.Character);
@@ -405,11 +402,9 @@ namespace PelbeTro
 
             foreach (string mdb in mdbs)
             {
-                string _mdb = mdb;
-
                 try
                 {
-                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(_mdb), "");
+                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(mdb), "");
                     PelbeTro.IO.FileManager.Current.Assign("dbBackdrops", fs, true);
                     fs.DisplayName = displayName;
                     FileSystemFlags.Add(fs, PelbeTro.Comic.ContentFlags.Backdrop);
@@ -426,11 +421,9 @@ namespace PelbeTro
 
             foreach (string mdb in mdbs)
             {
-                string _mdb = mdb;
-
                 try
                 {
-                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(_mdb), "");
+                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(mdb), "");
                     PelbeTro.IO.FileManager.Current.Assign("dbShapes", fs, true);
                     fs.DisplayName = displayName;
                     FileSystemFlags.Add(fs, PelbeTro.Comic.ContentFlags.Shape);
@@ -447,11 +440,9 @@ namespace PelbeTro
 
             foreach (string mdb in mdbs)
             {
-                string _mdb = mdb;
-
                 try
                 {
-                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(_mdb), "");
+                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(mdb), "");
                     PelbeTro.IO.FileManager.Current.Assign("dbPageTemplates", fs, true);
                     fs.DisplayName = displayName;
                     FileSystemFlags.Add(fs, PelbeTro.Comic.ContentFlags.PageTemplate);
@@ -468,11 +459,9 @@ namespace PelbeTro
 
             foreach (string mdb in mdbs)
             {
-                string _mdb = mdb;
-
                 try
                 {
-                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(_mdb), "");
+                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(mdb), "");
                     PelbeTro.IO.FileManager.Current.Assign("dbLetterings", fs, true);
                     fs.DisplayName = displayName;
                     FileSystemFlags.Add(fs, PelbeTro.Comic.ContentFlags.Lettering);
@@ -491,11 +480,9 @@ namespace PelbeTro
 
                 foreach (string mdb in mdbs)
                 {
-                    string _mdb = mdb;
-
                     try
                     {
-                        fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(_mdb), "");
+                        fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(mdb), "");
                         PelbeTro.IO.FileManager.Current.Assign("dbProps", fs, true);
                         fs.DisplayName = displayName;
                         FileSystemFlags.Add(fs, PelbeTro.Comic.ContentFlags.Props);
@@ -513,11 +500,9 @@ namespace PelbeTro
 
             foreach (string mdb in mdbs)
             {
-                string _mdb = mdb;
-
                 try
                 {
-                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(_mdb), "");
+                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(mdb), "");
                     PelbeTro.IO.FileManager.Current.Assign("dbBalloons", fs, true);
                     fs.DisplayName = displayName;
                     FileSystemFlags.Add(fs, PelbeTro.Comic.ContentFlags.Balloon);
@@ -532,13 +517,11 @@ namespace PelbeTro
 
             foreach (string folder in Directory.GetDirectories(PelbeTro.Comic.Infos.AudioDirectory))
             {
-                string _folder = folder;
-
                 try
                 {
-                    fs = new PelbeTro.Comic.LocalFolderFileSystem(new Uri(_folder));
+                    fs = new PelbeTro.Comic.LocalFolderFileSystem(new Uri(folder));
                     var catalog = new PelbeTro.Utilities.Catalog();
-                    if (catalog.Load(_folder.Substring(PelbeTro.Utilities.Helpers.PathHelper.EntryDirectory().Length + 1) + ".catalog"))
+                    if (catalog.Load(folder.Substring(PelbeTro.Utilities.Helpers.PathHelper.EntryDirectory().Length + 1) + ".catalog"))
                     {
                         (fs as PelbeTro.Comic.LocalFolderFileSystem).Catalog = catalog;
                     }
@@ -558,11 +541,9 @@ namespace PelbeTro
 
             foreach (string mdb in mdbs)
             {
-                string _mdb = mdb;
-
                 try
                 {
-                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(_mdb), "");
+                    fs = new PelbeTro.Comic.AssetDatabaseFileSystem(new Uri(mdb), "");
                     PelbeTro.IO.FileManager.Current.Assign("dbPanels", fs, true);
                     fs.DisplayName = displayName;
                     FileSystemFlags.Add(fs, PelbeTro.Comic.ContentFlags.Panel);
@@ -608,7 +589,7 @@ namespace PelbeTro
                 dlg.filename.Text = PelbeTro.Utilities.Helpers.StringTableHelper.GetString("/StringTable.xaml", "Unnamed");
             }
 
-            dlg.Owner = (Window)window;
+            dlg.Owner = window;
             if (dlg.ShowDialog() == true)
             {
                 DateTime dt = DateTime.Now;
@@ -688,22 +669,22 @@ namespace PelbeTro
         /// </summary>
         public void UpdateTitle()
         {
-            string t = PelbeTro.Comic.Infos.GetApplicationName();
+            string title = PelbeTro.Comic.Infos.GetApplicationName();
             if (_document.Filename != null && _document.Filename != "")
             {
-                t += " - " + System.IO.Path.GetFileName(_document.Filename);
+                title += " - " + System.IO.Path.GetFileName(_document.Filename);
             }
             else
             {
-                t += " - " + PelbeTro.Utilities.Helpers.StringTableHelper.GetString("/StringTable.xaml", "Unnamed") + "." + PelbeTro.Comic.Infos.Extension;
+                title += " - " + PelbeTro.Utilities.Helpers.StringTableHelper.GetString("/StringTable.xaml", "Unnamed") + "." + PelbeTro.Comic.Infos.Extension;
             }
             if (_document.NeedToSave)
             {
-                t += "*";
+                title += "*";
             }
 
-            if (this.Title != t)
-                this.Title = t;
+            if (this.Title != title)
+                this.Title = title;
         }
 
         internal static string StartupFile;
@@ -1082,8 +1063,8 @@ namespace PelbeTro
                     IExportPlugin plugIn = ci.Invoke(new object[] { }) as IExportPlugin;
                     window.BeginSavePrintEtc();
 
-                    string window1Name = plugIn.GetType().Name;
-                    string settingsPath = System.IO.Path.Combine(PelbeTro.Comic.Infos.PluginSettingsDirectory, window1Name + ".config");
+                    string pluginName = plugIn.GetType().Name;
+                    string settingsPath = System.IO.Path.Combine(PelbeTro.Comic.Infos.PluginSettingsDirectory, pluginName + ".config");
                     if (File.Exists(settingsPath))
                     {
                         XmlReader reader = XmlReader.Create(settingsPath);
@@ -1256,8 +1237,8 @@ namespace PelbeTro
                 {
                     foreach (string s in files)
                     {
-                        Assembly a = Assembly.LoadFrom(s);
-                        Type[] types = a.GetTypes();
+                        Assembly assembly = Assembly.LoadFrom(s);
+                        Type[] types = assembly.GetTypes();
                         foreach (Type t in types)
                         {
                             if (t.GetInterface(typeof(IExportPlugin).FullName, false) != null)
@@ -1539,13 +1520,13 @@ namespace PelbeTro
                     Scene scene = docElement.Entities[0] as Scene;
                     var children = scene.GetChildren();
 
-                    List<double> o = _opacities[scene] as List<double>;
-                    var m = _models[scene] as List<System.Windows.Media.Matrix>;
+                    List<double> opacities = _opacities[scene];
+                    var matrices = _models[scene];
 
                     for (int i = 0; i < children.Length; i++)
                     {
-                        children[i].Model = m[i];
-                        children[i].Opacity = o[i];
+                        children[i].Model = matrices[i];
+                        children[i].Opacity = opacities[i];
                     }
                 }
                 _models.Clear();
@@ -1741,16 +1722,16 @@ namespace PelbeTro
                     return;
                 }
 
-                PelbeTro.Utilities.SFMT mr = new PelbeTro.Utilities.SFMT();
+                PelbeTro.Utilities.SFMT random = new PelbeTro.Utilities.SFMT();
 
                 List<PelbeTro.Comic.PanelEntity> panels = new List<PelbeTro.Comic.PanelEntity>();
                 _document.Clear();
 
-                System.Text.RegularExpressions.Regex jpgExtensions = new System.Text.RegularExpressions.Regex(@"^.+\.((jpg)|(gif)|(jpe)|(png)|(tif)|(tiff)|(bmp)|(jpeg)|(emf)|(wmf))$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                System.Text.RegularExpressions.Regex imageExtensions = new System.Text.RegularExpressions.Regex(@"^.+\.((jpg)|(gif)|(jpe)|(png)|(tif)|(tiff)|(bmp)|(jpeg)|(emf)|(wmf))$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 int pageNumber = 1;
                 foreach (var fileName in fileDlg.FileNames)
                 {
-                    if (!jpgExtensions.IsMatch(fileName))
+                    if (!imageExtensions.IsMatch(fileName))
                     {
                         continue;
                     }
@@ -1761,7 +1742,7 @@ namespace PelbeTro
                         PelbeTro.Comic.ComicScene scene = singleElement.Entities[0] as PelbeTro.Comic.ComicScene;
                         scene.PageNumber = pageNumber++;
 
-                        uint rnd = mr.Next();
+                        uint rnd = random.Next();
                         {
                             Rect r = new Rect(0, 0, scene.Width, scene.Height);
                             r.X += PelbeTro.Comic.ComicDocument.Current.Margin.Left;
@@ -1769,10 +1750,10 @@ namespace PelbeTro
                             r.Width -= (PelbeTro.Comic.ComicDocument.Current.Margin.Left + PelbeTro.Comic.ComicDocument.Current.Margin.Right);
                             r.Height -= (PelbeTro.Comic.ComicDocument.Current.Margin.Top + PelbeTro.Comic.ComicDocument.Current.Margin.Bottom);
 
-                            var vfs = PelbeTro.IO.FileManager.Current.Read(templates[(int)mr.Next((uint)templates.Count)]);
+                            var stream = PelbeTro.IO.FileManager.Current.Read(templates[(int)random.Next((uint)templates.Count)]);
                             try
                             {
-                                Canvas canvas = System.Windows.Markup.XamlReader.Load(vfs) as Canvas;
+                                Canvas canvas = System.Windows.Markup.XamlReader.Load(stream) as Canvas;
                                 canvas.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
                                 canvas.Arrange(new Rect(canvas.DesiredSize));
 
@@ -1790,8 +1771,8 @@ namespace PelbeTro
                                     if (double.IsNaN(top))
                                         top = 0;
 
-                                    float l = (float)((left + (float)path.Bounds.X + path.Bounds.Width * 0.5f) / (float)canvas.Width);
-                                    float t = (float)((top + (float)path.Bounds.Y + path.Bounds.Height * 0.5f) / (float)canvas.Height);
+                                    float relX = (float)((left + (float)path.Bounds.X + path.Bounds.Width * 0.5f) / (float)canvas.Width);
+                                    float relY = (float)((top + (float)path.Bounds.Y + path.Bounds.Height * 0.5f) / (float)canvas.Height);
 
                                     float relWidth = (float)(path.Bounds.Width / (float)canvas.Width);
                                     float relHeight = (float)(path.Bounds.Height / (float)canvas.Height);
@@ -1799,7 +1780,7 @@ namespace PelbeTro
                                     PelbeTro.Comic.PanelEntity pe = new PelbeTro.Comic.PanelEntity();
                                     pe.Width = r.Width * relWidth;
                                     pe.Height = r.Height * relHeight;
-                                    pe.Position = new Point(r.Left + r.Width * l, r.Top + r.Height * t);
+                                    pe.Position = new Point(r.Left + r.Width * relX, r.Top + r.Height * relY);
                                     pe.PathGeometry = path;
                                     scene.Children.Add(pe);
                                     panels.Insert(0, pe);
@@ -1807,7 +1788,7 @@ namespace PelbeTro
                             }
                             finally
                             {
-                                vfs.Dispose();
+                                stream.Dispose();
                             }
                         }
                     }
@@ -1822,7 +1803,7 @@ namespace PelbeTro
                     PelbeTro.IO.FileManager.Current.GetImageSize(fileName, ref w, ref h);
                     if (w == 0 && h == 0)
                     {
-                        var vfs = PelbeTro.IO.FileManager.Current.Read(fileName, false, out infos);
+                        var stream = PelbeTro.IO.FileManager.Current.Read(fileName, false, out infos);
                         try
                         {
 
@@ -1830,7 +1811,7 @@ namespace PelbeTro
                             image.BeginInit();
                             image.CreateOptions = System.Windows.Media.Imaging.BitmapCreateOptions.DelayCreation;
                             image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.Default;
-                            image.StreamSource = vfs;
+                            image.StreamSource = stream;
                             image.EndInit();
 
                             w = image.PixelWidth;
@@ -1838,7 +1819,7 @@ namespace PelbeTro
                         }
                         finally
                         {
-                            vfs.Dispose();
+                            stream.Dispose();
                         }
                     }
 
