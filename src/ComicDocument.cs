@@ -542,8 +542,7 @@ namespace PelbeTro.Comic
                 // unless bitmap caching was chosen.
                 foreach (var element in DocElements)
                 {
-                    var docScene = element as DocElement;
-                    var scene = (Design.Scene)docScene.Entities[0];
+                    var scene = (Design.Scene)element.Entities[0];
                     scene.ClipToBounds = true;
                     var entities = scene.GetChildren();
                     for (int j = 0; j < entities.Length; j++)
@@ -583,8 +582,7 @@ namespace PelbeTro.Comic
                 // After encoding, clipping and vector mode are turned back off for every scene.
                 foreach (var element in DocElements)
                 {
-                    var docScene = element as DocElement;
-                    var scene = (Design.Scene)docScene.Entities[0];
+                    var scene = (Design.Scene)element.Entities[0];
                     scene.ClipToBounds = false;
                     var entities = scene.GetChildren();
                     for (int j = 0; j < entities.Length; j++)
@@ -605,8 +603,7 @@ namespace PelbeTro.Comic
                     // entity gets its edit opacity and an identity model matrix.
                     foreach (var element in DocElements)
                     {
-                        var docScene = element as DocElement;
-                        var scene = (ComicScene)docScene.Entities[0];
+                        var scene = (ComicScene)element.Entities[0];
                         foreach (var entity in scene.GetChildren())
                         {
                             entity.Opacity = entity.EditOpacity;

@@ -60,8 +60,8 @@ namespace PelbeTro.Comic
             _current = this;
             InitializeComponent();
 
-            (Designer.Current as Designer).MouseRightButtonUp += new MouseButtonEventHandler(CurrentDesigner_MouseRightButtonUp);
-            (Designer.Current as Designer).ContentChanged += new RoutedPropertyChangedEventHandler<object>(CurrentDesigner_ContentChanged);
+            Designer.Current.MouseRightButtonUp += new MouseButtonEventHandler(CurrentDesigner_MouseRightButtonUp);
+            Designer.Current.ContentChanged += new RoutedPropertyChangedEventHandler<object>(CurrentDesigner_ContentChanged);
 
             CommandBindings.Add(new CommandBinding(s_DataEdit, DataEditExecuted));
             CommandBindings.Add(new CommandBinding(s_EditTool, EditToolExecuted));
@@ -249,13 +249,11 @@ namespace PelbeTro.Comic
             stack.Children.Clear();
 
             bool isHit = false;
-            Entity c;
 
             // Editors are built only when the right-click point hits one of the selected items.
             foreach (Entity entity in Scene.Current.SelectedItems)
             {
-                c = entity;
-                if (c.HitTest(hitPoint))
+                if (entity.HitTest(hitPoint))
                 {
                     isHit = true;
                     break;
@@ -324,7 +322,6 @@ namespace PelbeTro.Comic
                             bool b2 = false;
                             foreach (Entity e2 in Scene.Current.SelectedItems)
                             {
-                                c = e2;
                                 if (e2.Photo != null || e2 is MetafileEntity || e2 is GroupEntity)
                                 {
                                     b2 = true;
@@ -341,7 +338,6 @@ namespace PelbeTro.Comic
                             bool b2 = false;
                             foreach (Entity e2 in Scene.Current.SelectedItems)
                             {
-                                c = e2;
                                 if (e2 is BalloonEntity)
                                 {
                                     b2 = true;
@@ -660,8 +656,7 @@ namespace PelbeTro.Comic
                     bool itisAPhoto = true;
                     foreach (Entity entity in Scene.Current.SelectedItems)
                     {
-                        c = entity;
-                        if (c.Photo == null)
+                        if (entity.Photo == null)
                         {
                             itisAPhoto = false;
                             break;

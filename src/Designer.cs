@@ -316,7 +316,7 @@ namespace PelbeTro.Comic
                     {
                         if ((Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)) && selectedContainer != null)
                         {
-                            dropContainer = (selectedContainer as ContainerEntity);
+                            dropContainer = selectedContainer;
                         }
                         else
                         {
@@ -528,9 +528,8 @@ namespace PelbeTro.Comic
                                         Scene.Current.UndoManager.Register(new BalloonChangedAction(selectedEntity as BalloonEntity));
                                         foreach (BalloonShape shape in (selectedEntity as BalloonEntity).Balloons)
                                         {
-                                            BalloonShape balloonShape = shape;
-                                            balloonShape.OuterGeometry = (Geometry)outerPath;
-                                            balloonShape.InnerGeometry = (Geometry)innerPath;
+                                            shape.OuterGeometry = outerPath;
+                                            shape.InnerGeometry = innerPath;
                                         }
                                         (selectedEntity as BalloonEntity).InvalidateVisual();
                                     }
@@ -544,8 +543,8 @@ namespace PelbeTro.Comic
                                         balloon.Height = outerGeometry.Bounds.Height * c;
                                         BalloonShape leftBalloonShape = new BalloonShape();
                                         leftBalloonShape.Rect = new Rect(0, 0, balloon.Width, balloon.Height);
-                                        leftBalloonShape.OuterGeometry = (Geometry)outerPath;
-                                        leftBalloonShape.InnerGeometry = (Geometry)innerPath;
+                                        leftBalloonShape.OuterGeometry = outerPath;
+                                        leftBalloonShape.InnerGeometry = innerPath;
                                         balloon.Balloons.Add(leftBalloonShape);
                                         balloon.Position = pos + new Vector(i * squareSize, j * squareSize);
                                         dropContainer.Children.Add(balloon);
@@ -819,7 +818,7 @@ namespace PelbeTro.Comic
                 {
                     Scene oldScene = (Scene)oldContent;
                     SaveRulers();
-                    oldScene.ActiveContainer = (ContainerEntity)oldScene;
+                    oldScene.ActiveContainer = oldScene;
                     oldScene.ActiveContainerChanged -= new RoutedPropertyChangedEventHandler<ContainerEntity>(Scene_ActiveContainerChanged);
                     Design.ToolManager.Current.ActiveTool = null;
                     AdornerLayer.Remove(_roiAdorner);

@@ -671,7 +671,7 @@ namespace PelbeTro.Comic
             tools.Sort(EditToolHelper.Compare);
             if (tools.Count > 0)
             {
-                Tool tool = tools[0] as Tool;
+                Tool tool = tools[0];
                 tool.Deactivated += editTool_Deactivated;
                 ToolManager.Current.ActiveTool = tool;
             }

@@ -102,8 +102,7 @@ namespace PelbeTro.Comic
             // A double-click walks the clips in reverse, so the one drawn last (topmost) wins.
             if (e.ClickCount == 2) {
                 int index = Scene.Current.Animations.Count - 1;
-                foreach (Animation animation in Scene.Current.Animations.Reverse<Animation>()) {
-                    Animation clip = animation;
+                foreach (Animation clip in Scene.Current.Animations.Reverse<Animation>()) {
                     // The inverse transform maps the click into the clip's local space, where its
                     // rectangle starts at 0,0.
                     Point p2 = clip.Transform.Inverse.Transform(p);
@@ -129,9 +128,7 @@ namespace PelbeTro.Comic
 
                 int index = Scene.Current.Animations.Count - 1;
 
-                foreach (Animation animation in Scene.Current.Animations.Reverse<Animation>()) { 
-
-                    Animation clip = animation;
+                foreach (Animation clip in Scene.Current.Animations.Reverse<Animation>()) { 
 
                     Point p2 = clip.Transform.Inverse.Transform(p);
 
@@ -236,7 +233,7 @@ namespace PelbeTro.Comic
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e) {
 
             if (CurrentTask == Task.CreateRectangle) {
-                ContainerEntity ce = ((ContentControl)Animate.Current.artboard).Content as ContainerEntity;
+                ContainerEntity ce = Animate.Current.artboard.Content as ContainerEntity;
 
                 Animation animation = new Animation(ce);
 
@@ -424,8 +421,7 @@ namespace PelbeTro.Comic
                 // The brush is created lazily and shows the whole scene. Only its Viewbox changes
                 // per render.
                 if (animation.Brush == null) { 
-                    VisualBrush brush = new VisualBrush(Scene.Current);
-                    animation.Brush = brush;
+                    animation.Brush = new VisualBrush(Scene.Current);
                 }
 
                 rect.Transform(animation.Transform.Value);

@@ -62,8 +62,7 @@ namespace PelbeTro.Comic.Adorners
 			DependencyObject dep = AdornedElement;
 			while (!(dep is ZoomContentPresenter))
 				dep = VisualTreeHelper.GetParent(dep);
-			double scale = 1.0 / ((ZoomContentPresenter)dep).Scale;
-			return scale;
+			return 1.0 / ((ZoomContentPresenter)dep).Scale;
 		}
 		
         protected override void OnRender(DrawingContext dc)
@@ -77,7 +76,7 @@ namespace PelbeTro.Comic.Adorners
 				// any zoom level.
 				if ((Pen != null))
 					Pen.Thickness = _penThickness * scale;
-				Rect frmRect = new Rect(0, 0, (double)entity.Width, entity.Height);
+				Rect frmRect = new Rect(0, 0, entity.Width, entity.Height);
 				Rect contRect = new Rect(0, 0, container.Width , container.Height);
 				// The container's corners are mapped into the panel's coordinates so that the
 				// shaded quad covers the whole container.
@@ -94,7 +93,7 @@ namespace PelbeTro.Comic.Adorners
 				figure.Segments.Add(new LineSegment(bottomLeft1, true));
 				figure.Segments.Add(new LineSegment(topLeft1, true));
 
-				Geometry tr = ((PelbeTro.Project.Design.Entities.Shape)entity.Shape).RenderedGeometry;
+				Geometry tr = entity.Shape.RenderedGeometry;
 				tr.Transform = Transform.Identity;
 				Matrix m;
 				m = new Matrix();
