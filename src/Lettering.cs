@@ -171,7 +171,7 @@ namespace PelbeTro.Comic
         }
 
         private WrapGrid _grid;
-        private WrapGrid _grid2;
+        private WrapGrid _denseGrid;
         private bool _isDragging;
 
         LetteringEntity Lettering
@@ -229,9 +229,9 @@ namespace PelbeTro.Comic
                 if (HandleIndex != -1)
                 {
                     // The fade to full opacity lasts half a second scaled by the remaining
-                    // distance: from 0.2 it takes 0.4 s. The value is in ticks despite its name.
-                    long milliseconds = (long)((1d - InnerGridOpacity) * .5d * TimeSpan.TicksPerSecond);
-                    DoubleAnimation animation = new DoubleAnimation(1d, new Duration(new TimeSpan(milliseconds)));
+                    // distance: from 0.2 it takes 0.4 s.
+                    long ticks = (long)((1d - InnerGridOpacity) * .5d * TimeSpan.TicksPerSecond);
+                    DoubleAnimation animation = new DoubleAnimation(1d, new Duration(new TimeSpan(ticks)));
                     BeginAnimation(InnerGridOpacityProperty, animation, HandoffBehavior.SnapshotAndReplace);
                     IsDragging = true;
                     CaptureMouse();
@@ -344,8 +344,8 @@ namespace PelbeTro.Comic
             int N = _grid.N * subdiv;
             Point[] points = new Point[(M + 1) * (N + 1)];
             _grid.EvalCatmullRom(M, N, points);
-            _grid2 = new WrapGrid(M, N, points);
-            Lettering.WrapGrid = _grid2;
+            _denseGrid = new WrapGrid(M, N, points);
+            Lettering.WrapGrid = _denseGrid;
             InvalidateVisual();
         }
 
@@ -384,14 +384,14 @@ namespace PelbeTro.Comic
                 return;
             }
 
-            double minX = _grid2.Points[0].X;
+            double minX = _denseGrid.Points[0].X;
             double maxX = minX;
-            double minY = _grid2.Points[0].Y;
+            double minY = _denseGrid.Points[0].Y;
             double maxY = minY;
 
             // Each point only tests the max after failing the min test; the first point seeds
             // both, so the bounds still cover all points.
-            foreach (Point p in _grid2.Points)
+            foreach (Point p in _denseGrid.Points)
             {
                 if (p.X < minX) minX = p.X;
                 else if (p.X > maxX) maxX = p.X;
@@ -409,11 +409,11 @@ namespace PelbeTro.Comic
             mat.Translate(-rect.X, -rect.Y);
             // Shifts every dense point so the bounds start at the origin, matching the new width
             // and height.
-            int i = _grid2.Points.Length;
+            int i = _denseGrid.Points.Length;
             while (i-- > 0)
             {
-                _grid2.Points[i].X -= rect.X;
-                _grid2.Points[i].Y -= rect.Y;
+                _denseGrid.Points[i].X -= rect.X;
+                _denseGrid.Points[i].Y -= rect.Y;
             }
             Lettering._lastWidth = rect.Width;
             Lettering._lastHeight = rect.Height;
@@ -425,8 +425,8 @@ namespace PelbeTro.Comic
             if (IsDragging)
             {
                 // The fade back to 0.2 takes half a second scaled by the current opacity.
-                long milliseconds = (long)(InnerGridOpacity * .5d * TimeSpan.TicksPerSecond);
-                DoubleAnimation animation = new DoubleAnimation(.2d, new Duration(new TimeSpan(milliseconds)));
+                long ticks = (long)(InnerGridOpacity * .5d * TimeSpan.TicksPerSecond);
+                DoubleAnimation animation = new DoubleAnimation(.2d, new Duration(new TimeSpan(ticks)));
                 BeginAnimation(InnerGridOpacityProperty, animation, HandoffBehavior.SnapshotAndReplace);
                 IsDragging = false;
                 ReleaseMouseCapture();
@@ -450,8 +450,8 @@ namespace PelbeTro.Comic
 
             // Thin lines on every dense cell fade with InnerGridOpacity; the thicker pass draws
             // only every subdiv-th line, which lies over the control cells.
-            _grid2.Render(_grid2.Points, _grid2.M, new Pen(new SolidColorBrush(Color.FromArgb((byte)(InnerGridOpacity * byte.MaxValue), 0, 128, 0)), scale), dc, 1);
-            _grid2.Render(_grid2.Points, _grid2.M, new Pen(Brushes.Green, 2d * scale), dc, subdiv);
+            _denseGrid.Render(_denseGrid.Points, _denseGrid.M, new Pen(new SolidColorBrush(Color.FromArgb((byte)(InnerGridOpacity * byte.MaxValue), 0, 128, 0)), scale), dc, 1);
+            _denseGrid.Render(_denseGrid.Points, _denseGrid.M, new Pen(Brushes.Green, 2d * scale), dc, subdiv);
             Pen controlPen = new Pen(Brushes.LightBlue, scale);
             int i = 0;
             foreach (Point point in this._grid.Points)
@@ -464,17 +464,17 @@ namespace PelbeTro.Comic
                 // The caret's U position is the advance width of the text before it as a fraction
                 // of the whole, measuring each character alone at 24 units in the lettering's
                 // font.
-                int c = 0;
+                int charIndex = 0;
                 double position = 0d;
                 double totalLength = 0d;
-                foreach (char m in Lettering.Text.ToCharArray())
+                foreach (char character in Lettering.Text.ToCharArray())
                 {
-                    FormattedText ft = new FormattedText(m.ToString(), System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface(Lettering.Font.Source), 24d, Brushes.White);
-                    if (c == Caret)
+                    FormattedText ft = new FormattedText(character.ToString(), System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface(Lettering.Font.Source), 24d, Brushes.White);
+                    if (charIndex == Caret)
                     {
                         position = totalLength;
                     }
-                    c++;
+                    charIndex++;
                     totalLength += ft.WidthIncludingTrailingWhitespace;
                 }
                 // At the end of the text the caret sits at U = 1, which also avoids dividing by a
@@ -486,13 +486,13 @@ namespace PelbeTro.Comic
 
                 StreamGeometry geometry = new StreamGeometry();
                 StreamGeometryContext context = geometry.Open();
-                context.BeginFigure(_grid2.GetPointCatmullRom(position, -0.05d), false, false);
-                for (int j = 1; j <= _grid2.N; j++)
+                context.BeginFigure(_denseGrid.GetPointCatmullRom(position, -0.05d), false, false);
+                for (int j = 1; j <= _denseGrid.N; j++)
                 {
                     // V runs from -0.05 to 1.05 so the caret line overshoots the mesh slightly at
                     // both edges.
-                    double v = (double)j / (double)_grid2.N * 1.1 - 0.05d;
-                    context.LineTo(_grid2.GetPointCatmullRom(position, v), true, true);
+                    double v = (double)j / (double)_denseGrid.N * 1.1 - 0.05d;
+                    context.LineTo(_denseGrid.GetPointCatmullRom(position, v), true, true);
                 }
                 context.Close();
                 Pen geomPen = new Pen(Brushes.Black, 5d * scale);
@@ -601,11 +601,11 @@ namespace PelbeTro.Comic
         }
         protected override void OnRender(DrawingContext drawingContext)
         {
-            ContainerEntity accessor = (AdornedElement as ComicDesigner).Content as ContainerEntity;
+            ContainerEntity root = (AdornedElement as ComicDesigner).Content as ContainerEntity;
 
-            Point position = TransformToVisual(accessor).Transform(new Point(LeftOffset, TopOffset));
-            ContainerEntity containerAt = GetContainerAt(accessor, position);
-            Entity entityAt = GetEntityAt(accessor, position, true);
+            Point position = TransformToVisual(root).Transform(new Point(LeftOffset, TopOffset));
+            ContainerEntity containerAt = GetContainerAt(root, position);
+            Entity entityAt = GetEntityAt(root, position, true);
             
             if (entityAt != null)
             {
@@ -616,7 +616,7 @@ namespace PelbeTro.Comic
 
             Visibility visibility = Visibility.Collapsed;
             string text = "";
-            if (containerAt != null && containerAt != accessor)
+            if (containerAt != null && containerAt != root)
             {
                 Scene scene = PelbeTro.Design.Scene.GetScene(containerAt);
                 // The active container gets no outline, since it is already where the drop would
