@@ -141,25 +141,25 @@ namespace PelbeTro.Comic.Controls {
 				// Samples on every hit test even outside pipette mode; only taking capture depends
 				// on it.
 				case WM_NCHITTEST: {
-						int ua;
-						ua = 0;
-						if ( Current._pipetteMode ) ua = MouseHelper.SetCapture(Current._source.Handle.ToInt32());
+						int previousCapture;
+						previousCapture = 0;
+						if ( Current._pipetteMode ) previousCapture = MouseHelper.SetCapture(Current._source.Handle.ToInt32());
 						Current.Pipette();
 						Current.InvalidateVisual();
 						handled = true;
 					}
 					break;
 				case WM_CAPTURECHANGED: {
-						int ub;
-						int uc;
-						ub = 0;
-						uc = 0;
+						int previousCapture;
+						int capture;
+						previousCapture = 0;
+						capture = 0;
 						// If another window has the capture, take it back so sampling continues.
 						if ( Current._pipetteMode ) {
 
-							uc = MouseHelper.GetCapture(Current._source.Handle.ToInt32());
-							if ( uc != Current._source.Handle.ToInt32() )
-								ub = MouseHelper.SetCapture(Current._source.Handle.ToInt32());
+							capture = MouseHelper.GetCapture(Current._source.Handle.ToInt32());
+							if ( capture != Current._source.Handle.ToInt32() )
+								previousCapture = MouseHelper.SetCapture(Current._source.Handle.ToInt32());
 						}
 						handled = true;
 					}

@@ -45,7 +45,7 @@ namespace PelbeTro.Comic.Modules.Edition
         private bool _hasChanged = false;
         private RichTextControl _textToolBar;
         #endregion
-        BalloonChangedAction ua;
+        BalloonChangedAction _undoAction;
         private void AddBalloon()
         {
             Balloon.AddBalloon();
@@ -167,17 +167,17 @@ namespace PelbeTro.Comic.Modules.Edition
             : base(adornedElement)
         {
             // Create some buttons for this toolbar to house.
-            var img1 = new Image();
-            img1.Source = new BitmapImage(new Uri("pack://application:,,,/Images/ButtonIcons/icon_addTail.png"));
-            var img2 = new Image();
-            img2.Source = new BitmapImage(new Uri("pack://application:,,,/Images/ButtonIcons/icon_addBalloon.png"));
+            var addTailImage = new Image();
+            addTailImage.Source = new BitmapImage(new Uri("pack://application:,,,/Images/ButtonIcons/icon_addTail.png"));
+            var addBalloonImage = new Image();
+            addBalloonImage.Source = new BitmapImage(new Uri("pack://application:,,,/Images/ButtonIcons/icon_addBalloon.png"));
             _addTail = new Button();
-            _addTail.Content = img1;
+            _addTail.Content = addTailImage;
             _addTail.Width = 17;
             _addTail.Height = 17;
             _addTail.ToolTip = StringTableHelper.GetString(typeof(PelbeTro.Comic.CreatePresetDialog), "AddBalloonTailToolTip");
             _addBalloon = new Button();
-            _addBalloon.Content = img2;
+            _addBalloon.Content = addBalloonImage;
             _addBalloon.Width = 17;
             _addBalloon.Height = 17;
             _addBalloon.ToolTip = StringTableHelper.GetString(typeof(PelbeTro.Comic.CreatePresetDialog), "AddBalloonToolTip");
@@ -201,7 +201,7 @@ namespace PelbeTro.Comic.Modules.Edition
             _hasChanged = true;
             // The undo action is built from the balloon's state when the tool is created, before
             // any edit is made. It is registered when the tool is deactivated.
-            ua = new BalloonChangedAction(Balloon);
+            _undoAction = new BalloonChangedAction(Balloon);
         }
         #endregion
 
@@ -595,8 +595,8 @@ namespace PelbeTro.Comic.Modules.Edition
                         }
                         else
                         {
-                            var l = new LineSegment((s as BezierSegment).Point3, true);
-                            Balloon.Balloons[_balloonIndex].Tails[_selectedHandle - 10] = l;
+                            var line = new LineSegment((s as BezierSegment).Point3, true);
+                            Balloon.Balloons[_balloonIndex].Tails[_selectedHandle - 10] = line;
                         }
                     }
                     else if (s is PolyLineSegment)
@@ -628,9 +628,9 @@ namespace PelbeTro.Comic.Modules.Edition
                 {
                     // Selection resets to the first balloon before the removal, so _balloonIndex
                     // never points past the end of the shrunken list.
-                    int tmp = _balloonIndex;
+                    int removedIndex = _balloonIndex;
                     _balloonIndex = 0;
-                    Balloon.Balloons.RemoveAt(tmp);
+                    Balloon.Balloons.RemoveAt(removedIndex);
                     InvalidateVisual();
                 }
             }
@@ -679,7 +679,7 @@ namespace PelbeTro.Comic.Modules.Edition
             if (_hasChanged)
             {
                 Balloon.InvalidateVisual();
-                Scene.Current.UndoManager.Register(ua);
+                Scene.Current.UndoManager.Register(_undoAction);
             }
 
         }
