@@ -212,13 +212,13 @@ namespace PelbeTro.Comic
                                     // The whole source stream is read into one buffer, so its
                                     // length must fit in an int; any copy failure is swallowed and
                                     // the reference is still written.
-                                    using (FileStream s2 = new FileStream(path, FileMode.Create))
-                                    using (Stream s1 = FileManager.Current.Read(clip.FileName))
+                                    using (FileStream target = new FileStream(path, FileMode.Create))
+                                    using (Stream source = FileManager.Current.Read(clip.FileName))
                                     {
-                                        int l = (int)s1.Length;
-                                        byte[] f = new byte[l];
-                                        s1.Read(f, 0, l);
-                                        s2.Write(f, 0, l);
+                                        int length = (int)source.Length;
+                                        byte[] buffer = new byte[length];
+                                        source.Read(buffer, 0, length);
+                                        target.Write(buffer, 0, length);
                                     }
                                 }
                                 catch (Exception)
@@ -389,10 +389,10 @@ namespace PelbeTro.Comic
                                 bool tryAlternate = true;
                                 if (Design.Entity.ExportPath != null && Design.Entity.ExportPath.Length > 0)
                                 {
-                                    var fi3 = Design.Entity.ExportPath.Replace(@":\", @"://") + "//" + filename.Replace(@"://", "//");
-                                    if (FileManager.Current.Exists(fi3))
+                                    var exportedFile = Design.Entity.ExportPath.Replace(@":\", @"://") + "//" + filename.Replace(@"://", "//");
+                                    if (FileManager.Current.Exists(exportedFile))
                                     {
-                                        filename = fi3;
+                                        filename = exportedFile;
                                         tryAlternate = false;
                                     }
                                 }
@@ -536,7 +536,7 @@ namespace PelbeTro.Comic
 
                 // Whichever artboard is showing content is detached during encoding and restored
                 // afterwards.
-                bool keepselection = Animate.Current.artboard.Content != null;
+                bool animateShowsContent = Animate.Current.artboard.Content != null;
                 object previousContent = null;
                 // Scenes are clipped to their bounds for export, and metafiles render as vectors
                 // unless bitmap caching was chosen.
@@ -554,7 +554,7 @@ namespace PelbeTro.Comic
                     }
                 }
 
-                if (keepselection)
+                if (animateShowsContent)
                 {
                     previousContent = Animate.Current.artboard.Content;
                     Animate.Current.artboard.Content = null;
@@ -594,7 +594,7 @@ namespace PelbeTro.Comic
                     }
                 }
 
-                if (keepselection)
+                if (animateShowsContent)
                     Animate.Current.artboard.Content = previousContent;
                 else
                 {

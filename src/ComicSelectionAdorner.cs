@@ -94,10 +94,10 @@ namespace PelbeTro.Comic
             var fs = FileManager.Current.GetFileSystems(database + "://", out remainingPath);
             for (int i = 0; i < fs.Length; i++)
             {
-                var _fs = fs[i];
-                if (_fs is AssetDatabaseFileSystem && _fs.Uri.LocalPath.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)))
+                var fileSystem = fs[i];
+                if (fileSystem is AssetDatabaseFileSystem && fileSystem.Uri.LocalPath.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)))
                 {
-                    connection = ((AssetDatabaseFileSystem)_fs).Connection;
+                    connection = ((AssetDatabaseFileSystem)fileSystem).Connection;
                     break;
                 }
             }

@@ -93,22 +93,22 @@ namespace PelbeTro.Comic.Adorners
 				figure.Segments.Add(new LineSegment(bottomLeft1, true));
 				figure.Segments.Add(new LineSegment(topLeft1, true));
 
-				Geometry tr = entity.Shape.RenderedGeometry;
-				tr.Transform = Transform.Identity;
+				Geometry shapeGeometry = entity.Shape.RenderedGeometry;
+				shapeGeometry.Transform = Transform.Identity;
 				Matrix m;
 				m = new Matrix();
 				// The shape geometry is normalized to the panel's size. For example, shape bounds
 				// of 200x100 at (10,20) on a 400x300 panel are translated by (-10,-20) and then
 				// scaled by (2,3).
-				m.Translate(-tr.Bounds.X, -tr.Bounds.Y); 
-				m.Scale(frmRect.Width / tr.Bounds.Width, frmRect.Height / tr.Bounds.Height);
-				tr.Transform = new MatrixTransform(m);
+				m.Translate(-shapeGeometry.Bounds.X, -shapeGeometry.Bounds.Y); 
+				m.Scale(frmRect.Width / shapeGeometry.Bounds.Width, frmRect.Height / shapeGeometry.Bounds.Height);
+				shapeGeometry.Transform = new MatrixTransform(m);
 				// Excluding the shape from the container quad leaves only the area outside the
 				// panel to be filled.
-				PathGeometry comb = Geometry.Combine(oppositeRects, tr, GeometryCombineMode.Exclude, Transform.Identity);
+				PathGeometry comb = Geometry.Combine(oppositeRects, shapeGeometry, GeometryCombineMode.Exclude, Transform.Identity);
 
 				dc.DrawGeometry(Brush, null, comb);
-				dc.DrawGeometry(null, Pen, tr);
+				dc.DrawGeometry(null, Pen, shapeGeometry);
 			}
         }
     }
