@@ -291,16 +291,16 @@ namespace PelbeTro.Comic
                     // mixed selection shows only the shared properties.
                     for (int i = 1; i < Scene.Current.SelectedItems.Count; i++)
                     {
-                        bool bb = false;
+                        bool hasField = false;
                         foreach (FieldInfo field in Scene.Current.SelectedItems[i].GetType().GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy))
                         {
                             if (property.Name == field.Name)
                             {
-                                bb = true;
+                                hasField = true;
                                 break;
                             }
                         }
-                        ok &= bb;
+                        ok &= hasField;
                         if (!ok)
                             break;
                     }
@@ -319,32 +319,32 @@ namespace PelbeTro.Comic
                         // is a metafile or group entity; one match is enough.
                         if (argument.Name == "name_background")
                         {
-                            bool b2 = false;
+                            bool excluded = false;
                             foreach (Entity e2 in Scene.Current.SelectedItems)
                             {
                                 if (e2.Photo != null || e2 is MetafileEntity || e2 is GroupEntity)
                                 {
-                                    b2 = true;
+                                    excluded = true;
                                     break;
                                 }
                             }
-                            if (b2)
+                            if (excluded)
                                 continue;
                         }
 
                         // The stroke editor is left out when a selected item is a balloon.
                         if (argument.Name == "name_Stroke")
                         {
-                            bool b2 = false;
+                            bool excluded = false;
                             foreach (Entity e2 in Scene.Current.SelectedItems)
                             {
                                 if (e2 is BalloonEntity)
                                 {
-                                    b2 = true;
+                                    excluded = true;
                                     break;
                                 }
                             }
-                            if (b2)
+                            if (excluded)
                                 continue;
                         }
                         
@@ -361,12 +361,12 @@ namespace PelbeTro.Comic
                             argument.IsLarge = true;
                             ComicBrushControl b = new ComicBrushControl();
                             DependencyProperty dp = DependencyObjectHelper.GetDependencyProperty(e, property.Name.Replace("Property", ""), true);
-                            Brush mb = e.GetValue(dp) as Brush;
+                            Brush brush = e.GetValue(dp) as Brush;
 
-                            if (mb != null)
-                                mb = mb.Clone();
+                            if (brush != null)
+                                brush = brush.Clone();
 
-                            b.Brush = mb;
+                            b.Brush = brush;
                             b.Loaded += new RoutedEventHandler(brushTabControl_Loaded);
                             
                             element = b;
@@ -379,22 +379,22 @@ namespace PelbeTro.Comic
                             // same one; otherwise the control is marked mixed and shows the value
                             // read through the last looked-up property, truncated to int. For
                             // example 2.0, 2.0 and 3.5 give a mixed control.
-                            double? i = (double)e.GetValue(dp);
+                            double? sharedValue = (double)e.GetValue(dp);
 
                             for (int ii = 1; ii < Scene.Current.SelectedItems.Count; ii++)
                             {
                                 dp = DependencyObjectHelper.GetDependencyProperty(Scene.Current.SelectedItems[ii], property.Name.Replace("Property", ""), true);
-                                double ii_ = (double)Scene.Current.SelectedItems[ii].GetValue(dp);
+                                double itemValue = (double)Scene.Current.SelectedItems[ii].GetValue(dp);
 
-                                if (ii_ != i)
+                                if (itemValue != sharedValue)
                                 {
-                                    i = null;
+                                    sharedValue = null;
                                     break;
                                 }
                             }
 
-                            b.Value = i != null ? (int)i : (int)(double)e.GetValue(dp);
-                            if (i == null)
+                            b.Value = sharedValue != null ? (int)sharedValue : (int)(double)e.GetValue(dp);
+                            if (sharedValue == null)
                             {
                                 b.IsMixed = true;
                             }
@@ -453,9 +453,9 @@ namespace PelbeTro.Comic
                             for (int ii = 1; ii < Scene.Current.SelectedItems.Count; ii++)
                             {
                                 dp = DependencyObjectHelper.GetDependencyProperty(Scene.Current.SelectedItems[ii], property.Name.Replace("Property", ""), true);
-                                TextAlignment ii_ = (TextAlignment)Scene.Current.SelectedItems[ii].GetValue(dp);
+                                TextAlignment itemValue = (TextAlignment)Scene.Current.SelectedItems[ii].GetValue(dp);
 
-                                if (ii_ != ta)
+                                if (itemValue != ta)
                                 {
                                     ta = null;
                                     break;
@@ -481,11 +481,11 @@ namespace PelbeTro.Comic
                             for (int ii = 1; ii < Scene.Current.SelectedItems.Count; ii++)
                             {
                                 dp = DependencyObjectHelper.GetDependencyProperty(Scene.Current.SelectedItems[ii], property.Name.Replace("Property", ""), true);
-                                FontStyleEnh ii_ = (FontStyleEnh)Scene.Current.SelectedItems[ii].GetValue(dp);
+                                FontStyleEnh itemValue = (FontStyleEnh)Scene.Current.SelectedItems[ii].GetValue(dp);
 
-                                isBold &= (ii_ & FontStyleEnh.Bold) != 0;
-                                isItalic  &= (ii_ & FontStyleEnh.Italic) != 0;
-                                isUnderline &= (ii_ & FontStyleEnh.Underline) != 0;
+                                isBold &= (itemValue & FontStyleEnh.Bold) != 0;
+                                isItalic  &= (itemValue & FontStyleEnh.Italic) != 0;
+                                isUnderline &= (itemValue & FontStyleEnh.Underline) != 0;
                             }
 
                             val = 0;
@@ -507,11 +507,11 @@ namespace PelbeTro.Comic
                             for (int ii = 1; ii < Scene.Current.SelectedItems.Count; ii++)
                             {
                                 dp = DependencyObjectHelper.GetDependencyProperty(Scene.Current.SelectedItems[ii], property.Name.Replace("Property", ""), true);
-                                bool ii_ = (bool)Scene.Current.SelectedItems[ii].GetValue(dp);
+                                bool itemValue = (bool)Scene.Current.SelectedItems[ii].GetValue(dp);
 
                                 // On the first differing item the box turns three-state and shows
                                 // the indeterminate state.
-                                if (ii_ != b)
+                                if (itemValue != b)
                                 {
                                     cb.IsThreeState = true;
                                     b = null;
@@ -552,9 +552,9 @@ namespace PelbeTro.Comic
                             for (int ii = 1; ii < Scene.Current.SelectedItems.Count; ii++)
                             {
                                 dp = DependencyObjectHelper.GetDependencyProperty(Scene.Current.SelectedItems[ii], property.Name.Replace("Property", ""), true);
-                                double ii_ = (double)Scene.Current.SelectedItems[ii].GetValue(dp);
+                                double itemValue = (double)Scene.Current.SelectedItems[ii].GetValue(dp);
 
-                                if (ii_ != d)
+                                if (itemValue != d)
                                 {
                                     d = null;
                                     break;
@@ -843,10 +843,10 @@ namespace PelbeTro.Comic
 
                 foreach (EditPluginAttribute attr in value)
                 {
-                    MethodInfo MI = pair.Key.GetMethod("CanExecute", BindingFlags.Public | BindingFlags.Static);
+                    MethodInfo canExecute = pair.Key.GetMethod("CanExecute", BindingFlags.Public | BindingFlags.Static);
                     // The plugin type must expose a public static parameterless CanExecute
                     // returning bool; a missing method hides the button.
-                    if (MI != null && (bool)MI.Invoke(null, null))
+                    if (canExecute != null && (bool)canExecute.Invoke(null, null))
                     {
                         ImageButton ib = new ImageButton();
                         ib.Margin = new Thickness(0, 2, 0, 0);
@@ -895,11 +895,11 @@ namespace PelbeTro.Comic
 
         void seedButton_ValueChanged(object sender, RoutedPropertyChangedEventArgs<int> e)
         {
-            SeedButton nb = (SeedButton)sender;
+            SeedButton seedButton = (SeedButton)sender;
             foreach (Entity entity in Scene.Current.SelectedItems)
             {
                 DependencyProperty dp = DependencyObjectHelper.GetDependencyProperty(entity, (string)((FrameworkElement)sender).Tag, true);
-                entity.SetValue(dp, nb.Value);
+                entity.SetValue(dp, seedButton.Value);
             }
         }
 
@@ -937,11 +937,11 @@ namespace PelbeTro.Comic
 
         void penListBox_ValueChanged(object sender, RoutedPropertyChangedEventArgs<PenCollection> e)
         {
-            PenListBox fontC = (PenListBox)sender;
+            PenListBox penListBox = (PenListBox)sender;
                     foreach (Entity entity in Scene.Current.SelectedItems)
                     {
                                 DependencyProperty dp = DependencyObjectHelper.GetDependencyProperty(entity, (string)((FrameworkElement)sender).Tag, true);
-                                entity.SetValue(dp, fontC.Value);
+                                entity.SetValue(dp, penListBox.Value);
                     }
         }
 
@@ -978,12 +978,12 @@ namespace PelbeTro.Comic
 
         void textAlignmentControl_TextAlignmentChanged(object sender, RoutedPropertyChangedEventArgs<TextAlignment> e)
         {
-            TextAlignmentControl fontC = (TextAlignmentControl)sender;
+            TextAlignmentControl alignmentControl = (TextAlignmentControl)sender;
                     foreach (Entity entity in Scene.Current.SelectedItems)
                     {
 
                                 DependencyProperty dp = DependencyObjectHelper.GetDependencyProperty(entity, (string)((FrameworkElement)sender).Tag, true);
-                                entity.SetValue(dp, fontC.TextAlignment);
+                                entity.SetValue(dp, alignmentControl.TextAlignment);
                     }
         } 
 
@@ -1044,26 +1044,26 @@ namespace PelbeTro.Comic
 
         void checkBox_Unchecked(object sender, RoutedEventArgs e)
         {
-            CheckBox nb = (CheckBox)sender;
+            CheckBox checkBox = (CheckBox)sender;
             
                     foreach (Entity entity in Scene.Current.SelectedItems)
                     {
                                 DependencyProperty dp = DependencyObjectHelper.GetDependencyProperty(entity, (string)((FrameworkElement)sender).Tag, true);
                                     // IsChecked has a value here because Unchecked and Checked
                                     // fire only for false and true.
-                                    entity.SetValue(dp, (bool)nb.IsChecked);
+                                    entity.SetValue(dp, (bool)checkBox.IsChecked);
                     }
         }
 
         void checkBox_Checked(object sender, RoutedEventArgs e)
         {
-            CheckBox nb = (CheckBox)sender;
+            CheckBox checkBox = (CheckBox)sender;
          
             
                     foreach (Entity entity in Scene.Current.SelectedItems)
                     {
                         DependencyProperty dp = DependencyObjectHelper.GetDependencyProperty(entity, (string)((FrameworkElement)sender).Tag, true);
-                        entity.SetValue(dp, (bool)nb.IsChecked);
+                        entity.SetValue(dp, (bool)checkBox.IsChecked);
                     }
         }
 
@@ -1084,9 +1084,9 @@ namespace PelbeTro.Comic
                    {
                            // Each entity receives its own clone so items never share one brush
                            // instance.
-                           Brush nb = e.NewValue != null ? e.NewValue.Clone() : null;
+                           Brush brush = e.NewValue != null ? e.NewValue.Clone() : null;
                            DependencyProperty dp = DependencyObjectHelper.GetDependencyProperty(entity, (string)((FrameworkElement)sender).Tag, true);
-                           entity.SetValue(dp, nb);
+                           entity.SetValue(dp, brush);
                     }
         }
 
