@@ -62,8 +62,7 @@ namespace PelbeTro.Comic.Adorners
 			DependencyObject dep = AdornedElement;
 			while (!(dep is ZoomContentPresenter))
 				dep = VisualTreeHelper.GetParent(dep);
-			double scale = 1.0 / ((ZoomContentPresenter)dep).Scale;
-			return scale;
+			return 1.0 / ((ZoomContentPresenter)dep).Scale;
 		}
 		
         protected override void OnRender(DrawingContext dc)
@@ -77,7 +76,7 @@ namespace PelbeTro.Comic.Adorners
 				// any zoom level.
 				if ((Pen != null))
 					Pen.Thickness = _penThickness * scale;
-				Rect frmRect = new Rect(0, 0, (double)entity.Width, entity.Height);
+				Rect frmRect = new Rect(0, 0, entity.Width, entity.Height);
 				Rect contRect = new Rect(0, 0, container.Width , container.Height);
 				// The container's corners are mapped into the panel's coordinates so that the
 				// shaded quad covers the whole container.
@@ -94,22 +93,22 @@ namespace PelbeTro.Comic.Adorners
 				figure.Segments.Add(new LineSegment(bottomLeft1, true));
 				figure.Segments.Add(new LineSegment(topLeft1, true));
 
-				Geometry tr = ((PelbeTro.Project.Design.Entities.Shape)entity.Shape).RenderedGeometry;
-				tr.Transform = Transform.Identity;
+				Geometry shapeGeometry = entity.Shape.RenderedGeometry;
+				shapeGeometry.Transform = Transform.Identity;
 				Matrix m;
 				m = new Matrix();
 				// The shape geometry is normalized to the panel's size. For example, shape bounds
 				// of 200x100 at (10,20) on a 400x300 panel are translated by (-10,-20) and then
 				// scaled by (2,3).
-				m.Translate(-tr.Bounds.X, -tr.Bounds.Y); 
-				m.Scale(frmRect.Width / tr.Bounds.Width, frmRect.Height / tr.Bounds.Height);
-				tr.Transform = new MatrixTransform(m);
+				m.Translate(-shapeGeometry.Bounds.X, -shapeGeometry.Bounds.Y); 
+				m.Scale(frmRect.Width / shapeGeometry.Bounds.Width, frmRect.Height / shapeGeometry.Bounds.Height);
+				shapeGeometry.Transform = new MatrixTransform(m);
 				// Excluding the shape from the container quad leaves only the area outside the
 				// panel to be filled.
-				PathGeometry comb = Geometry.Combine(oppositeRects, tr, GeometryCombineMode.Exclude, Transform.Identity);
+				PathGeometry comb = Geometry.Combine(oppositeRects, shapeGeometry, GeometryCombineMode.Exclude, Transform.Identity);
 
 				dc.DrawGeometry(Brush, null, comb);
-				dc.DrawGeometry(null, Pen, tr);
+				dc.DrawGeometry(null, Pen, shapeGeometry);
 			}
         }
     }
