@@ -533,7 +533,7 @@ namespace PelbeTro.Comic
 			}
 			Animate.Current.artboard.CameraClock.Controller.Stop();
 			Rect bounds;
-			ZoomContentPresenter contentPresenter = ((ZoomViewer)Animate.Current.artboard).ZoomContentPresenter;
+			ZoomContentPresenter contentPresenter = Animate.Current.artboard.ZoomContentPresenter;
 			// Bounds are centred on the clip position. A clip at (500, 300) that is 400 wide and
 			// 200 high spans (300, 200) to (700, 400).
 			bounds = new Rect(clip.PositionX - clip.Width * 0.5, clip.PositionY - clip.Height * 0.5, clip.Width, clip.Height);
@@ -579,7 +579,7 @@ namespace PelbeTro.Comic
 			double scale = scaleFrom + (scaleTo - scaleFrom) * t;
 			double rotate = rotateFrom + (rotateTo - rotateFrom) * t;
 
-			((ZoomViewer)Animate.Current.artboard).ZoomContentPresenter.SetView(center, scale, rotate);
+			Animate.Current.artboard.ZoomContentPresenter.SetView(center, scale, rotate);
 		}
 
 		private void CameraClock_Completed(object sender, EventArgs e)
@@ -707,8 +707,8 @@ namespace PelbeTro.Comic
 		#region clips_CollectionChanged
 		private void clips_CollectionChanged(object sender, DragListBoxCollectionChangedEventArgs e)
 		{
-			Animation dragItem = ((ListBoxItem)(object)e.DragItem).Content as Animation;
-			Animation dropItem = ((ListBoxItem)(object)e.DropItem).Content as Animation;
+			Animation dragItem = ((ListBoxItem)e.DragItem).Content as Animation;
+			Animation dropItem = ((ListBoxItem)e.DropItem).Content as Animation;
 			int drag = Scene.Current.Animations.IndexOf(dragItem);
 			int drop = Scene.Current.Animations.IndexOf(dropItem);
 			if (e.After)

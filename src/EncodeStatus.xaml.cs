@@ -377,7 +377,7 @@ namespace PelbeTro.Comic
             // This runs exactly once, for the selected page.
             for (int i = page; i <= page; i++)
             {
-                ComicScene scene = (ComicScene)((ComicDocument)ComicDocument.Current).DocElements[i].Entities[0];
+                ComicScene scene = (ComicScene)ComicDocument.Current.DocElements[i].Entities[0];
 
                 time += 1;
 
@@ -392,7 +392,7 @@ namespace PelbeTro.Comic
                     clip.PositionY = scene.Height * 0.5;
                     clip.Width = scene.Width;
                     clip.Height = scene.Height;
-                    clip.Rotation = ((Entity)scene).Rotation;
+                    clip.Rotation = scene.Rotation;
                     animations.Add(clip);
                 }
 
@@ -422,7 +422,7 @@ namespace PelbeTro.Comic
 
             for (int i = page; i <= page; i++)
             {
-                ComicScene scene = (ComicScene)((ComicDocument)ComicDocument.Current).DocElements[i].Entities[0];
+                ComicScene scene = (ComicScene)ComicDocument.Current.DocElements[i].Entities[0];
 
                 AnimationCollection animations = scene.Animations;
 
@@ -435,8 +435,8 @@ namespace PelbeTro.Comic
                     scene.Animations[0].Height) : new Rect(
                     0,
                     0,
-                    ((Scene)scene).Width,
-                    ((Scene)scene).Height);
+                    scene.Width,
+                    scene.Height);
 
                 double scaleX = VideoWidth / bounds.Width;
                 double scaleY = VideoHeight / bounds.Height;
@@ -694,9 +694,9 @@ namespace PelbeTro.Comic
             int currentAudioTrack = 0;
 
             //time of content
-            for (int i = 0; i < ((ComicDocument)ComicDocument.Current).DocElements.Count; i++)
+            for (int i = 0; i < ComicDocument.Current.DocElements.Count; i++)
             {
-                ComicScene scene = (ComicScene)((ComicDocument)ComicDocument.Current).DocElements[i].Entities[0];
+                ComicScene scene = (ComicScene)ComicDocument.Current.DocElements[i].Entities[0];
 
                 time += 1;
 
@@ -709,7 +709,7 @@ namespace PelbeTro.Comic
                     clip.PositionY = scene.Height * 0.5;
                     clip.Width = scene.Width;
                     clip.Height = scene.Height;
-                    clip.Rotation = ((Entity)scene).Rotation;
+                    clip.Rotation = scene.Rotation;
                     animations.Add(clip);
                 }
 
@@ -739,7 +739,7 @@ namespace PelbeTro.Comic
             // Soundtrack times are measured from the start of the video.
             double timeSoundtrack = 0;
 
-            foreach (AudioClip source in ((ComicDocument)ComicDocument.Current).Soundtrack)
+            foreach (AudioClip source in ComicDocument.Current.Soundtrack)
             {
                 bool added = false;
                 double startTime = timeSoundtrack + source.StartTime;
@@ -786,9 +786,9 @@ namespace PelbeTro.Comic
 
             // The command timeline runs page after page. time carries on across pages, so each
             // page starts where the previous fade-out ended.
-            for (int i = 0; i < ((ComicDocument)ComicDocument.Current).DocElements.Count; i++)
+            for (int i = 0; i < ComicDocument.Current.DocElements.Count; i++)
             {
-                ComicScene scene = (ComicScene)((ComicDocument)ComicDocument.Current).DocElements[i].Entities[0];
+                ComicScene scene = (ComicScene)ComicDocument.Current.DocElements[i].Entities[0];
 
                 AnimationCollection animations = scene.Animations;
 
@@ -799,8 +799,8 @@ namespace PelbeTro.Comic
                     scene.Animations[0].Height) : new Rect(
                     0,
                     0,
-                    ((Scene)scene).Width,
-                    ((Scene)scene).Height);
+                    scene.Width,
+                    scene.Height);
 
                 double scaleX = VideoWidth / bounds.Width;
                 double scaleY = VideoHeight / bounds.Height;

@@ -394,7 +394,7 @@ namespace PelbeTro.Comic
         if (Window1.Current.ShowMessageBox(StringTableHelper.GetString(typeof(ExportAnimation), "OverwriteExistingFile"), MessageBoxButton.YesNo) == MessageBoxResult.No)
           return;
       }
-      ((ExportAnimation)sender).Encode();
+      instance.Encode();
     }
 
     private static void InitializeCommands()
