@@ -284,15 +284,15 @@ namespace PelbeTro.Comic
     #endregion
     private void explorer_MouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
-			DependencyObject depende = (DependencyObject)e.OriginalSource;
+			DependencyObject element = (DependencyObject)e.OriginalSource;
 			// Walks up from the clicked element to its ListViewItem. A click outside any item
 			// returns without action.
-			while (depende != null && !(depende is ListViewItem))
-				depende = System.Windows.Media.VisualTreeHelper.GetParent(depende);
+			while (element != null && !(element is ListViewItem))
+				element = System.Windows.Media.VisualTreeHelper.GetParent(element);
 
-			if (depende == null)
+			if (element == null)
 				return;
-			ExplorerDirectory directory = explorer.ItemContainerGenerator.ItemFromContainer(depende) as ExplorerDirectory;
+			ExplorerDirectory directory = explorer.ItemContainerGenerator.ItemFromContainer(element) as ExplorerDirectory;
 			// Double-clicking a directory browses into it and saves it as the last audio folder.
 			// Double-clicking a file adds it to the current clip.
 			if (directory != null)
@@ -308,7 +308,7 @@ namespace PelbeTro.Comic
 			}
 			else if (Animation.Current != null)
 			{
-				ExplorerFile file = explorer.ItemContainerGenerator.ItemFromContainer(depende) as ExplorerFile;
+				ExplorerFile file = explorer.ItemContainerGenerator.ItemFromContainer(element) as ExplorerFile;
 				if (file != null)
 				{
 					string path = file.Path;
@@ -504,17 +504,16 @@ namespace PelbeTro.Comic
 			Animate.Current.timeline.UpdateScrollBars();
 			Scene.Current.RestoreKeyZero();
 
-			Animation localType = clip;
-			Animation.Current = localType;
+			Animation.Current = clip;
 			// Two-way bindings let the timeline both show and change the clip's frame count and
 			// current frame.
 			Binding binding = new Binding("TotalFrames");
 			binding.Mode = BindingMode.TwoWay;
-			binding.Source = localType;
+			binding.Source = clip;
 			Animate.Current.timeline.timeline.SetBinding(TimelineBase.TotalFramesProperty, binding);
 			binding = new Binding("CurrentFrame");
 			binding.Mode = BindingMode.TwoWay;
-			binding.Source = localType;
+			binding.Source = clip;
 			Animate.Current.timeline.timeline.SetBinding(TimelineBase.CurrentFrameProperty, binding);
 			if (Animate.Current.artboard.AnimationAdorner != null)
 				Animate.Current.artboard.AnimationAdorner.SetBinding(AnimationAdorner.CurrentFrameProperty, binding);
@@ -726,14 +725,14 @@ namespace PelbeTro.Comic
 		#region clips_MouseDoubleClick
 		private void clips_MouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
-			DependencyObject depende = (DependencyObject)e.OriginalSource;
-			while (depende != null && !(depende is ListBoxItem))
-				depende = System.Windows.Media.VisualTreeHelper.GetParent(depende);
+			DependencyObject element = (DependencyObject)e.OriginalSource;
+			while (element != null && !(element is ListBoxItem))
+				element = System.Windows.Media.VisualTreeHelper.GetParent(element);
 
-			if (depende == null)
+			if (element == null)
 				return;
 
-			Animation animation = this.clips.ItemContainerGenerator.ItemFromContainer(depende) as Animation;
+			Animation animation = this.clips.ItemContainerGenerator.ItemFromContainer(element) as Animation;
 			if (animation != null)
 			{
 				SetClip(animation);	
@@ -883,8 +882,7 @@ namespace PelbeTro.Comic
 		#endregion
 		private void Button_Click(object sender, RoutedEventArgs e)
 		{
-			DependencyObject sp = (sender as Button).TemplatedParent;
-			ChannelPreset preset = ((sp as ContentPresenter).Content as ChannelPreset);
+			ChannelPreset preset = (((sender as Button).TemplatedParent as ContentPresenter).Content as ChannelPreset);
 			Actor[] actors = Animation.Current.GetSelectedActors();
 
 			XmlDocument doc = new XmlDocument();
@@ -1260,29 +1258,29 @@ namespace PelbeTro.Comic
     
 private void ToolTip_Opened(object sender, RoutedEventArgs e)
     {
-       ToolTip toolTips = (ToolTip)sender;
-      string tag = toolTips.Tag as string;
-       Grid baseG = toolTips.Content as Grid;
+       ToolTip toolTip = (ToolTip)sender;
+      string tag = toolTip.Tag as string;
+       Grid grid = toolTip.Content as Grid;
         // A MediaElement is added as the Grid's last child when the tooltip opens. The long show
         // duration keeps the tooltip up while the clip previews.
-        System.Windows.Controls.MediaElement me = new MediaElement();
-        string local;
-        FileSystem fs = PelbeTro.IO.FileManager.Current.FindFileSystem(tag, out local);
+        System.Windows.Controls.MediaElement media = new MediaElement();
+        string relativePath;
+        FileSystem fileSystem = PelbeTro.IO.FileManager.Current.FindFileSystem(tag, out relativePath);
         // The ".." above the file systems lies in none of them: its preview plays nothing.
-        if (fs != null)
+        if (fileSystem != null)
         {
-        string uri = Path.Combine(fs.Uri.LocalPath, local);
-        me.Source = new Uri(uri);
+        string uri = Path.Combine(fileSystem.Uri.LocalPath, relativePath);
+        media.Source = new Uri(uri);
         }
-       System.Windows.Controls.ToolTipService.SetShowDuration(toolTips.PlacementTarget, 1000000);
-        baseG.Children.Add(me);
+       System.Windows.Controls.ToolTipService.SetShowDuration(toolTip.PlacementTarget, 1000000);
+        grid.Children.Add(media);
     }
 private void ToolTip_Closed(object sender, RoutedEventArgs e)
     {
-      ToolTip toolTips = (ToolTip)sender;
-      Grid baseG = toolTips.Content as Grid;
+      ToolTip toolTip = (ToolTip)sender;
+      Grid grid = toolTip.Content as Grid;
       // Removes the child added in ToolTip_Opened, which is always the last one.
-      baseG.Children.RemoveAt(baseG.Children.Count-1);
+      grid.Children.RemoveAt(grid.Children.Count-1);
     }
 
   }
