@@ -127,11 +127,11 @@ namespace PelbeTro.Comic
 
 				//	check whether some handle hit
 				EnvelopeBox env = AdornedElement as EnvelopeBox;
-				Envelope e2 = env.env;
-				for(int s = 1; s < e2.Keyframes.Count; s++)
+				Envelope envelope = env.env;
+				for(int s = 1; s < envelope.Keyframes.Count; s++)
 				{
-					KeyFrame s1 = e2.Keyframes[s - 1];
-					KeyFrame s2 = e2.Keyframes[s];
+					KeyFrame s1 = envelope.Keyframes[s - 1];
+					KeyFrame s2 = envelope.Keyframes[s];
 
 					bool sel1 = SelectedKeys.Contains( s1 );
 					bool sel2 = SelectedKeys.Contains( s2 );
@@ -157,7 +157,7 @@ namespace PelbeTro.Comic
 							
 							if(sel2)
 							{
-								double t = e2.Incoming( s - 1, s );
+								double t = envelope.Incoming( s - 1, s );
 								// Hermite handles are not stored positions. The direction is taken
 								// toward a point 30 time units away, offset by the tangent. The
 								// handle is then drawn a fixed 50 px from the key, so it is the
@@ -180,7 +180,7 @@ namespace PelbeTro.Comic
 
 							if(sel1 && s1.IncomingCurve != IncomingCurves.Bezier)
 							{
-								double t = e2.Outgoing( s - 1, s );
+								double t = envelope.Outgoing( s - 1, s );
 								pt = TimeValueToXY( new Point( s1.Time + 30, s1.Value + t ) );
 								Point pt3 = TimeValueToXY( new Point( s1.Time, s1.Value ) );
 								Vector v = pt - pt3; v.Normalize(); v *= 50d;
@@ -321,7 +321,7 @@ namespace PelbeTro.Comic
 				_startPoint = pt;
 
 				EnvelopeBox env = AdornedElement as EnvelopeBox;
-				Envelope e2 = env.env;
+				Envelope envelope = env.env;
 
 				Point p1 = new Point( 0, 0 );
 				Point p2 = new Point( v.X, v.Y );
@@ -336,13 +336,13 @@ namespace PelbeTro.Comic
 				// sides, so the signs are reversed between the two cases.
 				if(_handle == 1)
 				{
-					e2.Keyframes[_key].OutgoingTangent -= dv;
-					e2.Keyframes[_key].IncomingTangent -= dv;
+					envelope.Keyframes[_key].OutgoingTangent -= dv;
+					envelope.Keyframes[_key].IncomingTangent -= dv;
 				}
 				else
 				{
-					e2.Keyframes[_key].IncomingTangent += dv;
-					e2.Keyframes[_key].OutgoingTangent += dv;
+					envelope.Keyframes[_key].IncomingTangent += dv;
+					envelope.Keyframes[_key].OutgoingTangent += dv;
 				}
 
 				InvalidateVisual();
@@ -364,8 +364,7 @@ namespace PelbeTro.Comic
 
 				foreach(KeyFrame kf in SelectedKeys)
 				{
-					KeyFrame k = kf;
-					k.Value += dv;
+					kf.Value += dv;
 				}
 
 				InvalidateVisual();
@@ -386,8 +385,7 @@ namespace PelbeTro.Comic
 
 				foreach(KeyFrame kf in SelectedKeys)
 				{
-					KeyFrame k = kf;
-					k.Time += dt;
+					kf.Time += dt;
 				}
 				InvalidateVisual();
 			}
@@ -395,26 +393,26 @@ namespace PelbeTro.Comic
 			{
 				Point pos = e.GetPosition( this );
 				EnvelopeBox env = AdornedElement as EnvelopeBox;
-				Envelope e2 = env.env;
+				Envelope envelope = env.env;
 
 				// Bezier handles follow the absolute pointer position, not a delta, stored
 				// relative to the key.
 				Point pp = XYToTimeValue( pos );
-				Vector h = pp - new Point( e2.Keyframes[_key].Time, e2.Keyframes[_key].Value );
+				Vector h = pp - new Point( envelope.Keyframes[_key].Time, envelope.Keyframes[_key].Value );
 
 				if(_handle == 1)
 				{
 					// The outgoing handle may not point back in time, and the incoming one may not
 					// point forward. Otherwise the segment could fold back on itself.
 					h.X = System.Math.Max( h.X, 0d );
-					e2.Keyframes[_key].OutgoingTime = h.X;
-					e2.Keyframes[_key].OutgoingValue = h.Y;
+					envelope.Keyframes[_key].OutgoingTime = h.X;
+					envelope.Keyframes[_key].OutgoingValue = h.Y;
 				}
 				else
 				{
 					h.X = System.Math.Min( h.X, 0d );
-					e2.Keyframes[_key].IncomingTime = h.X;
-					e2.Keyframes[_key].IncomingValue = h.Y;
+					envelope.Keyframes[_key].IncomingTime = h.X;
+					envelope.Keyframes[_key].IncomingValue = h.Y;
 				}
 				InvalidateVisual();
 			}
@@ -509,8 +507,8 @@ namespace PelbeTro.Comic
 			Pen pen = new Pen( Brushes.Black, 1 );
 			Pen pen2 = new Pen( new SolidColorBrush( Color.FromArgb( 64, 0, 0, 0 ) ), 1 );
 			Rect outer = new Rect( 0, 0, ActualWidth, ActualHeight - 25 );
-			Rect innder = outer;
-			innder.Inflate( -25, -25 );
+			Rect inset = outer;
+			inset.Inflate( -25, -25 );
 
 			int[] scales = new int[] { 1, 2, 5, 10, 20, 50, 100, 200, 500, 1000, 2000, 5000, 10000, 20000, 50000 };
 
@@ -519,7 +517,7 @@ namespace PelbeTro.Comic
 			drawingContext.DrawLine( pen, new Point( 0, outer.Bottom ), new Point( ActualWidth, outer.Bottom ) );
 
 			//	draw curve
-			double stepVal = innder.Width / (env.MaxValue - env.MinValue);
+			double stepVal = inset.Width / (env.MaxValue - env.MinValue);
 			double count = 100d / stepVal;
 
 			StreamGeometry sg = new StreamGeometry();
@@ -547,14 +545,14 @@ namespace PelbeTro.Comic
 			drawingContext.DrawGeometry( null, curvepen, sg );
 
 			//	draw keyframes...
-			Pen blue = new Pen( new SolidColorBrush( Color.FromRgb( 255, 165, 0 ) ), 1 );
+			Pen selectedPen = new Pen( new SolidColorBrush( Color.FromRgb( 255, 165, 0 ) ), 1 );
 			for(int s = 0; s < e.Keyframes.Count; s++)
 			{
 				KeyFrame k = e.Keyframes[s];
 				Point pt = TimeValueToXY( new Point( k.Time, k.Value ) );
 
 				// Selected keys get an orange outline, all others black.
-				drawingContext.DrawRectangle( Brushes.White, _keys.Contains( e.Keyframes[s] ) ? blue : pen, RectHelper.FromCenterRadius( pt, 3 ) );
+				drawingContext.DrawRectangle( Brushes.White, _keys.Contains( e.Keyframes[s] ) ? selectedPen : pen, RectHelper.FromCenterRadius( pt, 3 ) );
 			}
 
 			//	draw tangents
