@@ -141,22 +141,22 @@ namespace PelbeTro.Comic
                     XmlDocument doc = new XmlDocument();
                     XmlElement envs = doc.CreateElement("Envelopes");
                     PelbeTro.Math.Envelope[] es = sel[0].GetEnvelopes();
-                    foreach (PelbeTro.Math.Envelope e1 in es)
+                    foreach (PelbeTro.Math.Envelope envelope in es)
                     {
-                        if (e1.Title == "Position.X" && !positionX.IsChecked.Value)
+                        if (envelope.Title == "Position.X" && !positionX.IsChecked.Value)
                             continue;
-                        if (e1.Title == "Position.Y" && !positionY.IsChecked.Value)
+                        if (envelope.Title == "Position.Y" && !positionY.IsChecked.Value)
                             continue;
-                        if (e1.Title == "Rotation" && !rotation.IsChecked.Value)
+                        if (envelope.Title == "Rotation" && !rotation.IsChecked.Value)
                             continue;
-                        if (e1.Title == "Scale.X" && !scaleX.IsChecked.Value)
+                        if (envelope.Title == "Scale.X" && !scaleX.IsChecked.Value)
                             continue;
-                        if (e1.Title == "Scale.Y" && !scaleY.IsChecked.Value)
+                        if (envelope.Title == "Scale.Y" && !scaleY.IsChecked.Value)
                             continue;
-                        if (e1.Title == "Opacity" && !opacity.IsChecked.Value)
+                        if (envelope.Title == "Opacity" && !opacity.IsChecked.Value)
                             continue;
                         XmlElement el = doc.CreateElement("Envelope");
-                        e1.WriteToXml(el);
+                        envelope.WriteToXml(el);
                         envs.AppendChild(el);
                     }
                     XmlProcessingInstruction pi = doc.CreateProcessingInstruction("xml", @"version='1.0' encoding='utf-8'");

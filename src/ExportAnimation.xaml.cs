@@ -129,14 +129,14 @@ namespace PelbeTro.Comic
       InitializeComponent();
       Icon = Infos.IconWindow;
 
-      List<string> mp4Files = new List<string>();
+      List<string> profileFiles = new List<string>();
       int profileIndex = 0;
       int profileCount = 0;
       // The custom profile is added first so that, when it exists, it sits at index 0 as
       // UpdateCustomProfile expects.
-      mp4Files.AddRange(Directory.GetFiles(Infos.UserProfilesDirectory, "CustomProfile.prx"));
-      mp4Files.AddRange(Directory.GetFiles(Infos.ProfilesDirectory, "*.prx"));
-      foreach (string file in mp4Files)
+      profileFiles.AddRange(Directory.GetFiles(Infos.UserProfilesDirectory, "CustomProfile.prx"));
+      profileFiles.AddRange(Directory.GetFiles(Infos.ProfilesDirectory, "*.prx"));
+      foreach (string file in profileFiles)
       {
         Video.CallBack.EncodingProfile profil =
             new Video.CallBack.EncodingProfile(file);
@@ -306,10 +306,10 @@ namespace PelbeTro.Comic
       }
       // The previous flag is restored rather than cleared because this is also called while
       // _updating is already set.
-      bool oldupd = _updating;
+      bool wasUpdating = _updating;
       _updating = true;
       _videoFormat.SelectedIndex = index;
-      _updating = oldupd;
+      _updating = wasUpdating;
     }
 
     /// <summary>
@@ -511,17 +511,17 @@ namespace PelbeTro.Comic
 
     public static void PALCanExecute(object sender, CanExecuteRoutedEventArgs e)
     {
-      ExportAnimation effect = (ExportAnimation)sender;
+      ExportAnimation instance = (ExportAnimation)sender;
       // Disabled when the rate already rounds to 25, so the button only acts when it would change
       // something.
-      e.CanExecute = !(System.Math.Round(effect._fps.Value, 2).IsClose(25));
+      e.CanExecute = !(System.Math.Round(instance._fps.Value, 2).IsClose(25));
       e.Handled = true;
     }
 
     public static void PALExecuted(object sender, ExecutedRoutedEventArgs e)
     {
-      ExportAnimation effect = (ExportAnimation)sender;
-      effect._fps.Value = 25;
+      ExportAnimation instance = (ExportAnimation)sender;
+      instance._fps.Value = 25;
       e.Handled = true;
     }
 
@@ -533,16 +533,16 @@ namespace PelbeTro.Comic
 
     public static void NTSCCanExecute(object sender, CanExecuteRoutedEventArgs e)
     {
-      ExportAnimation effect = (ExportAnimation)sender;
+      ExportAnimation instance = (ExportAnimation)sender;
       // Disabled when the rate already rounds to 29.97.
-      e.CanExecute = !(System.Math.Round(effect._fps.Value, 2).IsClose(29.97));
+      e.CanExecute = !(System.Math.Round(instance._fps.Value, 2).IsClose(29.97));
       e.Handled = true;
     }
 
     public static void NTSCExecuted(object sender, ExecutedRoutedEventArgs e)
     {
-      ExportAnimation effect = (ExportAnimation)sender;
-      effect._fps.Value = 29.97;
+      ExportAnimation instance = (ExportAnimation)sender;
+      instance._fps.Value = 29.97;
       e.Handled = true;
     }
   }
