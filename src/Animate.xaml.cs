@@ -384,14 +384,14 @@ namespace PelbeTro.Comic {
 		/// </summary>
 		private static void Animation_ValueChanged(object sender, DependencyPropertyChangedEventArgs e) {
 
-			Animation a = (Animation)sender;
+			Animation animation = (Animation)sender;
 			int index = Array.IndexOf(s_clipProperties, e.Property);
-			if (a != Animation.Current || index < 0 || UndoManager.Current == null)
+			if (animation != Animation.Current || index < 0 || UndoManager.Current == null)
 				return;
 			// The action takes the values before the change: the changed one is the old value.
-			double[] values = { a.PositionX, a.PositionY, a.Width, a.Height, a.TotalFrames, a.TransitionDuration };
+			double[] values = { animation.PositionX, animation.PositionY, animation.Width, animation.Height, animation.TotalFrames, animation.TransitionDuration };
 			values[index] = Convert.ToDouble(e.OldValue);
-			UndoManager.Current.Register(new AnimationClipPropertyChangedAction(a, values[0], values[1], values[2], values[3], (int)values[4], (int)values[5], e.Property.Name) { IsRepeated = true });
+			UndoManager.Current.Register(new AnimationClipPropertyChangedAction(animation, values[0], values[1], values[2], values[3], (int)values[4], (int)values[5], e.Property.Name) { IsRepeated = true });
 		}
 
 		/// <summary>

@@ -360,10 +360,10 @@ namespace PelbeTro.Comic
 
         // unload resources
 
-        Scene p = (oldContent as Scene);
+        Scene scene = (oldContent as Scene);
         // Releases photo data and switches metafiles to thumbnails for the outgoing scene; the
         // incoming scene below reloads both.
-        foreach (Entity entity in p.GetChildren())
+        foreach (Entity entity in scene.GetChildren())
           if (entity.Photo != null)
           {
             entity.Photo.CleanUp(false);
@@ -377,9 +377,9 @@ namespace PelbeTro.Comic
 
       if (newContent != null)
       {
-        Scene p = (newContent as Scene);
+        Scene scene = (newContent as Scene);
         // load resources
-        foreach (Entity entity in p.GetChildren())
+        foreach (Entity entity in scene.GetChildren())
           if (entity.Photo != null)
           {
             entity.Photo.Reload();

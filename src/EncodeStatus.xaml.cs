@@ -317,18 +317,18 @@ namespace PelbeTro.Comic
                     frame.Text = count + "/" + totalFrames;
 
                     // Percent of frames done. For example, count 50 of totalFrames 200 gives 25.
-                    int pos = (int)System.Math.Round(count * 100.0 / totalFrames);
-                    _complete.Text = pos.ToString() + "%";
+                    int percent = (int)System.Math.Round(count * 100.0 / totalFrames);
+                    _complete.Text = percent.ToString() + "%";
 
                     // The taskbar and bar are touched only when the rounded percent changes, not
                     // on every frame.
-                    if (_progressBar.Value != pos)
+                    if (_progressBar.Value != percent)
                     {
                         if (TaskbarManager.IsPlatformSupported)
                         {
-                            TaskbarManager.Instance.SetProgressValue(pos, 100);
+                            TaskbarManager.Instance.SetProgressValue(percent, 100);
                         }
-                        _progressBar.Value = pos;
+                        _progressBar.Value = percent;
                     }
                     count++;
 

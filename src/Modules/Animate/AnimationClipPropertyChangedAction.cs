@@ -20,7 +20,7 @@ namespace PelbeTro.Comic.Modules.Animate {
 
 		#region constructors
 
-		public AnimationClipPropertyChangedAction(Animation a, double positionX, double positionY, double width, double height, int duration, int transitionDuration, string name) : base(new Animation[] { a }) {
+		public AnimationClipPropertyChangedAction(Animation animation, double positionX, double positionY, double width, double height, int duration, int transitionDuration, string name) : base(new Animation[] { animation }) {
 
 			Name = name;
 
@@ -50,23 +50,23 @@ namespace PelbeTro.Comic.Modules.Animate {
 		/// </summary>
 		public override void Commit() {
 
-			Animation v = (Animation)_items[0];
+			Animation animation = (Animation)_items[0];
 
 			// Read the current values before overwriting them; they become the stored values for
 			// the next Commit.
-			double positionX = v.PositionX;
-			double positionY = v.PositionY;
-			double width = v.Width;
-			double height = v.Height;
-			int duration = v.TotalFrames;
-			int transitionDuration = v.TransitionDuration;
+			double positionX = animation.PositionX;
+			double positionY = animation.PositionY;
+			double width = animation.Width;
+			double height = animation.Height;
+			int duration = animation.TotalFrames;
+			int transitionDuration = animation.TransitionDuration;
 
-			v.PositionX = _positionX;
-			v.PositionY = _positionY;
-			v.Width = _width;
-			v.Height = _height;
-			v.TotalFrames = _duration;
-			v.TransitionDuration = _transitionDuration;
+			animation.PositionX = _positionX;
+			animation.PositionY = _positionY;
+			animation.Width = _width;
+			animation.Height = _height;
+			animation.TotalFrames = _duration;
+			animation.TransitionDuration = _transitionDuration;
 
 			_positionX = positionX;
 			_positionY = positionY;
