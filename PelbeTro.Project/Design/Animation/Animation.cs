@@ -371,22 +371,22 @@ namespace PelbeTro.Project.Design.Animation
             List<Entity> entities = GetEntities();
             foreach (Actor actor in GetAllActors())
             {
-                XmlElement xa = AppendChild(element, "Actor");
-                xa.SetAttribute("Entity", XmlConvert.ToString(entities.IndexOf(actor.Entity)));
-                xa.SetAttribute("Parent", XmlConvert.ToString(entities.IndexOf(actor.Parent.Entity)));
+                XmlElement actorElement = AppendChild(element, "Actor");
+                actorElement.SetAttribute("Entity", XmlConvert.ToString(entities.IndexOf(actor.Entity)));
+                actorElement.SetAttribute("Parent", XmlConvert.ToString(entities.IndexOf(actor.Parent.Entity)));
                 char[] keyZero = new char[actor.HasKeyZero.Length];
                 for (int i = 0; i < keyZero.Length; i++)
                     keyZero[i] = actor.HasKeyZero[i] ? '1' : '0';
-                xa.SetAttribute("HasKeyZero", new string(keyZero));
+                actorElement.SetAttribute("HasKeyZero", new string(keyZero));
                 foreach (Envelope envelope in actor.GetEnvelopes())
-                    envelope.WriteToXml(AppendChild(xa, "Envelope"));
+                    envelope.WriteToXml(AppendChild(actorElement, "Envelope"));
             }
             foreach (AudioClip clip in _audioClips)
             {
-                XmlElement xc = AppendChild(element, "AudioClip");
-                ReferencedFile.Save(package, xc, "Source", clip.FileName);
+                XmlElement clipElement = AppendChild(element, "AudioClip");
+                ReferencedFile.Save(package, clipElement, "Source", clip.FileName);
                 foreach (string name in s_clipValues)
-                    xc.SetAttribute(name, XmlConvert.ToString((double)typeof(AudioClip).GetProperty(name).GetValue(clip, null)));
+                    clipElement.SetAttribute(name, XmlConvert.ToString((double)typeof(AudioClip).GetProperty(name).GetValue(clip, null)));
             }
         }
 
@@ -411,26 +411,26 @@ namespace PelbeTro.Project.Design.Animation
             TransitionDuration = XmlConvert.ToInt32(element.GetAttribute("TransitionDuration"));
             List<Entity> entities = GetEntities();
             Actor[] actors = GetAllActors();
-            foreach (XmlElement xa in element.SelectNodes("Actor"))
+            foreach (XmlElement actorElement in element.SelectNodes("Actor"))
             {
-                Actor actor = FindActor(actors, entities[XmlConvert.ToInt32(xa.GetAttribute("Entity"))]);
-                int parent = XmlConvert.ToInt32(xa.GetAttribute("Parent"));
-                Actor parentActor = parent < 0 ? _rootActor : FindActor(actors, entities[parent]);
+                Actor actor = FindActor(actors, entities[XmlConvert.ToInt32(actorElement.GetAttribute("Entity"))]);
+                int parentIndex = XmlConvert.ToInt32(actorElement.GetAttribute("Parent"));
+                Actor parentActor = parentIndex < 0 ? _rootActor : FindActor(actors, entities[parentIndex]);
                 if (actor.Parent != parentActor)
                     Move(actor, parentActor);
-                string keyZero = xa.GetAttribute("HasKeyZero");
+                string keyZero = actorElement.GetAttribute("HasKeyZero");
                 for (int i = 0; i < keyZero.Length; i++)
                     actor.HasKeyZero[i] = keyZero[i] == '1';
                 Envelope[] envelopes = actor.GetEnvelopes();
-                XmlNodeList xes = xa.SelectNodes("Envelope");
-                for (int i = 0; i < xes.Count; i++)
-                    envelopes[i].ReadFromXml((XmlElement)xes[i]);
+                XmlNodeList envelopeElements = actorElement.SelectNodes("Envelope");
+                for (int i = 0; i < envelopeElements.Count; i++)
+                    envelopes[i].ReadFromXml((XmlElement)envelopeElements[i]);
             }
-            foreach (XmlElement xc in element.SelectNodes("AudioClip"))
+            foreach (XmlElement clipElement in element.SelectNodes("AudioClip"))
             {
-                AudioClip clip = new AudioClip(ReferencedFile.Load(package, xc, "Source"));
+                AudioClip clip = new AudioClip(ReferencedFile.Load(package, clipElement, "Source"));
                 foreach (string name in s_clipValues)
-                    typeof(AudioClip).GetProperty(name).SetValue(clip, XmlConvert.ToDouble(xc.GetAttribute(name)), null);
+                    typeof(AudioClip).GetProperty(name).SetValue(clip, XmlConvert.ToDouble(clipElement.GetAttribute(name)), null);
                 _audioClips.Add(clip);
             }
         }

@@ -19,9 +19,9 @@ namespace PelbeTro.Project.Design.Animation
             XmlElement animations = element.OwnerDocument.CreateElement("Animations");
             foreach (Animation animation in this)
             {
-                XmlElement xa = element.OwnerDocument.CreateElement("Animation");
-                animation.Save(package, xa);
-                animations.AppendChild(xa);
+                XmlElement animationElement = element.OwnerDocument.CreateElement("Animation");
+                animation.Save(package, animationElement);
+                animations.AppendChild(animationElement);
             }
             element.AppendChild(animations);
         }
@@ -33,10 +33,10 @@ namespace PelbeTro.Project.Design.Animation
         public void Load(Package package, ContainerEntity container, XmlElement element)
         {
             Clear();
-            foreach (XmlElement xa in element.SelectNodes("Animations/Animation"))
+            foreach (XmlElement animationElement in element.SelectNodes("Animations/Animation"))
             {
                 Animation animation = new Animation(container);
-                animation.Load(package, xa);
+                animation.Load(package, animationElement);
                 Add(animation);
             }
         }
