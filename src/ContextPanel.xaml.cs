@@ -271,9 +271,9 @@ namespace PelbeTro.Comic
                 SortedDictionary<string, TabItem> items = new SortedDictionary<string, TabItem>();
                 Dictionary<Expander, Expander> exps = new Dictionary<Expander, Expander>();
 
-                Thickness m = new Thickness(0, 2, 0, 0);
+                Thickness rowMargin = new Thickness(0, 2, 0, 0);
 
-                TextBlock l = null;
+                TextBlock label = null;
                 e = Scene.Current.SelectedItems[0];
                 _lastEntity = e;
 
@@ -616,7 +616,7 @@ namespace PelbeTro.Comic
 
                                 // Only the first row in a grid has no top margin.
                                 if (g.Children.Count > 0)
-                                    element.Margin = m;
+                                    element.Margin = rowMargin;
                                
                                 if (argument.IsLarge)
                                 {
@@ -628,19 +628,19 @@ namespace PelbeTro.Comic
                                 {
                                     element.SetValue(Grid.ColumnProperty, 1);
 
-                                    l = new TextBlock();
-                                    l.Foreground = Brushes.White;
-                                    l.Text = StringTableHelper.GetString(e.GetType(), argument.Name);
-                                    l.SetValue(Grid.RowProperty, g.RowDefinitions.Count);
-                                    l.HorizontalAlignment = HorizontalAlignment.Right;
-                                    l.VerticalAlignment = VerticalAlignment.Center;
+                                    label = new TextBlock();
+                                    label.Foreground = Brushes.White;
+                                    label.Text = StringTableHelper.GetString(e.GetType(), argument.Name);
+                                    label.SetValue(Grid.RowProperty, g.RowDefinitions.Count);
+                                    label.HorizontalAlignment = HorizontalAlignment.Right;
+                                    label.VerticalAlignment = VerticalAlignment.Center;
 
                                     if (g.Children.Count > 0)
-                                        l.Margin = new Thickness(0, m.Top, 5, 0);
+                                        label.Margin = new Thickness(0, rowMargin.Top, 5, 0);
                                     else
-                                        l.Margin = new Thickness(0,0, 5, 0);
+                                        label.Margin = new Thickness(0,0, 5, 0);
 
-                                    g.Children.Add(l);
+                                    g.Children.Add(label);
                                     g.Children.Add(element);
                                     g.RowDefinitions.Add(new RowDefinition());
 
@@ -693,7 +693,7 @@ namespace PelbeTro.Comic
                             items["Effects"] = miscItem;
 
                             EffectControl ec = new EffectControl();
-                            ec.Margin = m;
+                            ec.Margin = rowMargin;
                             ec.SetValue(Grid.ColumnSpanProperty, 2);
                             miscG.Children.Add(ec);
                             ec.Photo = Scene.Current.SelectedItems[0].Photo;
@@ -715,14 +715,14 @@ namespace PelbeTro.Comic
 
                             items["Effects"] = miscItem;
 
-                            l = new TextBlock();
-                            l.Foreground = Brushes.White;
+                            label = new TextBlock();
+                            label.Foreground = Brushes.White;
 
-                            l.Text = StringTableHelper.GetString("/StringTable.xaml", "MultipleObjectsSelected");
-                            l.HorizontalAlignment = HorizontalAlignment.Center;
-                            l.VerticalAlignment = VerticalAlignment.Center;
+                            label.Text = StringTableHelper.GetString("/StringTable.xaml", "MultipleObjectsSelected");
+                            label.HorizontalAlignment = HorizontalAlignment.Center;
+                            label.VerticalAlignment = VerticalAlignment.Center;
 
-                            miscG.Children.Add(l);
+                            miscG.Children.Add(label);
                         }
                     }
 
@@ -739,16 +739,16 @@ namespace PelbeTro.Comic
                     col.MinWidth = 100;
                     grid.ColumnDefinitions.Add(col);
 
-                    l = new TextBlock();
-                        l.Foreground = Brushes.White;
-                        l.Text = StringTableHelper.GetString("/StringTable.xaml", "Order");
+                    label = new TextBlock();
+                        label.Foreground = Brushes.White;
+                        label.Text = StringTableHelper.GetString("/StringTable.xaml", "Order");
                         // The order row sits in row 1; with several items selected the align row
                         // is added as row 0 above it.
-                        l.SetValue(Grid.RowProperty, 1);
-                        l.HorizontalAlignment = HorizontalAlignment.Right;
-                        l.VerticalAlignment = VerticalAlignment.Center;
-                        l.Margin = new Thickness(0, m.Top, 5, 0);
-                        grid.Children.Add(l);
+                        label.SetValue(Grid.RowProperty, 1);
+                        label.HorizontalAlignment = HorizontalAlignment.Right;
+                        label.VerticalAlignment = VerticalAlignment.Center;
+                        label.Margin = new Thickness(0, rowMargin.Top, 5, 0);
+                        grid.Children.Add(label);
 
 
                     StackPanel stack1 = new StackPanel();
@@ -761,21 +761,21 @@ namespace PelbeTro.Comic
                         stack1.Children.Add(InitButton(MyApplicationCommands.SendBackward, "ToolIcons/Derriere"));
                         stack1.Children.Add(InitButton(MyApplicationCommands.SendToBack, "ToolIcons/Arriere_Plan"));
 
-                        stack1.Margin = new Thickness(0, m.Top, 0, 0);
+                        stack1.Margin = new Thickness(0, rowMargin.Top, 0, 0);
 
                     grid.Children.Add(stack1);
 
                     if (Scene.Current.SelectedItems.Count > 1)
                     {
                         grid.RowDefinitions.Add(new RowDefinition());
-                        l = new TextBlock();
-                        l.Foreground = Brushes.White;
-                        l.Text = StringTableHelper.GetString("/StringTable.xaml", "Align");
-                        l.SetValue(Grid.RowProperty, 0);
-                        l.HorizontalAlignment = HorizontalAlignment.Right;
-                        l.VerticalAlignment = VerticalAlignment.Center;
-                        l.Margin = new Thickness(0, 0, 5, 0);
-                        grid.Children.Add(l);
+                        label = new TextBlock();
+                        label.Foreground = Brushes.White;
+                        label.Text = StringTableHelper.GetString("/StringTable.xaml", "Align");
+                        label.SetValue(Grid.RowProperty, 0);
+                        label.HorizontalAlignment = HorizontalAlignment.Right;
+                        label.VerticalAlignment = VerticalAlignment.Center;
+                        label.Margin = new Thickness(0, 0, 5, 0);
+                        grid.Children.Add(label);
 
 
                         stack1 = new StackPanel();

@@ -459,25 +459,25 @@ namespace PelbeTro.Comic
                                     lettering.UserName = StringTableHelper.GetString(typeof(LetteringEntity), "lettering");
                                     if (selectedEntity is LetteringEntity && (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt)) && !(Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)))
                                     {
-                                        LetteringEntity seletedLettering = selectedEntity as LetteringEntity;
+                                        LetteringEntity selectedLettering = selectedEntity as LetteringEntity;
                                         Scene.Current.UndoManager.Register(new LetteringChangedAction(selectedEntity as LetteringEntity));
                                         Scene.Current.UndoManager.IsEnabled = false;
-                                        seletedLettering.Background = XamlReader.Parse(XamlWriter.Save(lettering.Background)) as Brush;
-                                        seletedLettering.CharacterRotation = lettering.CharacterRotation;
-                                        seletedLettering.Font = lettering.Font;
-                                        seletedLettering.HorizontalScale = lettering.HorizontalScale;
-                                        seletedLettering.MergeCharacters = lettering.MergeCharacters;
-                                        seletedLettering.Pens = XamlReader.Parse(XamlWriter.Save(lettering.Pens)) as PenCollection;
-                                        seletedLettering.PositionJitter = lettering.PositionJitter;
-                                        seletedLettering.RotationJitter = lettering.RotationJitter;
-                                        seletedLettering.Seed = lettering.Seed;
-                                        seletedLettering.VerticalScale = lettering.VerticalScale;
-                                        seletedLettering.WrapGrid = XamlReader.Parse(XamlWriter.Save(lettering.WrapGrid)) as WrapGrid;
-                                        seletedLettering.Waving = lettering.Waving;
-                                        seletedLettering._lastWidth = lettering._lastWidth;
-                                        seletedLettering._lastHeight = lettering._lastHeight;
+                                        selectedLettering.Background = XamlReader.Parse(XamlWriter.Save(lettering.Background)) as Brush;
+                                        selectedLettering.CharacterRotation = lettering.CharacterRotation;
+                                        selectedLettering.Font = lettering.Font;
+                                        selectedLettering.HorizontalScale = lettering.HorizontalScale;
+                                        selectedLettering.MergeCharacters = lettering.MergeCharacters;
+                                        selectedLettering.Pens = XamlReader.Parse(XamlWriter.Save(lettering.Pens)) as PenCollection;
+                                        selectedLettering.PositionJitter = lettering.PositionJitter;
+                                        selectedLettering.RotationJitter = lettering.RotationJitter;
+                                        selectedLettering.Seed = lettering.Seed;
+                                        selectedLettering.VerticalScale = lettering.VerticalScale;
+                                        selectedLettering.WrapGrid = XamlReader.Parse(XamlWriter.Save(lettering.WrapGrid)) as WrapGrid;
+                                        selectedLettering.Waving = lettering.Waving;
+                                        selectedLettering._lastWidth = lettering._lastWidth;
+                                        selectedLettering._lastHeight = lettering._lastHeight;
                                         Scene.Current.UndoManager.IsEnabled = true;
-                                        seletedLettering.InvalidateVisual();
+                                        selectedLettering.InvalidateVisual();
                                     }
                                     else
                                     {

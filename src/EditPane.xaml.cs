@@ -523,74 +523,74 @@ namespace PelbeTro.Comic
                         // both are sized to the "on" bitmap's pixel size.
                         if (type.Key.Name == "BSplineTool")
                         {
-                            System.Windows.Controls.Image i1 = new System.Windows.Controls.Image();
-                            BitmapImage i1Source = new BitmapImage(new Uri("pack://application:,,,/Images/ToolIcons/B-spline_on.png"));
-                            i1.Source = i1Source;
+                            System.Windows.Controls.Image onImage = new System.Windows.Controls.Image();
+                            BitmapImage onSource = new BitmapImage(new Uri("pack://application:,,,/Images/ToolIcons/B-spline_on.png"));
+                            onImage.Source = onSource;
 
-                            i1.Stretch = System.Windows.Media.Stretch.Fill;
-                            System.Windows.Controls.Image i1_1 = new System.Windows.Controls.Image();
-                            i1_1.Source = new BitmapImage(new Uri("pack://application:,,,/Images/ToolIcons/B-spline_off.png"));
-                            SplitRadioButtonItem s1 = new SplitRadioButtonItem();
-                            s1.Style = Application.Current.Resources["ComicBorderlessSplitRadioButtonItemStyle"] as Style;
+                            onImage.Stretch = System.Windows.Media.Stretch.Fill;
+                            System.Windows.Controls.Image offImage = new System.Windows.Controls.Image();
+                            offImage.Source = new BitmapImage(new Uri("pack://application:,,,/Images/ToolIcons/B-spline_off.png"));
+                            SplitRadioButtonItem penItem = new SplitRadioButtonItem();
+                            penItem.Style = Application.Current.Resources["ComicBorderlessSplitRadioButtonItemStyle"] as Style;
                             // PixelWidth forces the pack resource to be decoded now; the image
                             // must be present in the application or this throws.
-                            i1_1.Width = i1.Width = i1Source.PixelWidth;
-                            i1_1.Height = i1.Height = i1Source.PixelHeight;
-                            s1.Content = i1_1;
-                            s1.Tag = i1;
+                            offImage.Width = onImage.Width = onSource.PixelWidth;
+                            offImage.Height = onImage.Height = onSource.PixelHeight;
+                            penItem.Content = offImage;
+                            penItem.Tag = onImage;
 
-                            s1.Command = s_CreateTool;
-                            s1.CommandParameter = type.Key;
+                            penItem.Command = s_CreateTool;
+                            penItem.CommandParameter = type.Key;
 
-                            shapes2.Items.Add(s1);
+                            shapes2.Items.Add(penItem);
                             if (attribute.Icon != null)
-                                s1.ToolTip = StringTableHelper.GetString(type.Key, attribute.Name);
+                                penItem.ToolTip = StringTableHelper.GetString(type.Key, attribute.Name);
                         }
                         else if (type.Key.Name == "PencilTool")
                         {
-                            System.Windows.Controls.Image i1 = new System.Windows.Controls.Image();
-                            BitmapImage i1Source = new BitmapImage(new Uri("pack://application:,,,/Images/ToolIcons/Pencil_on.png"));
-                            i1.Source = i1Source;
+                            System.Windows.Controls.Image onImage = new System.Windows.Controls.Image();
+                            BitmapImage onSource = new BitmapImage(new Uri("pack://application:,,,/Images/ToolIcons/Pencil_on.png"));
+                            onImage.Source = onSource;
 
-                            i1.Stretch = System.Windows.Media.Stretch.Fill;
-                            System.Windows.Controls.Image i1_1 = new System.Windows.Controls.Image();
-                            i1_1.Source = new BitmapImage(new Uri("pack://application:,,,/Images/ToolIcons/Pencil_off.png"));
-                            SplitRadioButtonItem s1 = new SplitRadioButtonItem();
-                            s1.Style = Application.Current.Resources["ComicBorderlessSplitRadioButtonItemStyle"] as Style;
-                            i1_1.Width = i1.Width = i1Source.PixelWidth;
-                            i1_1.Height = i1.Height = i1Source.PixelHeight;
-                            s1.Content = i1_1;
-                            s1.Tag = i1;
+                            onImage.Stretch = System.Windows.Media.Stretch.Fill;
+                            System.Windows.Controls.Image offImage = new System.Windows.Controls.Image();
+                            offImage.Source = new BitmapImage(new Uri("pack://application:,,,/Images/ToolIcons/Pencil_off.png"));
+                            SplitRadioButtonItem penItem = new SplitRadioButtonItem();
+                            penItem.Style = Application.Current.Resources["ComicBorderlessSplitRadioButtonItemStyle"] as Style;
+                            offImage.Width = onImage.Width = onSource.PixelWidth;
+                            offImage.Height = onImage.Height = onSource.PixelHeight;
+                            penItem.Content = offImage;
+                            penItem.Tag = onImage;
 
-                            s1.Command = s_CreateTool;
-                            s1.CommandParameter = type.Key;
+                            penItem.Command = s_CreateTool;
+                            penItem.CommandParameter = type.Key;
 
-                            shapes2.Items.Add(s1);
+                            shapes2.Items.Add(penItem);
                             if (attribute.Icon != null)
-                                s1.ToolTip = StringTableHelper.GetString(type.Key, attribute.Name);
+                                penItem.ToolTip = StringTableHelper.GetString(type.Key, attribute.Name);
                         }
                         else if (type.Key.Name == "PenTool")
                         {
-                            System.Windows.Controls.Image i1 = new System.Windows.Controls.Image();
-                            BitmapImage i1Source = new BitmapImage(new Uri("pack://application:,,,/Images/ToolIcons/Pen_on.png"));
-                            i1.Source = i1Source;
+                            System.Windows.Controls.Image onImage = new System.Windows.Controls.Image();
+                            BitmapImage onSource = new BitmapImage(new Uri("pack://application:,,,/Images/ToolIcons/Pen_on.png"));
+                            onImage.Source = onSource;
 
-                            i1.Stretch = System.Windows.Media.Stretch.Fill;
-                            System.Windows.Controls.Image i1_1 = new System.Windows.Controls.Image();
-                            i1_1.Source = new BitmapImage(new Uri("pack://application:,,,/Images/ToolIcons/Pen_off.png"));
-                            SplitRadioButtonItem s1 = new SplitRadioButtonItem();
-                            s1.Style = Application.Current.Resources["ComicBorderlessSplitRadioButtonItemStyle"] as Style;
-                            i1_1.Width = i1.Width = i1Source.PixelWidth;
-                            i1_1.Height = i1.Height = i1Source.PixelHeight;
-                            s1.Content = i1_1;
-                            s1.Tag = i1;
+                            onImage.Stretch = System.Windows.Media.Stretch.Fill;
+                            System.Windows.Controls.Image offImage = new System.Windows.Controls.Image();
+                            offImage.Source = new BitmapImage(new Uri("pack://application:,,,/Images/ToolIcons/Pen_off.png"));
+                            SplitRadioButtonItem penItem = new SplitRadioButtonItem();
+                            penItem.Style = Application.Current.Resources["ComicBorderlessSplitRadioButtonItemStyle"] as Style;
+                            offImage.Width = onImage.Width = onSource.PixelWidth;
+                            offImage.Height = onImage.Height = onSource.PixelHeight;
+                            penItem.Content = offImage;
+                            penItem.Tag = onImage;
 
-                            s1.Command = s_CreateTool;
-                            s1.CommandParameter = type.Key;
+                            penItem.Command = s_CreateTool;
+                            penItem.CommandParameter = type.Key;
 
-                            shapes2.Items.Add(s1);
+                            shapes2.Items.Add(penItem);
                             if (attribute.Icon != null)
-                                s1.ToolTip = StringTableHelper.GetString(type.Key, attribute.Name);
+                                penItem.ToolTip = StringTableHelper.GetString(type.Key, attribute.Name);
                         }
                         else
                         {

@@ -331,26 +331,26 @@ namespace PelbeTro.Comic.Modules.Edition
                     // same size on screen at any zoom. Corners are tested before edge midpoints,
                     // so a corner wins where both fall in range.
                     var scale = GetScale();
-                    var g = 6 * scale;
+                    var radius = 6 * scale;
                     // _balloonIndex is left unchanged when the click misses every balloon, so
                     // handles and tails of the balloon selected before can still be grabbed
                     // outside its rect.
                     var rect = Balloon.Balloons[_balloonIndex].Rect;
-                    if (hitPoint.Distance(rect.BottomRight) < g)
+                    if (hitPoint.Distance(rect.BottomRight) < radius)
                         _selectedHandle = 3;
-                    else if (hitPoint.Distance(rect.TopRight) < g)
+                    else if (hitPoint.Distance(rect.TopRight) < radius)
                         _selectedHandle = 9;
-                    else if (hitPoint.Distance(rect.BottomLeft) < g)
+                    else if (hitPoint.Distance(rect.BottomLeft) < radius)
                         _selectedHandle = 1;
-                    else if (hitPoint.Distance(rect.TopLeft) < g)
+                    else if (hitPoint.Distance(rect.TopLeft) < radius)
                         _selectedHandle = 7;
-                    else if (hitPoint.Distance(rect.TopCenter()) < g)
+                    else if (hitPoint.Distance(rect.TopCenter()) < radius)
                         _selectedHandle = 8;
-                    else if (hitPoint.Distance(rect.MiddleLeft()) < g)
+                    else if (hitPoint.Distance(rect.MiddleLeft()) < radius)
                         _selectedHandle = 4;
-                    else if (hitPoint.Distance(rect.MiddleRight()) < g)
+                    else if (hitPoint.Distance(rect.MiddleRight()) < radius)
                         _selectedHandle = 6;
-                    else if (hitPoint.Distance(rect.BottomCenter()) < g)
+                    else if (hitPoint.Distance(rect.BottomCenter()) < radius)
                         _selectedHandle = 2;
 
                     // Tails are tested only when no rect handle was hit, so a rect handle wins
@@ -363,7 +363,7 @@ namespace PelbeTro.Comic.Modules.Edition
                             if (s is LineSegment)
                             {
                                 var ap = s as LineSegment;
-                                if (hitPoint.Distance(ap.Point) < g)
+                                if (hitPoint.Distance(ap.Point) < radius)
                                 {
                                     _selectedHandle = 10 + i;
                                     _segmentPointIndex = 0;
@@ -376,13 +376,13 @@ namespace PelbeTro.Comic.Modules.Edition
                                 var cs = (BezierSegment)s;
                                 // The end point is tested before the control point, so the end
                                 // point wins when the two overlap.
-                                if (hitPoint.Distance(cs.Point3) < g)
+                                if (hitPoint.Distance(cs.Point3) < radius)
                                 {
                                     _selectedHandle = 10 + i;
                                     _segmentPointIndex = 2;
                                     break;
                                 }
-                                else if (hitPoint.Distance(cs.Point2) < g)
+                                else if (hitPoint.Distance(cs.Point2) < radius)
                                 {
                                     _selectedHandle = 10 + i;
                                     _segmentPointIndex = 1;
@@ -689,15 +689,15 @@ namespace PelbeTro.Comic.Modules.Edition
             var scale = GetScale();
             var pen = new Pen(Brushes.LightBlue, scale);
             dc.DrawRectangle(null, pen, rect);
-            var g = 4 * scale;
-            dc.DrawRectangle(pressedIndex == 7 ? Brushes.Red : Brushes.Black, pen, rect.TopLeft.FromCenterRadius(g));
-            dc.DrawRectangle(pressedIndex == 9 ? Brushes.Red : Brushes.Black, pen, rect.TopRight.FromCenterRadius(g));
-            dc.DrawRectangle(pressedIndex == 1 ? Brushes.Red : Brushes.Black, pen, rect.BottomLeft.FromCenterRadius(g));
-            dc.DrawRectangle(pressedIndex == 3 ? Brushes.Red : Brushes.Black, pen, rect.BottomRight.FromCenterRadius(g));
-            dc.DrawRectangle(pressedIndex == 8 ? Brushes.Red : Brushes.Black, pen, rect.TopCenter().FromCenterRadius(g));
-            dc.DrawRectangle(pressedIndex == 4 ? Brushes.Red : Brushes.Black, pen, rect.MiddleLeft().FromCenterRadius(g));
-            dc.DrawRectangle(pressedIndex == 6 ? Brushes.Red : Brushes.Black, pen, rect.MiddleRight().FromCenterRadius(g));
-            dc.DrawRectangle(pressedIndex == 2 ? Brushes.Red : Brushes.Black, pen, rect.BottomCenter().FromCenterRadius(g));
+            var radius = 4 * scale;
+            dc.DrawRectangle(pressedIndex == 7 ? Brushes.Red : Brushes.Black, pen, rect.TopLeft.FromCenterRadius(radius));
+            dc.DrawRectangle(pressedIndex == 9 ? Brushes.Red : Brushes.Black, pen, rect.TopRight.FromCenterRadius(radius));
+            dc.DrawRectangle(pressedIndex == 1 ? Brushes.Red : Brushes.Black, pen, rect.BottomLeft.FromCenterRadius(radius));
+            dc.DrawRectangle(pressedIndex == 3 ? Brushes.Red : Brushes.Black, pen, rect.BottomRight.FromCenterRadius(radius));
+            dc.DrawRectangle(pressedIndex == 8 ? Brushes.Red : Brushes.Black, pen, rect.TopCenter().FromCenterRadius(radius));
+            dc.DrawRectangle(pressedIndex == 4 ? Brushes.Red : Brushes.Black, pen, rect.MiddleLeft().FromCenterRadius(radius));
+            dc.DrawRectangle(pressedIndex == 6 ? Brushes.Red : Brushes.Black, pen, rect.MiddleRight().FromCenterRadius(radius));
+            dc.DrawRectangle(pressedIndex == 2 ? Brushes.Red : Brushes.Black, pen, rect.BottomCenter().FromCenterRadius(radius));
         }
         #endregion
 
